@@ -62,7 +62,7 @@ namespace UVPaint.Commands
         private static BrushShape _shape = BrushShape.Round;
         private static bool _blur;
         private static bool _blurSource = true;
-        private static AspectLock _lockAspect = AspectLock.Free;
+        private static AspectLock _lockAspect = AspectLock.None;
         private static bool _clone, _cloneAligned = true;
         private const double BlurOpacity = 0.25;
         private const int WindowRadius = 100;

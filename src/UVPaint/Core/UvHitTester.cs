@@ -143,7 +143,7 @@ public sealed class UvHitTester
         Point3d every = default;
         try
         {
-            if (_mapping.Evaluate(point, normal, ref every) == 0) return;
+            if (_mapping.Evaluate(point, normal, out every) == 0) return;
             u = every.X;
             v = every.Y;
         }

@@ -1,0 +1,27 @@
+// Stand-in for the Rhino.Geometry.Intersect namespace of RhinoCommon's API, written for this project; it is not their code.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+using Rhino.Geometry;
+using Rhino.Geometry.Collections;
+using Rhino.Input;
+using Rhino.Input.Custom;
+using Rhino.PlugIns;
+using Rhino.Render;
+using Rhino.Render.Fields;
+using Rhino.UI;
+using Eto.Forms;
+using Eto.Drawing;
+
+namespace Rhino.Geometry.Intersect
+{
+    public static partial class Intersection
+    {
+        public static Point3d[] MeshLine(Mesh mesh, Line line, out int[] faceIds) => throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for RhinoCommon's RhinoDoc (its views), written for this project; it is not their code.
+using Rhino.DocObjects.Tables;
+
+namespace Rhino
+{
+    public sealed partial class RhinoDoc
+    {
+        public ViewTable Views { get; }
+    }
+}
