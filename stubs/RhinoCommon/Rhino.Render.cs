@@ -20,12 +20,6 @@ using Eto.Drawing;
 
 namespace Rhino.Render
 {
-    public partial class CachedTextureCoordinates
-    {
-        public int Count { get; }
-        public bool TryGetAt(int index, out double u, out double v, out double w) => throw new NotImplementedException();
-    }
-
     public static partial class ContentUuids
     {
         public static Guid PhysicallyBasedMaterialType => throw new NotImplementedException();
@@ -136,14 +130,6 @@ namespace Rhino.Render
         public SimulatedTexture(RhinoDoc doc) { throw new NotImplementedException(); }
         public string Filename { get; set; }
         public void Dispose() { }
-    }
-
-    public partial class TextureMapping
-    {
-        public Guid Id { get; }
-        public static TextureMapping CreateCustomMeshMapping(Mesh mesh) => throw new NotImplementedException();
-        public int Evaluate(Point3d p, Vector3d n, out Point3d t) => throw new NotImplementedException();
-        public bool TryGetMappingMesh(out Mesh mesh) => throw new NotImplementedException();
     }
 
     public enum TextureProjectionMode
