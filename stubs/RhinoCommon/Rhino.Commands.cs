@@ -1,22 +1,5 @@
 // Stand-in for the Rhino.Commands namespace of RhinoCommon's API, written for this project; it is not their code.
-using System;
-using System.Collections.Generic;
-using System.Drawing;
 using Rhino;
-using Rhino.Commands;
-using Rhino.Display;
-using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
-using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.PlugIns;
-using Rhino.Render;
-using Rhino.Render.Fields;
-using Rhino.UI;
-using Eto.Forms;
-using Eto.Drawing;
 
 namespace Rhino.Commands
 {
@@ -29,6 +12,7 @@ namespace Rhino.Commands
 
     public partial class CustomUndoEventArgs : EventArgs
     {
+        internal CustomUndoEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
     }
 

@@ -1,22 +1,7 @@
 // Stand-in for the Rhino.DocObjects namespace of RhinoCommon's API, written for this project; it is not their code.
-using System;
-using System.Collections.Generic;
-using System.Drawing;
 using Rhino;
-using Rhino.Commands;
-using Rhino.Display;
-using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.PlugIns;
 using Rhino.Render;
-using Rhino.Render.Fields;
-using Rhino.UI;
-using Eto.Forms;
-using Eto.Drawing;
 
 namespace Rhino.DocObjects
 {
@@ -33,24 +18,40 @@ namespace Rhino.DocObjects
 
     public partial class ObjectAttributes
     {
+        Dictionary<string, string> _userStrings = new Dictionary<string, string>();
+
         public ObjectMaterialSource MaterialSource { get; set; }
         public string Name { get; set; }
         public RenderMaterial RenderMaterial { get; set; }
         public ActiveSpace Space { get; set; }
-        public bool DeleteUserString(string key) => throw new NotImplementedException();
-        public ObjectAttributes Duplicate() => throw new NotImplementedException();
-        public string GetUserString(string key) => throw new NotImplementedException();
-        public bool SetUserString(string key, string value) => throw new NotImplementedException();
+        public bool DeleteUserString(string key) => _userStrings.Remove(key);
+
+        public ObjectAttributes Duplicate()
+        {
+            var copy = (ObjectAttributes)MemberwiseClone();
+            copy._userStrings = new Dictionary<string, string>(_userStrings);
+            return copy;
+        }
+
+        public string GetUserString(string key) => _userStrings.TryGetValue(key, out var value) ? value : null;
+
+        public bool SetUserString(string key, string value)
+        {
+            _userStrings[key] = value;
+            return true;
+        }
     }
 
+    /// <summary>Which objects an enumeration gives: the document has no locked, reference or block objects.</summary>
     public partial class ObjectEnumeratorSettings
     {
         public ObjectEnumeratorSettings() { }
         public bool DeletedObjects { get; set; }
         public bool HiddenObjects { get; set; }
+        /// <summary>Objects inside block definitions instead of the document's own.</summary>
         public bool IdefObjects { get; set; }
-        public bool LockedObjects { get; set; }
-        public bool NormalObjects { get; set; }
+        public bool LockedObjects { get; set; } = true;
+        public bool NormalObjects { get; set; } = true;
         public bool ReferenceObjects { get; set; }
     }
 
@@ -69,25 +70,76 @@ namespace Rhino.DocObjects
 
     public partial class ObjRef : IDisposable
     {
-        public ObjRef(RhinoDoc doc, Guid id, ComponentIndex ci) { throw new NotImplementedException(); }
-        public RhinoObject Object() => throw new NotImplementedException();
+        readonly RhinoDoc _doc;
+        readonly Guid _id;
+
+        public ObjRef(RhinoDoc doc, Guid id, ComponentIndex ci)
+        {
+            _doc = doc;
+            _id = id;
+            Component = ci;
+        }
+
+        internal ComponentIndex Component { get; }
+        public RhinoObject Object() => _doc.Objects.FindId(_id);
         public void Dispose() { }
     }
 
+    /// <summary>An object of a document: its geometry, attributes, and per channel texture mappings.</summary>
     public partial class RhinoObject
     {
+        static uint _serialNumbers;
+
+        internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            Geometry = geometry;
+            Attributes = attributes;
+        }
+
+        internal bool Hidden, Selected;
+        internal readonly Dictionary<int, TextureMapping> Mappings = new Dictionary<int, TextureMapping>();
+        /// <summary>Brep faces wearing a material of their own, by face index.</summary>
+        internal readonly Dictionary<int, RenderMaterial> FaceMaterials = new Dictionary<int, RenderMaterial>();
+
         public ObjectAttributes Attributes { get; set; }
         public GeometryBase Geometry { get; }
-        public Guid Id { get; }
-        public string Name { get; }
-        public ObjectType ObjectType { get; }
-        public RenderMaterial RenderMaterial { get; set; }
-        public uint RuntimeSerialNumber { get; }
-        public bool Visible { get; }
-        public bool CommitChanges() => throw new NotImplementedException();
-        public int CreateMeshes(MeshType meshType, MeshingParameters parameters, bool ignoreCustomParameters) => throw new NotImplementedException();
-        public Mesh[] GetMeshes(MeshType meshType) => throw new NotImplementedException();
-        public RenderMaterial GetRenderMaterial(ComponentIndex componentIndex) => throw new NotImplementedException();
-        public TextureMapping GetTextureMapping(int channel, out Transform objectTransform) => throw new NotImplementedException();
+        public Guid Id { get; } = Guid.NewGuid();
+        public string Name => Attributes.Name;
+        public ObjectType ObjectType => Geometry is Brep ? ObjectType.Brep : Geometry is SubD ? ObjectType.SubD : ObjectType.Mesh;
+
+        public RenderMaterial RenderMaterial
+        {
+            get => Attributes.RenderMaterial;
+            set
+            {
+                Attributes.RenderMaterial = value;
+                Attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+            }
+        }
+
+        public uint RuntimeSerialNumber { get; } = ++_serialNumbers;
+        public bool Visible => !Hidden;
+        public bool CommitChanges() => true;
+        public int CreateMeshes(MeshType meshType, MeshingParameters parameters, bool ignoreCustomParameters) => GetMeshes(meshType).Length;
+
+        /// <summary>A mesh object's mesh, a Brep's face meshes, a SubD's mesh.</summary>
+        public Mesh[] GetMeshes(MeshType meshType) => Geometry switch
+        {
+            Mesh mesh => new[] { mesh },
+            Brep brep => brep.Faces.Select(f => f.GetMesh(meshType)).ToArray(),
+            SubD subd => new[] { Mesh.CreateFromSubD(subd, 2) },
+            _ => new Mesh[0],
+        };
+
+        public RenderMaterial GetRenderMaterial(ComponentIndex componentIndex)
+            => componentIndex.ComponentIndexType == ComponentIndexType.BrepFace
+               && FaceMaterials.TryGetValue(componentIndex.Index, out var material) ? material : RenderMaterial;
+
+        /// <summary>The mapping stored for the channel, or null; the object transform is the identity.</summary>
+        public TextureMapping GetTextureMapping(int channel, out Transform objectTransform)
+        {
+            objectTransform = Transform.Identity;
+            return Mappings.TryGetValue(channel, out var mapping) ? mapping : null;
+        }
     }
 }
