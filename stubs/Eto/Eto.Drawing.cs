@@ -1,11 +1,11 @@
 // Stand-in for the Eto.Drawing namespace of Eto's API, written for this project; it is not their code.
-using System;
-using System.Collections.Generic;
-
 namespace Eto.Drawing
 {
+    /// <summary>Space around a panel's content; nothing is laid out here, so it is only kept.</summary>
     public partial struct Padding
     {
-        public static implicit operator Padding(int all) => throw new NotImplementedException();
+        readonly int _all;
+        Padding(int all) { _all = all; }
+        public static implicit operator Padding(int all) => new Padding(all);
     }
 }

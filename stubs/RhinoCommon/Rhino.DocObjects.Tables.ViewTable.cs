@@ -1,31 +1,41 @@
 // Stand-in for the Rhino.DocObjects.Tables namespace of RhinoCommon's API, written for this project; it is not their code.
-using System;
 using System.Collections.Generic;
-using System.Drawing;
-using Rhino;
-using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.PlugIns;
-using Rhino.Render;
-using Rhino.Render.Fields;
-using Rhino.UI;
-using Eto.Forms;
-using Eto.Drawing;
 
 namespace Rhino.DocObjects.Tables
 {
+    /// <summary>
+    /// The document's two views: Top (active), a parallel camera looking down -Z at 40 pixels a unit
+    /// with world (-2, -1) in the middle, and Perspective, looking at (7, -1, 0) from the front left.
+    /// </summary>
     public sealed partial class ViewTable : IEnumerable<RhinoView>
     {
+        readonly List<RhinoView> _views;
+
+        internal ViewTable(RhinoDoc doc)
+        {
+            _views = new List<RhinoView>
+            {
+                new RhinoView(doc, "Top", new ViewportInfo(new Point3d(-2, -1, 100), new Point3d(-2, -1, 0), Vector3d.YAxis, true, 20.0)),
+                new RhinoView(doc, "Perspective", new ViewportInfo(new Point3d(-9, -21, 16), new Point3d(7, -1, 0), Vector3d.ZAxis, false, 0.36)),
+            };
+            ActiveView = _views[0];
+        }
+
         public RhinoView ActiveView { get; set; }
-        public RhinoView[] GetViewList(ViewTypeFilter filter) => throw new NotImplementedException();
-        public void Redraw() => throw new NotImplementedException();
-        public IEnumerator<RhinoView> GetEnumerator() => throw new NotImplementedException();
+
+        /// <summary>The views of the one kind the filter names (UV editors; the stand-in has none).</summary>
+        public RhinoView[] GetViewList(ViewTypeFilter filter) =>
+            _views.FindAll(v => v.ActiveViewport.ViewportType == ViewportType.UVEditorViewport).ToArray();
+
+        public void Redraw()
+        {
+            foreach (var view in _views) view.Redraw();
+        }
+
+        public IEnumerator<RhinoView> GetEnumerator() => _views.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -1,59 +1,217 @@
 // Stand-in for the Rhino.Input.Custom namespace of RhinoCommon's API, written for this project; it is not their code.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using Rhino;
-using Rhino.Commands;
+using System.Globalization;
+using System.Linq;
 using Rhino.Display;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.PlugIns;
-using Rhino.Render;
-using Rhino.Render.Fields;
+using Rhino.Geometry.Intersect;
 using Rhino.UI;
-using Eto.Forms;
-using Eto.Drawing;
 
 namespace Rhino.Input.Custom
 {
+    /// <summary>An option of a prompt: plain, with a shown value, an integer, a list or a toggle.</summary>
     public partial class CommandLineOption
     {
-        public int CurrentListOptionIndex { get; }
+        internal string Name, Value;
+        internal string[] List;
+        internal OptionInteger Integer;
+        internal OptionToggle Toggle;
+
+        public int CurrentListOptionIndex { get; internal set; }
+
+        /// <summary>How the prompt shows it: <c>Name</c> or <c>Name=Value</c>.</summary>
+        internal string Shown =>
+            Integer != null ? $"{Name}={Integer.CurrentValue}"
+            : Toggle != null ? $"{Name}={(Toggle.CurrentValue ? Toggle.On : Toggle.Off)}"
+            : List != null ? $"{Name}={List[CurrentListOptionIndex]}"
+            : Value != null ? $"{Name}={Value}" : Name;
+
+        /// <summary>
+        /// Takes the value typed after <c>=</c>, or asks for it (a toggle flips); false when it is
+        /// wrong (said) or the sub-prompt was left with Enter or Esc.
+        /// </summary>
+        internal bool Take(string value)
+        {
+            if (Integer != null)
+            {
+                double number;
+                if (value != null)
+                {
+                    if (!RhinoGet.TryNumber(value, Integer.Lower, Integer.Upper, true, out number)) return false;
+                }
+                else
+                {
+                    var asked = RhinoGet.AskNumber(Name, Integer.CurrentValue, Integer.Lower, Integer.Upper, true);
+                    if (asked == null) return false;
+                    number = asked.Value;
+                }
+                Integer.CurrentValue = (int)number;
+            }
+            else if (Toggle != null)
+            {
+                if (value == null) Toggle.CurrentValue = !Toggle.CurrentValue;
+                else if (GetBaseClass.Same(value, Toggle.On) || GetBaseClass.Same(value, Toggle.Off))
+                    Toggle.CurrentValue = GetBaseClass.Same(value, Toggle.On);
+                else
+                {
+                    RhinoApp.WriteLine($"{Name} is {Toggle.Off} or {Toggle.On}.");
+                    return false;
+                }
+            }
+            else if (List != null)
+            {
+                while (true)
+                {
+                    var v = value ?? RhinoApp.ReadAnswer($"{Name} <{List[CurrentListOptionIndex]}> ( {string.Join("  ", List)} )");
+                    if (string.IsNullOrEmpty(v)) return false;
+                    var i = Array.FindIndex(List, item => GetBaseClass.Same(item, v));
+                    if (i >= 0)
+                    {
+                        CurrentListOptionIndex = i;
+                        return true;
+                    }
+                    RhinoApp.WriteLine($"{Name} is one of {string.Join(", ", List)}.");
+                    if (value != null) return false;
+                }
+            }
+            return true;
+        }
     }
 
+    /// <summary>
+    /// What every prompt shares: its text, its options, Enter (AcceptNothing), Esc and Undo. The
+    /// prompt is printed as <c>Prompt ( Option=Value  Option ):</c> and answered on the command line.
+    /// </summary>
     public abstract partial class GetBaseClass : IDisposable
     {
-        public void AcceptNothing(bool enable) => throw new NotImplementedException();
-        public void AcceptUndo(bool enable) => throw new NotImplementedException();
-        public int AddOption(string englishOption, string englishOptionValue) => throw new NotImplementedException();
-        public int AddOption(string englishOption) => throw new NotImplementedException();
-        public int AddOptionInteger(string englishName, ref OptionInteger intValue) => throw new NotImplementedException();
-        public int AddOptionList(string englishOptionName, IEnumerable<string> listValues, int listCurrentIndex) => throw new NotImplementedException();
-        public int AddOptionToggle(string englishName, ref OptionToggle toggleValue) => throw new NotImplementedException();
-        public void ClearCommandOptions() => throw new NotImplementedException();
-        public CommandLineOption Option() => throw new NotImplementedException();
-        public int OptionIndex() => throw new NotImplementedException();
-        public Point3d Point() => throw new NotImplementedException();
-        public void SetCommandPrompt(string prompt) => throw new NotImplementedException();
+        readonly List<CommandLineOption> _options = new List<CommandLineOption>();
+        CommandLineOption _option;
+        string _prompt = "";
+        bool _acceptNothing, _acceptUndo;
+        internal Point3d Chosen;
+
+        public void AcceptNothing(bool enable) => _acceptNothing = enable;
+        public void AcceptUndo(bool enable) => _acceptUndo = enable;
+        public int AddOption(string englishOption, string englishOptionValue) => Add(new CommandLineOption { Name = englishOption, Value = englishOptionValue });
+        public int AddOption(string englishOption) => Add(new CommandLineOption { Name = englishOption });
+        public int AddOptionInteger(string englishName, ref OptionInteger intValue) => Add(new CommandLineOption { Name = englishName, Integer = intValue });
+        public int AddOptionList(string englishOptionName, IEnumerable<string> listValues, int listCurrentIndex) =>
+            Add(new CommandLineOption { Name = englishOptionName, List = listValues.ToArray(), CurrentListOptionIndex = listCurrentIndex });
+        public int AddOptionToggle(string englishName, ref OptionToggle toggleValue) => Add(new CommandLineOption { Name = englishName, Toggle = toggleValue });
+        public void ClearCommandOptions() => _options.Clear();
+        public CommandLineOption Option() => _option;
+        /// <summary>The chosen option's number, as its Add call returned it (options count from 1).</summary>
+        public int OptionIndex() => _options.IndexOf(_option) + 1;
+        public Point3d Point() => Chosen;
+        public void SetCommandPrompt(string prompt) => _prompt = prompt;
         public void Dispose() { }
+
+        int Add(CommandLineOption option)
+        {
+            _options.Add(option);
+            return _options.Count;
+        }
+
+        internal static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+        internal virtual string Prompt => _prompt;
+
+        /// <summary>Asks until an answer gives a result.</summary>
+        internal GetResult Ask()
+        {
+            while (true)
+            {
+                var line = Prompt;
+                if (_options.Count > 0) line += " ( " + string.Join("  ", _options.Select(o => o.Shown)) + " )";
+                var answer = RhinoApp.ReadAnswer(line, this as GetPoint);
+                var result = answer == null ? GetResult.Cancel : Choose(answer) ?? Typed(answer);
+                if (result != GetResult.NoResult) return result;
+            }
+        }
+
+        /// <summary>An option typed as <c>Name</c> or <c>Name=Value</c>, or Undo; null when the answer names none.</summary>
+        GetResult? Choose(string answer)
+        {
+            var eq = answer.IndexOf('=');
+            var name = eq < 0 ? answer : answer.Substring(0, eq).Trim();
+            var option = _options.Find(o => Same(o.Name, name));
+            if (option == null) return _acceptUndo && Same(answer, "Undo") ? GetResult.Undo : null;
+            if (!option.Take(eq < 0 ? null : answer.Substring(eq + 1).Trim())) return GetResult.NoResult;
+            _option = option;
+            return GetResult.Option;
+        }
+
+        /// <summary>An answer that is no option: Enter gives Nothing when accepted, else Cancel.</summary>
+        internal virtual GetResult Typed(string answer)
+        {
+            if (answer.Length == 0) return _acceptNothing ? GetResult.Nothing : GetResult.Cancel;
+            RhinoApp.WriteLine($"Unknown option \"{answer}\".");
+            return GetResult.NoResult;
+        }
     }
 
+    /// <summary>Picks objects by their names, typed at the prompt; Enter ends a multiple pick.</summary>
     public partial class GetObject : GetBaseClass
     {
+        readonly List<RhinoObject> _objects = new List<RhinoObject>();
+        GetObjectGeometryFilter _filter;
+        bool _done;
+        int _least, _most;
+
         public GetObject() { }
         public bool DeselectAllBeforePostSelect { get; set; }
         public ObjectType GeometryFilter { get; set; }
-        public int ObjectCount { get; }
+        public int ObjectCount => _objects.Count;
         public bool SubObjectSelect { get; set; }
-        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => throw new NotImplementedException();
-        public GetResult Get() => throw new NotImplementedException();
-        public GetResult GetMultiple(int minimumNumber, int maximumNumber) => throw new NotImplementedException();
-        public ObjRef Object(int index) => throw new NotImplementedException();
-        public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) => throw new NotImplementedException();
+        /// <summary>Nothing is selected before a command here, so there is nothing to take.</summary>
+        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { }
+        public GetResult Get() => GetMultiple(1, 1);
+
+        /// <summary>Picks at least <paramref name="minimumNumber"/> objects and at most <paramref name="maximumNumber"/> (0: any number).</summary>
+        public GetResult GetMultiple(int minimumNumber, int maximumNumber)
+        {
+            if (_done) _objects.Clear();
+            _least = Math.Max(1, minimumNumber);
+            _most = maximumNumber;
+            var result = Ask();
+            _done = result == GetResult.Object;
+            return result;
+        }
+
+        public ObjRef Object(int index) => new ObjRef(RhinoApp.Document, _objects[index].Id, ComponentIndex.Unset);
+        public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) => _filter = filter;
+
+        internal override string Prompt => _objects.Count > 0 ? base.Prompt + ". Press Enter when done" : base.Prompt;
+
+        internal override GetResult Typed(string answer)
+        {
+            if (answer.Length == 0)
+            {
+                if (_objects.Count >= _least) return GetResult.Object;
+                if (_objects.Count == 0) return base.Typed(answer);
+                RhinoApp.WriteLine($"Pick {_least - _objects.Count} more.");
+                return GetResult.NoResult;
+            }
+            var all = RhinoApp.Document.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = false }).ToList();
+            foreach (var name in answer.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var named = all.FindAll(o => o.Visible && Same(o.Name, name));
+                if (named.Count == 0) RhinoApp.WriteLine($"No object is named \"{name}\".");
+                foreach (var obj in named)
+                {
+                    if (!Accepts(obj)) RhinoApp.WriteLine($"{name} cannot be picked here.");
+                    else if (!_objects.Exists(o => o.Id == obj.Id)) _objects.Add(obj);
+                    if (_most > 0 && _objects.Count >= _most) return GetResult.Object;
+                }
+            }
+            return GetResult.NoResult;
+        }
+
+        bool Accepts(RhinoObject obj) =>
+            (GeometryFilter == 0 || (obj.ObjectType & GeometryFilter) != 0)
+            && (_filter == null || _filter(obj, obj.Geometry, ComponentIndex.Unset));
     }
 
     public delegate bool GetObjectGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex);
@@ -61,39 +219,120 @@ namespace Rhino.Input.Custom
     public partial class GetOption : GetBaseClass
     {
         public GetOption() { }
-        public GetResult Get() => throw new NotImplementedException();
+        public GetResult Get() => Ask();
     }
 
+    /// <summary>
+    /// A point, typed as <c>x,y[,z]</c> or clicked in a view (on the construction plane z = 0, or on
+    /// the constraint mesh). While it waits, every redraw calls <see cref="OnDynamicDraw"/>.
+    /// Snapping, ortho and cursors do not exist here, so their switches change nothing.
+    /// </summary>
     public partial class GetPoint : GetBaseClass
     {
+        internal static GetPoint Waiting;
+        internal bool Picked;
+        Mesh _mesh;
+        bool _offObject;
+
         public GetPoint() { }
-        public bool Constrain(Mesh mesh, bool allowPickingPointOffObject) => throw new NotImplementedException();
-        public void EnableObjectSnapCursors(bool enable) => throw new NotImplementedException();
-        public void EnableSnapToCurves(bool enable) => throw new NotImplementedException();
-        public GetResult Get() => throw new NotImplementedException();
-        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) => throw new NotImplementedException();
-        public void PermitConstraintOptions(bool permit) => throw new NotImplementedException();
-        public void PermitElevatorMode(int permitMode) => throw new NotImplementedException();
-        public void PermitFromOption(bool permit) => throw new NotImplementedException();
-        public void PermitObjectSnap(bool permit) => throw new NotImplementedException();
-        public void PermitOrthoSnap(bool permit) => throw new NotImplementedException();
-        public void PermitTabMode(bool permit) => throw new NotImplementedException();
-        public void SetCursor(CursorStyle cursor) => throw new NotImplementedException();
+
+        public bool Constrain(Mesh mesh, bool allowPickingPointOffObject)
+        {
+            _mesh = mesh;
+            _offObject = allowPickingPointOffObject;
+            return mesh != null;
+        }
+
+        public void EnableObjectSnapCursors(bool enable) { }
+        public void EnableSnapToCurves(bool enable) { }
+
+        public GetResult Get()
+        {
+            var outer = Waiting;
+            Waiting = this;
+            Picked = false;
+            try { return Ask(); }
+            finally { Waiting = outer; }
+        }
+
+        protected virtual void OnDynamicDraw(GetPointDrawEventArgs e) { }
+        public void PermitConstraintOptions(bool permit) { }
+        public void PermitElevatorMode(int permitMode) { }
+        public void PermitFromOption(bool permit) { }
+        public void PermitObjectSnap(bool permit) { }
+        public void PermitOrthoSnap(bool permit) { }
+        public void PermitTabMode(bool permit) { }
+        public void SetCursor(CursorStyle cursor) { }
+
+        internal void DrawDynamic(GetPointDrawEventArgs e) => OnDynamicDraw(e);
+
+        internal override GetResult Typed(string answer)
+        {
+            if (Picked) return GetResult.Point;
+            var xyz = answer.Split(',');
+            var n = new double[3];
+            if (xyz.Length >= 2 && xyz.Length <= 3
+                && xyz.Select((s, i) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out n[i])).All(ok => ok))
+            {
+                var p = new Point3d(n[0], n[1], n[2]);
+                Chosen = _mesh == null ? p : _mesh.ClosestMeshPoint(p, 0).Point;
+                return GetResult.Point;
+            }
+            return base.Typed(answer);
+        }
+
+        /// <summary>Takes the point under a clicked pixel; a click off a constraint mesh that must be hit is ignored.</summary>
+        internal void Pick(RhinoViewport viewport, System.Drawing.Point pixel)
+        {
+            viewport.GetFrustumLine(pixel.X, pixel.Y, out var line);
+            if (_mesh != null)
+            {
+                var hits = Intersection.MeshLine(_mesh, line, out _);
+                if (hits != null && hits.Length > 0)
+                {
+                    Chosen = hits.OrderBy(h => h.DistanceTo(line.From)).First();
+                    Picked = true;
+                    return;
+                }
+                if (!_offObject) return;
+            }
+            var rise = line.To.Z - line.From.Z;
+            if (rise == 0) return;
+            Chosen = line.PointAt(-line.From.Z / rise);
+            Picked = true;
+        }
     }
 
     public partial class GetPointDrawEventArgs : DrawEventArgs
     {
+        internal GetPointDrawEventArgs(RhinoViewport viewport, DisplayPipeline display) : base(viewport, display) { }
     }
 
     public partial class OptionInteger
     {
-        public OptionInteger(int initialValue, int lowerLimit, int upperLimit) { throw new NotImplementedException(); }
+        internal readonly int Lower, Upper;
+
+        public OptionInteger(int initialValue, int lowerLimit, int upperLimit)
+        {
+            CurrentValue = initialValue;
+            Lower = lowerLimit;
+            Upper = upperLimit;
+        }
+
         public int CurrentValue { get; set; }
     }
 
     public partial class OptionToggle
     {
-        public OptionToggle(bool initialValue, string offValue, string onValue) { throw new NotImplementedException(); }
+        internal readonly string Off, On;
+
+        public OptionToggle(bool initialValue, string offValue, string onValue)
+        {
+            CurrentValue = initialValue;
+            Off = offValue;
+            On = onValue;
+        }
+
         public bool CurrentValue { get; set; }
     }
 }

@@ -5,6 +5,7 @@ namespace Rhino
 {
     public sealed partial class RhinoDoc
     {
-        public ViewTable Views { get; }
+        ViewTable _views;
+        public ViewTable Views => _views ??= new ViewTable(this);
     }
 }
