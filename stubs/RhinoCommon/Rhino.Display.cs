@@ -223,7 +223,7 @@ namespace Rhino.Display
             foreach (var obj in Document.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = false }))
             {
                 if (!obj.Visible) continue;
-                foreach (var mesh in Meshes(obj.Geometry))
+                foreach (var mesh in obj.GetMeshes(MeshType.Render))
                     DrawWires(display, mesh, Color.Black);
             }
             DisplayConduit.Run(2, e);
@@ -231,18 +231,6 @@ namespace Rhino.Display
             GetPoint.Waiting?.DrawDynamic(new GetPointDrawEventArgs(viewport, display));
             DisplayConduit.Run(4, e);
             UserInterfaceObjectBase.DrawAll(this, e);
-        }
-
-        static IEnumerable<Mesh> Meshes(GeometryBase geometry)
-        {
-            switch (geometry)
-            {
-                case Mesh mesh: yield return mesh; break;
-                case SubD subd: yield return Mesh.CreateFromSubD(subd, 0); break;
-                case Brep brep:
-                    for (var i = 0; i < brep.Faces.Count; i++) yield return brep.Faces[i].GetMesh(MeshType.Render);
-                    break;
-            }
         }
 
         static void DrawWires(DisplayPipeline display, Mesh mesh, Color color)

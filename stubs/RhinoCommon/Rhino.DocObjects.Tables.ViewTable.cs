@@ -19,7 +19,7 @@ namespace Rhino.DocObjects.Tables
             _views = new List<RhinoView>
             {
                 new RhinoView(doc, "Top", new ViewportInfo(new Point3d(-2, -1, 100), new Point3d(-2, -1, 0), Vector3d.YAxis, true, 20.0)),
-                new RhinoView(doc, "Perspective", new ViewportInfo(new Point3d(-9, -21, 16), new Point3d(7, -1, 0), Vector3d.ZAxis, false, 0.36)),
+                new RhinoView(doc, "Perspective", new ViewportInfo(new Point3d(-11, -27, 21), new Point3d(7, -1, 0), Vector3d.ZAxis, false, 0.36)),
             };
             ActiveView = _views[0];
         }

@@ -157,7 +157,7 @@ namespace Rhino.Input.Custom
     {
         readonly List<RhinoObject> _objects = new List<RhinoObject>();
         GetObjectGeometryFilter _filter;
-        bool _done;
+        bool _done, _preSelect;
         int _least, _most;
 
         public GetObject() { }
@@ -165,8 +165,8 @@ namespace Rhino.Input.Custom
         public ObjectType GeometryFilter { get; set; }
         public int ObjectCount => _objects.Count;
         public bool SubObjectSelect { get; set; }
-        /// <summary>Nothing is selected before a command here, so there is nothing to take.</summary>
-        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { }
+        /// <summary>Lets the objects selected before the prompt (and acceptable to it) be the pick.</summary>
+        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => _preSelect = enable;
         public GetResult Get() => GetMultiple(1, 1);
 
         /// <summary>Picks at least <paramref name="minimumNumber"/> objects and at most <paramref name="maximumNumber"/> (0: any number).</summary>
@@ -175,7 +175,9 @@ namespace Rhino.Input.Custom
             if (_done) _objects.Clear();
             _least = Math.Max(1, minimumNumber);
             _most = maximumNumber;
-            var result = Ask();
+            var fresh = _preSelect && _objects.Count == 0;
+            if (fresh) _objects.AddRange(Candidates().Where(o => o.Selected && Accepts(o)).Take(_most > 0 ? _most : int.MaxValue));
+            var result = fresh && _objects.Count >= _least ? GetResult.Object : Ask();
             _done = result == GetResult.Object;
             return result;
         }
@@ -194,20 +196,26 @@ namespace Rhino.Input.Custom
                 RhinoApp.WriteLine($"Pick {_least - _objects.Count} more.");
                 return GetResult.NoResult;
             }
-            var all = RhinoApp.Document.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = false }).ToList();
+            var all = Candidates();
             foreach (var name in answer.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
             {
-                var named = all.FindAll(o => o.Visible && Same(o.Name, name));
+                var named = all.FindAll(o => Same(o.Name, name));
                 if (named.Count == 0) RhinoApp.WriteLine($"No object is named \"{name}\".");
                 foreach (var obj in named)
                 {
                     if (!Accepts(obj)) RhinoApp.WriteLine($"{name} cannot be picked here.");
-                    else if (!_objects.Exists(o => o.Id == obj.Id)) _objects.Add(obj);
+                    else if (!_objects.Contains(obj))
+                    {
+                        _objects.Add(obj);
+                        RhinoApp.Document.Objects.Select(obj.Id);
+                    }
                     if (_most > 0 && _objects.Count >= _most) return GetResult.Object;
                 }
             }
             return GetResult.NoResult;
         }
+
+        static List<RhinoObject> Candidates() => RhinoApp.Document.Objects.GetObjectList(new ObjectEnumeratorSettings()).ToList();
 
         bool Accepts(RhinoObject obj) =>
             (GeometryFilter == 0 || (obj.ObjectType & GeometryFilter) != 0)
