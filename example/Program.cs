@@ -24,8 +24,10 @@ public static class Program
     {
         var doc = CreateScene(folder);
         var plugin = new UVPaintPlugin();
-        // The plug-in's commands, created as Rhino creates them when it loads the plug-in.
-        RhinoApp.RunCommandLine(doc, input, output);
+        // The plug-in's commands, created as Rhino creates them when it loads the plug-in
+        // (UVPaintCommand goes here once its file is in the build).
+        var commands = new Rhino.Commands.Command[] { };
+        RhinoApp.RunCommandLine(doc, input, output, commands);
         plugin.SaveSettings();
     }
 

@@ -162,7 +162,10 @@ namespace Rhino.Display
         protected virtual void DrawForeground(DrawEventArgs e) { }
         protected virtual void DrawOverlay(DrawEventArgs e) { }
 
-        /// <summary>Runs one stage of a redraw in every enabled conduit, in the order they were enabled.</summary>
+        /// <summary>
+        /// Runs one stage of a redraw in every enabled conduit, in the order they were enabled:
+        /// 0 bounding box, 1 before the objects, 2 after them, 3 foreground, 4 overlay.
+        /// </summary>
         internal static void Run(int stage, DrawEventArgs e)
         {
             foreach (var c in Active.ToArray())
@@ -220,12 +223,9 @@ namespace Rhino.Display
             DisplayConduit.Run(0, new CalculateBoundingBoxEventArgs(viewport, display));
             DisplayConduit.Run(1, e);
             DrawGrid(display);
-            foreach (var obj in Document.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = false }))
-            {
-                if (!obj.Visible) continue;
+            foreach (var obj in Document.Objects.GetObjectList(new ObjectEnumeratorSettings()))
                 foreach (var mesh in obj.GetMeshes(MeshType.Render))
                     DrawWires(display, mesh, Color.Black);
-            }
             DisplayConduit.Run(2, e);
             DisplayConduit.Run(3, e);
             GetPoint.Waiting?.DrawDynamic(new GetPointDrawEventArgs(viewport, display));
