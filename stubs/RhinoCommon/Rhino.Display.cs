@@ -108,7 +108,7 @@ namespace Rhino.Display
         /// <summary>Text <paramref name="height"/> pixels tall, its top left at the point, or centred on it.</summary>
         public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height)
         {
-            using var font = new Font(FontFamily.GenericSansSerif, Math.Max(1, height), GraphicsUnit.Pixel);
+            using var font = new Font(FontFamily.GenericSansSerif, height, GraphicsUnit.Pixel);
             using var brush = new SolidBrush(color);
             using var format = new StringFormat();
             if (middleJustified) format.Alignment = format.LineAlignment = StringAlignment.Center;
