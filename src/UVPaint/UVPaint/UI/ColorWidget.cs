@@ -386,7 +386,7 @@ namespace UVPaint.UI
             else h = 60 * ((r - g) / delta + 4);
         }
 
-        private static double Clamp01(double x) => Math.Clamp(x, 0, 1);
+        private static double Clamp01(double x) => Math.Max(0, Math.Min(1, x));
         private static int Byte(double x) => (int)Math.Round(Clamp01(x) * 255);
 
         // Places the panel from its anchor, or in the dock, against the last known view size.
