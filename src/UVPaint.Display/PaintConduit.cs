@@ -1,0 +1,10 @@
+using System.Drawing;
+
+namespace UVPaint.Display
+{
+    internal sealed partial class PaintConduit
+    {
+        /// <summary>The neutral grey the panels show for a blur or clone dab.</summary>
+        public static Color BlurGrey => Color.FromArgb(255, 128, 128, 128);
+    }
+}
