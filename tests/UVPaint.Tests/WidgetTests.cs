@@ -1,0 +1,63 @@
+using System.Drawing;
+using UVPaint.UI;
+using Xunit;
+
+namespace UVPaint.Tests;
+
+/// <summary>The panels' sliders, snapping and label preferences, with the settings in a folder of their own.</summary>
+public class WidgetTests : IDisposable
+{
+    readonly string _config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+    readonly string _was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public WidgetTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _was);
+        if (Directory.Exists(_config))
+            Directory.Delete(_config, true);
+    }
+
+    [Fact]
+    public void ADraggedPanelSnapsToItsNeighboursEdges()
+    {
+        var peer = new RectangleF(0, 40, 300, 400);
+        var snapped = WidgetSnap.Apply(new RectangleF(306, 47, 200, 100), [peer]);
+        Assert.Equal(new PointF(300, 40), snapped.Location);
+        Assert.Equal(new PointF(340, 80), WidgetSnap.Apply(new RectangleF(340, 80, 200, 100), [peer]).Location);
+
+        // A panel placed over another is pushed to the nearest clear spot, here beside it.
+        Assert.Equal(new PointF(300, 100), WidgetSnap.Clear(new RectangleF(100, 100, 200, 100), [peer]));
+    }
+
+    [Fact]
+    public void LabelPreferencesSurviveARestart()
+    {
+        try
+        {
+            var plugin = new UVPaintPlugin();
+            WidgetDraw.UiScale = 1.5f;
+            WidgetDraw.LabelScale = 2.25;
+            WidgetDraw.LabelColor = Color.FromArgb(255, 10, 200, 30);
+            WidgetDraw.SaveLabelPreferences();
+            plugin.SaveSettings();
+
+            WidgetDraw.UiScale = 1;
+            WidgetDraw.LabelScale = 1;
+            WidgetDraw.LabelColor = WidgetDraw.DefaultLabelColor;
+            new UVPaintPlugin();
+            WidgetDraw.LoadLabelPreferences();
+
+            Assert.Equal(1.5f, WidgetDraw.UiScale);
+            Assert.Equal(2.25, WidgetDraw.LabelScale);
+            Assert.Equal(Color.FromArgb(255, 10, 200, 30).ToArgb(), WidgetDraw.LabelColor.ToArgb());
+        }
+        finally
+        {
+            WidgetDraw.UiScale = 1;
+            WidgetDraw.LabelScale = 1;
+            WidgetDraw.LabelColor = WidgetDraw.DefaultLabelColor;
+        }
+    }
+}
