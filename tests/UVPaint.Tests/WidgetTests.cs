@@ -1,4 +1,8 @@
 using System.Drawing;
+using System.Reflection;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Input.Custom;
 using UVPaint.UI;
 using Xunit;
 
@@ -17,6 +21,50 @@ public class WidgetTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _was);
         if (Directory.Exists(_config))
             Directory.Delete(_config, true);
+    }
+
+    sealed class Wait : Command
+    {
+        public override string EnglishName => "Wait";
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            using var get = new GetOption();
+            get.SetCommandPrompt("Wait");
+            get.Get();
+            return Result.Cancel;
+        }
+    }
+
+    [Fact]
+    public void AClickOnABrushSliderSetsItsValueAndAnnouncesIt()
+    {
+        new UVPaintPlugin();
+        var doc = RhinoDoc.Create("widgets.3dm");
+        var raised = new List<BrushValues>();
+        void Take(BrushValues v) => raised.Add(v);
+        BrushWidget.Changed += Take;
+        try
+        {
+            BrushWidget.Show(new BrushValues { RadiusPixels = 32, Hardness = 0.5, Flow = 0.6, Spacing = 0.25, Opacity = 1, Color = Color.Crimson });
+            // Hardness's track, laid out as the panel draws it, and the pixel its handle sits at for 80%.
+            var body = WidgetDock.Body(BrushWidget.PanelRect!.Value, false);
+            var track = (RectangleF)typeof(BrushWidget).GetMethod("TrackRect", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(BrushWidget.Instance, [body, 1]);
+            var x = (int)Math.Round(WidgetDraw.HandleCentre(track.X, track.Width, WidgetDraw.HandleSize(track.Height), 0.8f));
+            var y = (int)(track.Y + track.Height / 2);
+
+            RhinoApp.RunCommandLine(doc, new StringReader($"Wait\nclick {x},{y}\nEsc\n"), new StringWriter(), new Wait());
+
+            var values = Assert.Single(raised);
+            Assert.Equal(0.8, values.Hardness, 2);
+            Assert.Equal(0.6, values.Flow);
+            Assert.Equal(32, values.RadiusPixels);
+        }
+        finally
+        {
+            BrushWidget.Changed -= Take;
+            BrushWidget.Hide();
+        }
     }
 
     [Fact]
