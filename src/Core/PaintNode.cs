@@ -66,11 +66,15 @@ public sealed class PaintNode
                 return OptionName + ": no texture";
             }
 
+            // The texture's name, and its file's when that says more.
             var name = Texture.Name;
-            var file = string.IsNullOrEmpty(Texture.Filename) ? null : Path.GetFileName(Texture.Filename);
-            var held = string.IsNullOrEmpty(name) ? file ?? "texture"
-                : file == null ? name : $"{name} ({file})";
-            return OptionName + ": " + held;
+            var file = Path.GetFileName(Texture.Filename ?? "");
+            if (string.IsNullOrEmpty(name) || name == Path.GetFileNameWithoutExtension(file))
+            {
+                return $"{OptionName}: {(file.Length > 0 ? file : "texture")}";
+            }
+
+            return file.Length > 0 ? $"{OptionName}: {name} ({file})" : $"{OptionName}: {name}";
         }
     }
 
