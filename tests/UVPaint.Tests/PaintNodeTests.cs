@@ -1,5 +1,3 @@
-using Rhino;
-using Rhino.Geometry;
 using Rhino.Render;
 using UVPaint.Core;
 using Xunit;
@@ -9,22 +7,9 @@ namespace UVPaint.Tests;
 public class PaintNodeTests
 {
     /// <summary>The example's Crate: base colour repeated 2x2, bump, roughness holding two images.</summary>
-    static RenderMaterial Crate()
-    {
-        var doc = RhinoDoc.Create("crate.3dm");
-        RenderTexture Image(string file) => RenderTexture.NewBitmapTexture(new SimulatedTexture(doc) { Filename = file }, doc);
-        var crate = (RenderMaterial)RenderContent.Create(doc, ContentUuids.PhysicallyBasedMaterialType);
-        crate.Name = "Crate";
-        var wood = Image("crate-wood.png");
-        wood.SetRepeat(new Vector3d(2, 2, 1), RenderContent.ChangeContexts.Program);
-        crate.SetChild(wood, "pbr-base-color");
-        crate.SetChild(Image("crate-bump.png"), "pbr-bump");
-        var rough = RenderContent.Create(doc, ContentUuids.SingleColorTextureType, crate, "pbr-roughness");
-        rough.Name = "Crate roughness";
-        rough.SetChild(Image("crate-rough-a.png"), "color-one");
-        rough.SetChild(Image("crate-rough-b.png"), "color-two");
-        return crate;
-    }
+    static RenderMaterial Crate() => UVPaint.Example.Program
+        .CreateScene(Path.Combine(Path.GetTempPath(), "uvpaint-node"))
+        .RenderMaterials.Single(m => m.Name == "Crate");
 
     [Fact]
     public void CrateGivesTheTreeTheCommandPrints()
@@ -34,7 +19,7 @@ public class PaintNodeTests
 
         Assert.Equal(new[]
         {
-            "BaseColor: crate-wood.png",
+            "BaseColor: crate-color.png",
             "Roughness: Crate roughness",
             "   RoughnessColorOne: crate-rough-a.png",
             "   RoughnessColorTwo: crate-rough-b.png",
