@@ -523,8 +523,8 @@ namespace UVPaint.Core
                         uint h = (uint)(coords.Count * unchecked((int)0x9E3779B1));
                         for (int i = 0; i < coords.Count; i++)
                         {
-                            h = h * 16777619u ^ (uint)BitConverter.SingleToInt32Bits(coords[i].X);
-                            h = h * 16777619u ^ (uint)BitConverter.SingleToInt32Bits(coords[i].Y);
+                            h = h * 16777619u ^ (uint)BitConverter.ToInt32(BitConverter.GetBytes(coords[i].X), 0);
+                            h = h * 16777619u ^ (uint)BitConverter.ToInt32(BitConverter.GetBytes(coords[i].Y), 0);
                         }
                         return h;
                     }
