@@ -17,6 +17,7 @@ namespace UVPaint.UI
             {
                 (ColorWidget.Instance, ColorWidget.PanelRect),
                 (BrushWidget.Instance, BrushWidget.PanelRect),
+                (AlphaWidget.Instance, AlphaWidget.PanelRect),
             };
             foreach (var (panel, frame) in panels)
                 if (frame is { } f && !ReferenceEquals(panel, self))
