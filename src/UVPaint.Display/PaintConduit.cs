@@ -53,8 +53,9 @@ namespace UVPaint.Display
             UvWireColor.ToArgb() == DefaultUvWireColor.ToArgb() && Math.Abs(UvWireOpacity - DefaultWireOpacity) < 1e-6;
 
         /// <summary>
-        /// The screen-aligned frame at a surface point: X the tangent direction that looks like screen
-        /// right, Y the one that looks like screen up. Unset when the surface is seen edge-on.
+        /// The screen-aligned frame at a surface point: X the tangent direction seen as screen right, Y
+        /// its perpendicular on the surface seen as up (straight up where the view faces the surface).
+        /// Unset when the surface is seen edge-on.
         /// </summary>
         public static Plane MaskFrame(RhinoViewport viewport, Point3d point, Vector3d normal)
         {

@@ -1,0 +1,68 @@
+using System.Drawing;
+using Rhino;
+using Rhino.Geometry;
+using UVPaint.Display;
+using Xunit;
+
+namespace UVPaint.Tests;
+
+/// <summary>What the paint preview draws by: the UV wire preferences, the screen-aligned frame and the
+/// hover cursor, with the settings in a folder of their own.</summary>
+public class ConduitTests : IDisposable
+{
+    readonly string _config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+    readonly string _was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public ConduitTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _was);
+        if (Directory.Exists(_config))
+            Directory.Delete(_config, true);
+    }
+
+    [Fact]
+    public void UvWirePreferencesSurviveARestartAndGoBackToTheirDefault()
+    {
+        var plugin = new UVPaintPlugin();
+        Assert.True(PaintConduit.UvWireIsDefault);
+        PaintConduit.UvWireColor = Color.FromArgb(255, 250, 120, 0);
+        PaintConduit.UvWireOpacity = 0.35;
+        plugin.SaveSettings();
+
+        new UVPaintPlugin();
+        Assert.Equal(Color.FromArgb(255, 250, 120, 0).ToArgb(), PaintConduit.UvWireColor.ToArgb());
+        Assert.Equal(0.35, PaintConduit.UvWireOpacity, 9);
+        Assert.False(PaintConduit.UvWireIsDefault);
+
+        PaintConduit.UvWireColor = PaintConduit.DefaultUvWireColor;
+        PaintConduit.UvWireOpacity = 200 / 255.0;
+        Assert.True(PaintConduit.UvWireIsDefault);
+    }
+
+    [Fact]
+    public void MaskFrameLiesAlongTheScreensRightAndUp()
+    {
+        var doc = UVPaint.Example.Program.CreateScene(_config);
+        var onPlane = new Point3d(2, 2, 0);
+        foreach (var view in doc.Views)
+        {
+            var viewport = view.ActiveViewport;
+            var frame = PaintConduit.MaskFrame(viewport, onPlane, Vector3d.ZAxis);
+            var at = viewport.WorldToClient(onPlane);
+            var right = viewport.WorldToClient(onPlane + frame.XAxis * 0.01);
+            var up = viewport.WorldToClient(onPlane + frame.YAxis * 0.01);
+            Assert.True(right.X - at.X > 0.05 && Math.Abs(right.Y - at.Y) < 0.01 * (right.X - at.X), view.ActiveViewport.Name);
+            // Y is X's perpendicular on the surface, which a slanted view shows leaning.
+            Assert.True(at.Y - up.Y > 2 * Math.Abs(up.X - at.X), view.ActiveViewport.Name);
+            Assert.True(Math.Abs(frame.ZAxis * Vector3d.ZAxis) > 0.999999);
+        }
+
+        // Top looks straight down: right is world X, up is world Y; a face seen edge-on has no frame.
+        var top = doc.Views.ActiveView.ActiveViewport;
+        var square = PaintConduit.MaskFrame(top, onPlane, Vector3d.ZAxis);
+        Assert.True(square.XAxis.X > 0.999999 && square.YAxis.Y > 0.999999);
+        Assert.False(PaintConduit.MaskFrame(top, onPlane, new Vector3d(1, 0, 0)).IsValid);
+    }
+}
