@@ -26,7 +26,7 @@ public static class Program
         var plugin = new UVPaintPlugin();
         // The plug-in's commands, created as Rhino creates them when it loads the plug-in
         // (UVPaintCommand goes here once its file is in the build).
-        var commands = new Rhino.Commands.Command[] { };
+        var commands = new Rhino.Commands.Command[] { new UVPaint.Commands.UVPaintCommand() };
         RhinoApp.RunCommandLine(doc, input, output, commands);
         plugin.SaveSettings();
     }
@@ -113,8 +113,9 @@ public static class Program
     static Point3d[] Square(double x, double y, double side) =>
         new[] { new Point3d(x, y, 0), new Point3d(x + side, y, 0), new Point3d(x + side, y + side, 0), new Point3d(x, y + side, 0) };
 
-    /// <summary>Adds quads of four corners each, every one over the UV square (u, v)..(u + size, v + size).</summary>
-    static Mesh Quads(Mesh mesh, Point3d[] corners, double u = 0, double v = 0, double size = 1)
+    /// <summary>Adds quads of four corners each, every one over the UV square (u, v)..(u + size, v + size),
+    /// by default clear of the texture's edge, so a lone square needs no packing.</summary>
+    static Mesh Quads(Mesh mesh, Point3d[] corners, double u = 0.05, double v = 0.05, double size = 0.9)
     {
         for (var q = 0; q < corners.Length; q += 4)
         {
