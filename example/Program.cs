@@ -59,12 +59,13 @@ public static class Program
         rough.SetChild(ImageTexture(doc, folder, "crate-rough-b.png", (x, y) => Grey((x / 16 + y / 16) % 2 == 0 ? 60 : 190)), "color-two");
         Add(doc, Box(10, 0, 0, 14, 4, 4), "Box", crate);
 
+        // The object wears the first face's material, as a Brep does whose faces were then given their own.
+        var red = Material(doc, "Red");
         var sheet = doc.Objects.Add(new Brep(new[] { Quads(new Mesh(), Square(0, -6, 4)), Quads(new Mesh(), Square(4, -6, 4)) }),
-            new ObjectAttributes { Name = "Sheet" });
+            new ObjectAttributes { Name = "Sheet", RenderMaterial = red, MaterialSource = ObjectMaterialSource.MaterialFromObject });
         var face = 0;
-        foreach (var (name, colour) in new[] { ("Red", Color.Red), ("Blue", Color.Blue) })
+        foreach (var (material, colour) in new[] { (red, Color.Red), (Material(doc, "Blue"), Color.Blue) })
         {
-            var material = Material(doc, name);
             material.Fields.Set("pbr-base-color", new Color4f(colour));
             material.AssignTo(new[] { new ObjRef(doc, sheet, new ComponentIndex(ComponentIndexType.BrepFace, face++)) },
                 RenderMaterial.AssignToSubFaceChoices.WholeObject, RenderMaterial.AssignToBlockChoices.AssignToLeaves, false);
@@ -131,11 +132,17 @@ public static class Program
         return mesh;
     }
 
-    /// <summary>A box of six outward quads, each over the whole UV square.</summary>
+    /// <summary>A box of six outward quads, each over the whole UV square, turned or flipped so that no two
+    /// faces meet at a corner with the same UV: six islands, as a box mapping leaves them.</summary>
     static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
     {
         Point3d P(int i) => new Point3d((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1);
         int[] faces = { 0, 2, 3, 1, 4, 5, 7, 6, 0, 1, 5, 4, 3, 2, 6, 7, 2, 0, 4, 6, 1, 3, 7, 5 };
-        return Quads(new Mesh(), faces.Select(P).ToArray());
+        var mesh = Quads(new Mesh(), faces.Select(P).ToArray());
+        var square = new[] { mesh.TextureCoordinates[0], mesh.TextureCoordinates[1], mesh.TextureCoordinates[2], mesh.TextureCoordinates[3] };
+        int[] turn = { 0, 1, 1, 1, 0, 0 }, flip = { 0, 0, 0, 0, 1, 1 };
+        for (var i = 0; i < 24; i++)
+            mesh.TextureCoordinates[i] = square[((flip[i / 4] == 1 ? 4 - i % 4 : i % 4) + turn[i / 4]) % 4];
+        return mesh;
     }
 }

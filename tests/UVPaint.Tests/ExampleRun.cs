@@ -1,0 +1,55 @@
+using System.Drawing;
+using Rhino;
+using UVPaint.Commands;
+
+namespace UVPaint.Tests;
+
+/// <summary>
+/// The example as a user starts it: its scene in a folder of its own (the plug-in's settings and
+/// alpha library there too), the plug-in and UVPaint created as Rhino creates them, and lines
+/// typed at the command line.
+/// </summary>
+public sealed class ExampleRun : IDisposable
+{
+    static readonly UVPaintCommand Command = new();
+    readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "uvpaint-" + Guid.NewGuid().ToString("N"));
+    public readonly RhinoDoc Doc;
+    public UVPaintPlugin Plugin { get; private set; }
+
+    public ExampleRun()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+        Doc = Example.Program.CreateScene(Folder);
+        Plugin = new UVPaintPlugin();
+    }
+
+    /// <summary>Types the lines, one after another, and returns what the command line printed.</summary>
+    public string Type(params string[] lines)
+    {
+        var output = new StringWriter();
+        RhinoApp.RunCommandLine(Doc, new StringReader(string.Join("\n", lines)), output, Command);
+        return output.ToString();
+    }
+
+    /// <summary>Ends the run as the host does, saving the settings, and starts the plug-in again.</summary>
+    public void Restart()
+    {
+        Plugin.SaveSettings();
+        Plugin = new UVPaintPlugin();
+    }
+
+    /// <summary>A picture the run wrote into its folder, read into memory.</summary>
+    public Bitmap Picture(string file)
+    {
+        using var image = Image.FromFile(Path.Combine(Folder, file));
+        return new Bitmap(image);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+        Directory.Delete(Folder, true);
+    }
+}
