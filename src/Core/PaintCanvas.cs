@@ -697,11 +697,14 @@ public sealed class PaintCanvas : IDisposable
                 using var probe = new Bitmap(4, 4, PixelFormat.Format32bppArgb);
                 try
                 {
-                    probe.UnlockBits(probe.LockBits(
+                    var data = probe.LockBits(
                         new Rectangle(1, 1, 2, 2),
                         ImageLockMode.WriteOnly,
-                        PixelFormat.Format32bppArgb));
-                    _subRectLocks = true;
+                        PixelFormat.Format32bppArgb);
+                    Marshal.WriteInt32(data.Scan0, -1);
+                    probe.UnlockBits(data);
+                    // Some GDI+ builds take the lock but write it back at the bitmap's origin.
+                    _subRectLocks = probe.GetPixel(1, 1).ToArgb() == -1 && probe.GetPixel(0, 0).ToArgb() == 0;
                 }
                 catch
                 {
