@@ -193,6 +193,11 @@ namespace UVPaint.Display
 
         public void StopStandingIn() => _standIns.Clear();
 
+        protected override void ObjectCulling(CullObjectEventArgs e)
+        {
+            if (_standIns.Contains(e.RhinoObject.Id)) e.CullObject = true;
+        }
+
         public void Dispose()
         {
             Enabled = false;

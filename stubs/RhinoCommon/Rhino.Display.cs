@@ -131,6 +131,14 @@ namespace Rhino.Display
         public RhinoViewport Viewport { get; }
     }
 
+    public class CullObjectEventArgs : DrawEventArgs
+    {
+        internal CullObjectEventArgs(RhinoViewport viewport, DisplayPipeline display, RhinoObject obj)
+            : base(viewport, display) => RhinoObject = obj;
+        public RhinoObject RhinoObject { get; }
+        public bool CullObject { get; set; }
+    }
+
     public class CalculateBoundingBoxEventArgs : DrawEventArgs
     {
         internal CalculateBoundingBoxEventArgs(RhinoViewport viewport, DisplayPipeline display) : base(viewport, display) { }
@@ -161,6 +169,14 @@ namespace Rhino.Display
         protected virtual void PostDrawObjects(DrawEventArgs e) { }
         protected virtual void DrawForeground(DrawEventArgs e) { }
         protected virtual void DrawOverlay(DrawEventArgs e) { }
+        protected virtual void ObjectCulling(CullObjectEventArgs e) { }
+
+        /// <summary>Whether an enabled conduit keeps the object from being drawn.</summary>
+        internal static bool Culls(CullObjectEventArgs e)
+        {
+            foreach (var c in Active.ToArray()) c.ObjectCulling(e);
+            return e.CullObject;
+        }
 
         /// <summary>
         /// Runs one stage of a redraw in every enabled conduit, in the order they were enabled:
@@ -224,6 +240,7 @@ namespace Rhino.Display
             DisplayConduit.Run(1, e);
             DrawGrid(display);
             foreach (var obj in Document.Objects.GetObjectList(new ObjectEnumeratorSettings()))
+                if (!DisplayConduit.Culls(new CullObjectEventArgs(viewport, display, obj)))
                 foreach (var mesh in obj.GetMeshes(MeshType.Render))
                     DrawWires(display, mesh, Color.Black);
             DisplayConduit.Run(2, e);
