@@ -50,17 +50,16 @@ public class MouseTests
     static void Run(RhinoDoc doc, string lines, int radius = 10) =>
         RhinoApp.RunCommandLine(doc, new StringReader("Paint\n" + lines + "\n\n"), TextWriter.Null, new Paint { Radius = radius });
 
-    // Plane covers Top pixels 880-1040 by 300-460 with its UVs over the unit square: the drag runs along v = 0.5.
+    // Plane covers Top pixels 880-1040 by 300-460 and UVs 0.05..0.95: the drag runs along v = 0.5 from u = 0.106 to 0.894.
     const string Across = "890,380 960,380 1030,380";
-
-    static RhinoDoc Scene() => UVPaint.Example.Program.CreateScene(Path.Combine(Path.GetTempPath(), "uvpaint-mouse-" + Guid.NewGuid().ToString("N")));
 
     static bool Same(Color a, Color b) => Math.Abs(a.R - b.R) <= 2 && Math.Abs(a.G - b.G) <= 2 && Math.Abs(a.B - b.B) <= 2;
 
     [Fact]
     public void ADragPaintsUnderItsPathOnlyAndACtrlDragErasesBackToTheBase()
     {
-        var doc = Scene();
+        using var run = new ExampleRun();
+        var doc = run.Doc;
         var before = Texture(doc);
         Run(doc, "drag " + Across);
         var painted = Texture(doc);
@@ -72,19 +71,20 @@ public class MouseTests
         for (int y = 0; y < 256; y++)
             for (int x = 0; x < 256; x++)
             {
-                // The path runs along row 128 from column 16 to 240, under a brush of radius 10.
-                double dx = Math.Max(0, Math.Max(16 - x, x - 240)), dy = y - 128;
+                // The path runs along row 128 from column 27 to 229, under a brush of radius 10.
+                double dx = Math.Max(0, Math.Max(27 - x, x - 229)), dy = y - 128;
                 if (dx * dx + dy * dy > 13 * 13) Assert.True(Same(before.GetPixel(x, y), painted.GetPixel(x, y)), $"paint at {x},{y}");
                 Assert.True(Same(before.GetPixel(x, y), erased.GetPixel(x, y)), $"not erased at {x},{y}");
             }
-        for (int x = 32; x < 224; x += 16)
+        for (int x = 30; x < 228; x += 11)
             Assert.True(Same(Color.Crimson, painted.GetPixel(x, 128)), $"no paint at {x}");
     }
 
     [Fact]
     public void ADragThatStartsOverAPanelPaintsNothing()
     {
-        var doc = Scene();
+        using var run = new ExampleRun();
+        var doc = run.Doc;
         var before = Texture(doc);
         ColorWidget.Show(Color.Crimson, 1);
         PaintMouseHandler.CursorOverUi = ColorWidget.ContainsCursor;
