@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using Eto.Forms;
+using Rhino;
 using Rhino.Display;
 using Rhino.UI;
 using UVPaint.Core;
@@ -30,7 +31,9 @@ namespace UVPaint.Display
         /// <summary>Whether a viewport pixel lies over one of the panels; such events are left to them.</summary>
         public static Func<double, double, bool> CursorOverUi { get; set; }
 
-        static bool OverUi(Point p) => CursorOverUi?.Invoke(p.X, p.Y) == true;
+        /// <summary>The panels are drawn in the active view only, so only there can they be under the cursor.</summary>
+        static bool OverUi(MouseCallbackEventArgs e) => ReferenceEquals(e.View, RhinoDoc.ActiveDoc?.Views.ActiveView)
+            && CursorOverUi?.Invoke(e.ViewportPoint.X, e.ViewportPoint.Y) == true;
 
         /// <summary>Where the pixel's frustum line meets z = 0: the texture's u, v on the sheet.</summary>
         static (double u, double v) SheetAt(RhinoViewport viewport, Point p)
@@ -44,7 +47,7 @@ namespace UVPaint.Display
         {
             if (e.MouseButton != MouseButton.Left) return;
             var p = e.ViewportPoint;
-            if (OverUi(p)) { _drag = Drag.Panel; return; }
+            if (OverUi(e)) { _drag = Drag.Panel; return; }
             e.Cancel = true;
 
             var s = _session;
@@ -93,7 +96,7 @@ namespace UVPaint.Display
             var p = e.ViewportPoint;
             if (_drag == Drag.None)
             {
-                if (OverUi(p)) return;
+                if (OverUi(e)) return;
                 var viewport = e.View.ActiveViewport;
                 if (s.IsUvView(viewport))
                 {

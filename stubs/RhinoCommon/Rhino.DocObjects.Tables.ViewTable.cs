@@ -8,7 +8,8 @@ namespace Rhino.DocObjects.Tables
 {
     /// <summary>
     /// The document's two views: Top (active), a parallel camera looking down -Z at 40 pixels a unit
-    /// with world (-2, -1) in the middle, and Perspective, looking at (7, -1, 0) from the front left.
+    /// with world (-2, 1.5) in the middle, so the scene is clear of the panels docked at the top left,
+    /// and Perspective, looking at (7, -1, 0) from the front left.
     /// </summary>
     public sealed partial class ViewTable : IEnumerable<RhinoView>
     {
@@ -18,7 +19,7 @@ namespace Rhino.DocObjects.Tables
         {
             _views = new List<RhinoView>
             {
-                new RhinoView(doc, "Top", new ViewportInfo(new Point3d(-2, -1, 100), new Point3d(-2, -1, 0), Vector3d.YAxis, true, 20.0)),
+                new RhinoView(doc, "Top", new ViewportInfo(new Point3d(-2, 1.5, 100), new Point3d(-2, 1.5, 0), Vector3d.YAxis, true, 20.0)),
                 new RhinoView(doc, "Perspective", new ViewportInfo(new Point3d(-11, -27, 21), new Point3d(7, -1, 0), Vector3d.ZAxis, false, 0.36)),
             };
             ActiveView = _views[0];

@@ -72,13 +72,13 @@ public class ConduitTests : IDisposable
         // 48 of 256 pixels over Plane's UVs (0.9 across 4 units): a ring of 0.83 units, 33 pixels in Top.
         string still = Path.Combine(_config, "still.png"), hover = Path.Combine(_config, "hover.png");
         UVPaint.Example.Program.Run(_config, new StringReader(
-            $"UVPaint\nResolution=256\nPlane\n\n\nRadius\n48\n'Capture {still}\nmove 960,420\n'Capture {hover}\nEsc\nExit\n"), TextWriter.Null);
+            $"UVPaint\nResolution=256\nPlane\n\n\nRadius\n48\n'Capture {still}\nmove 960,520\n'Capture {hover}\nEsc\nExit\n"), TextWriter.Null);
 
         using var before = new Bitmap(still);
         using var after = new Bitmap(hover);
         bool Changed(double radius, double angle)
         {
-            int x = (int)Math.Round(960 + radius * Math.Cos(angle)), y = (int)Math.Round(420 + radius * Math.Sin(angle));
+            int x = (int)Math.Round(960 + radius * Math.Cos(angle)), y = (int)Math.Round(520 + radius * Math.Sin(angle));
             return before.GetPixel(x, y) != after.GetPixel(x, y);
         }
         for (int i = 0; i < 24; i++)

@@ -108,7 +108,7 @@ public class HostTests
         var drawn = 0;
         try
         {
-            Run("click ctrl 1040,300\nclick 1040,300\n3,2\nclick Perspective 457,512\n", doc =>
+            Run("click ctrl 1040,400\nclick 1040,400\n3,2\nclick Perspective 457,512\n", doc =>
             {
                 for (var i = 0; i < 2; i++)
                 {
@@ -127,13 +127,13 @@ public class HostTests
         }
         finally { callback.Enabled = false; }
 
-        // Top looks down at 40 pixels a unit with world (-2, -1) in the middle of its 1600x1000 pixels.
+        // Top looks down at 40 pixels a unit with world (-2, 1.5) in the middle of its 1600x1000 pixels.
         Assert.True(points[0].DistanceTo(new Point3d(4, 4, 0)) < 1e-9);
         Assert.Equal(new Point3d(3, 2, 0), points[1]);
         Assert.True(drawn > 0);
         // Perspective shows world (2, 2, 0) at about that pixel; the click lands on the mesh.
         Assert.True(points[2].DistanceTo(new Point3d(2, 2, 0)) < 0.1);
-        Assert.Equal(new[] { "down 1040,300 Top", "down 1040,300 Top", "down 457,512 Perspective" }, callback.Seen);
+        Assert.Equal(new[] { "down 1040,400 Top", "down 1040,400 Top", "down 457,512 Perspective" }, callback.Seen);
     }
 
     sealed class Panel : UserInterfaceControl

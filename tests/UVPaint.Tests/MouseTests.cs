@@ -50,8 +50,8 @@ public class MouseTests
     static void Run(RhinoDoc doc, string lines, int radius = 10) =>
         RhinoApp.RunCommandLine(doc, new StringReader("Paint\n" + lines + "\n\n"), TextWriter.Null, new Paint { Radius = radius });
 
-    // Plane covers Top pixels 880-1040 by 300-460 and UVs 0.05..0.95: the drag runs along v = 0.5 from u = 0.106 to 0.894.
-    const string Across = "890,380 960,380 1030,380";
+    // Plane covers Top pixels 880-1040 by 400-560 and UVs 0.05..0.95: the drag runs along v = 0.5 from u = 0.106 to 0.894.
+    const string Across = "890,480 960,480 1030,480";
 
     static bool Same(Color a, Color b) => Math.Abs(a.R - b.R) <= 2 && Math.Abs(a.G - b.G) <= 2 && Math.Abs(a.B - b.B) <= 2;
 
