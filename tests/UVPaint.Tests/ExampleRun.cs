@@ -22,14 +22,21 @@ public sealed class ExampleRun : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
         Doc = Example.Program.CreateScene(Folder);
+        Start();
+    }
+
+    /// <summary>Creates the plug-in, and gives the command the state a new process would, read from the settings.</summary>
+    void Start()
+    {
         Plugin = new UVPaintPlugin();
+        typeof(UVPaintCommand).TypeInitializer.Invoke(null, null);
     }
 
     /// <summary>Types the lines, one after another, and returns what the command line printed.</summary>
     public string Type(params string[] lines)
     {
         var output = new StringWriter();
-        RhinoApp.RunCommandLine(Doc, new StringReader(string.Join("\n", lines)), output, Command);
+        RhinoApp.RunCommandLine(Doc, new StringReader(string.Join("\n", lines) + "\n"), output, Command);
         return output.ToString();
     }
 
@@ -37,7 +44,7 @@ public sealed class ExampleRun : IDisposable
     public void Restart()
     {
         Plugin.SaveSettings();
-        Plugin = new UVPaintPlugin();
+        Start();
     }
 
     /// <summary>A picture the run wrote into its folder, read into memory.</summary>
