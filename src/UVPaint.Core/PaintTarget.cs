@@ -483,7 +483,7 @@ namespace UVPaint.Core
             try { mapping = obj.GetTextureMapping(channel, out xform); }
             catch { return false; }
             if (mapping == null)
-                return false;
+                return true;
 
             try
             {
