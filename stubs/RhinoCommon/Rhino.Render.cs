@@ -221,12 +221,10 @@ namespace Rhino.Render
             }
         }
 
-        /// <summary>Fills the bitmap with the texture over 0..1, through its repeat and offset unless DisableLocalMapping.</summary>
+        /// <summary>Fills the bitmap with the texture over 0..1, through its repeat and offset unless DisableLocalMapping;
+        /// false when an image it reads is missing.</summary>
         public virtual bool GenerateTextureSimulation(ref Bitmap bitmap, RenderTexture.TextureEvaluatorFlags ef)
-        {
-            Render(bitmap, !ef.HasFlag(TextureEvaluatorFlags.DisableLocalMapping));
-            return true;
-        }
+            => Render(bitmap, !ef.HasFlag(TextureEvaluatorFlags.DisableLocalMapping));
 
         public int GetMappingChannel() => _channel;
         public Vector3d GetOffset() => _offset;
@@ -259,12 +257,13 @@ namespace Rhino.Render
             w = size.depth;
         }
 
-        /// <summary>Writes the texture, through its repeat and offset, as a PNG or (for a .bmp name) a BMP.</summary>
+        /// <summary>Writes the texture, through its repeat and offset, as a PNG or (for a .bmp name) a BMP; false when an image it reads is missing.</summary>
         public bool SaveAsImage(string FullPath, int width, int height, int depth)
         {
             using (var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
             {
-                Render(bitmap, true);
+                if (!Render(bitmap, true))
+                    return false;
                 bool bmp = Path.GetExtension(FullPath).Equals(".bmp", StringComparison.OrdinalIgnoreCase);
                 bitmap.Save(FullPath, bmp ? ImageFormat.Bmp : ImageFormat.Png);
             }
@@ -278,12 +277,19 @@ namespace Rhino.Render
         public void SetRotation(Vector3d value, RenderContent.ChangeContexts cc) => _rotation = value;
         public void SetWrapType(TextureWrapType value, RenderContent.ChangeContexts cc) => _wrap = value;
 
-        /// <summary>Reads the file (if any), the colour and the children in use, down the tree.</summary>
-        void Load()
+        /// <summary>Reads the file (if any), the colour and the children in use, down the tree; false when a file is missing.</summary>
+        bool Load()
         {
-            if (!string.IsNullOrEmpty(Filename) && File.Exists(Filename))
-                using (var image = Image.FromFile(Filename))
-                    _pixels = ReadPixels(image, out _width, out _height);
+            var read = true;
+            if (!string.IsNullOrEmpty(Filename))
+            {
+                _pixels = null;
+                if (File.Exists(Filename))
+                    using (var image = Image.FromFile(Filename))
+                        _pixels = ReadPixels(image, out _width, out _height);
+                else
+                    read = false;
+            }
             _colour = Fields.Get("color-one") is Color4f colour ? colour.AsSystemColor().ToArgb() : Color.Black.ToArgb();
             var mix = new List<RenderTexture>();
             for (var child = FirstChild; child != null; child = child.NextSibling)
@@ -291,12 +297,14 @@ namespace Rhino.Render
                     mix.Add(texture);
             _mix = mix.ToArray();
             foreach (var texture in _mix)
-                texture.Load();
+                read &= texture.Load();
+            return read;
         }
 
-        void Render(Bitmap bitmap, bool local)
+        bool Render(Bitmap bitmap, bool local)
         {
-            Load();
+            if (!Load())
+                return false;
             int w = bitmap.Width, h = bitmap.Height;
             var pixels = new int[w * h];
             for (int y = 0; y < h; y++)
@@ -305,6 +313,7 @@ namespace Rhino.Render
             var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
             Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
             bitmap.UnlockBits(data);
+            return true;
         }
 
         /// <summary>The ARGB colour at (u, v), v up.</summary>
