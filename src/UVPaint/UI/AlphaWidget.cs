@@ -207,8 +207,9 @@ internal sealed class AlphaWidget : UserInterfaceControl, IDockable
 
     DisplayBitmap? Tile(string file)
     {
-        if (!_tiles.TryGetValue(file, out var tile))
-            _tiles[file] = tile = Bake(file, TileSize, false, 0);
+        var key = file + "|" + TileSize;
+        if (!_tiles.TryGetValue(key, out var tile))
+            _tiles[key] = tile = Bake(file, TileSize, false, 0);
         return tile;
     }
 
