@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using Rhino;
 using UVPaint.Commands;
 
@@ -29,6 +30,9 @@ public sealed class ExampleRun : IDisposable
     void Start()
     {
         Plugin = new UVPaintPlugin();
+        // Fields the static constructor does not assign would otherwise keep the last test's values.
+        foreach (var field in typeof(UVPaintCommand).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => !f.IsLiteral))
+            field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
         typeof(UVPaintCommand).TypeInitializer.Invoke(null, null);
     }
 
