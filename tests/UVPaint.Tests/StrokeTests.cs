@@ -1,0 +1,140 @@
+using System.Drawing;
+using Xunit;
+
+namespace UVPaint.Tests;
+
+/// <summary>
+/// Strokes on Plane through the command: dab shapes, brush values at the prompt, erasing across
+/// sessions, the Window brush, straight lines, Blur, Clone and the drag adjustments.
+/// Plane's Top pixel (880 + p, 560 - q) is texel (12.8 + 1.44 p, 243.2 - 1.44 q) at 256; the checker's squares are 32 texels, white at (128,128).
+/// </summary>
+public class StrokeTests
+{
+    const string Painted = "canvas-checker_UVPaint.png", Checker = "canvas-checker.png";
+    static readonly string[] Start = { "UVPaint", "Resolution=256", "Plane", "", "" };
+    // The Brush panel's square and window tiles and its Blur check.
+    const string SquareTile = "click 576,90", WindowTile = "click 626,90", BlurCheck = "click 507,128";
+
+    static string Paint(ExampleRun run, params string[] lines) => run.Type(Start.Concat(lines).Concat(new[] { "" }).ToArray());
+
+    static bool Same(Color a, Color b) => Math.Abs(a.R - b.R) <= 2 && Math.Abs(a.G - b.G) <= 2 && Math.Abs(a.B - b.B) <= 2;
+
+    /// <summary>The painted texture's texels that differ from the checker.</summary>
+    static List<Point> Changed(ExampleRun run)
+    {
+        using var painted = run.Picture(Painted);
+        using var checker = run.Picture(Checker);
+        var changed = new List<Point>();
+        for (int y = 0; y < 256; y++)
+            for (int x = 0; x < 256; x++)
+                if (!Same(painted.GetPixel(x, y), checker.GetPixel(x, y))) changed.Add(new Point(x, y));
+        return changed;
+    }
+
+    [Fact]
+    public void AClickLaysOneDabOfTheRadiusTypedAndTheSquareTileSquaresIt()
+    {
+        using var run = new ExampleRun();
+        var said = Paint(run, "Radius", "5000", "10", "Opacity", "", "Hardness", "1", "click 960,480",
+            SquareTile, "click 1000,440");
+
+        Assert.Contains("The number must be at most 2048.", said);
+        using var painted = run.Picture(Painted);
+        TestPaint.Near(Color.FromArgb(234, 114, 138), painted.GetPixel(128, 128));
+        var changed = Changed(run);
+        var round = changed.Where(p => p.Y > 100).ToList();
+        Assert.Equal(20, round.Max(p => p.X) - round.Min(p => p.X) + 1);
+        Assert.DoesNotContain(new Point(135, 135), changed);
+        // The square dab at texel (185.6, 70.4) covers its corners.
+        Assert.Contains(new Point(193, 78), changed);
+        Assert.Contains(new Point(178, 63), changed);
+    }
+
+    [Fact]
+    public void ACtrlDragInALaterSessionErasesBackToTheUnpaintedChecker()
+    {
+        using var run = new ExampleRun();
+        Paint(run, "click 960,480");
+        Assert.NotEmpty(Changed(run));
+        using (var kept = run.Picture("canvas-checker_UVPaint_Base.png"))
+        using (var checker = run.Picture(Checker))
+            Assert.True(Same(checker.GetPixel(128, 128), kept.GetPixel(128, 128)));
+
+        run.Restart();
+        var said = run.Type("UVPaint", "Plane", "", "", "Flow", "1", "Hardness", "1", "drag ctrl 930,480 960,480 990,480", "");
+
+        Assert.Contains("Ctrl erases back to the unpainted texture, not just this session.", said);
+        Assert.Empty(Changed(run));
+    }
+
+    [Fact]
+    public void AWindowFillsTheDraggedBoxSolidAndABoxOffTheModelNothing()
+    {
+        using var run = new ExampleRun();
+        var said = Paint(run, WindowTile, "Hardness", "1", "drag 920,440 960,480 1000,520", "drag 100,850 200,950");
+
+        Assert.Contains("UVPaint: nothing of the texture showed through that window.", said);
+        var changed = Changed(run);
+        Assert.Equal(116 * 116, changed.Count);
+        Assert.Equal(70, changed.Min(p => p.X));
+        Assert.Equal(185, changed.Max(p => p.Y));
+        using var painted = run.Picture(Painted);
+        foreach (var p in changed) Assert.True(Same(Color.Crimson, painted.GetPixel(p.X, p.Y)), $"not solid at {p}");
+    }
+
+    [Fact]
+    public void AShiftDragDrawsALineFromWhereTheLastStrokeEnded()
+    {
+        using var run = new ExampleRun();
+        Paint(run, "Radius", "8", "Flow", "1", "click 900,500", "drag shift 1020,460 1020,460");
+
+        using var painted = run.Picture(Painted);
+        // Texels (41.6, 156.8) to (214.4, 99.2): the line's middle and a point a quarter along.
+        TestPaint.Near(Color.Crimson, painted.GetPixel(128, 129));
+        TestPaint.Near(Color.Crimson, painted.GetPixel(85, 142));
+    }
+
+    [Fact]
+    public void TheBlurBrushSoftensTheCheckersEdgesUnderTheStrokeOnly()
+    {
+        using var run = new ExampleRun();
+        Paint(run, BlurCheck, "drag 900,469 960,469 1020,469");
+
+        using var painted = run.Picture(Painted);
+        using var checker = run.Picture(Checker);
+        // Texel row 112, across the edge between white (96..127) and blue (128..159).
+        var edge = painted.GetPixel(127, 112);
+        Assert.True(edge.R < 250 && edge.R > 65, $"edge not softened: {edge}");
+        Assert.True(Same(checker.GetPixel(127, 20), painted.GetPixel(127, 20)));
+    }
+
+    [Fact]
+    public void CloneCopiesFromTheSourcePickedWithTheCloneSourceOption()
+    {
+        using var run = new ExampleRun();
+        var said = Paint(run, "Radius", "10", "Hardness", "1", "Flow", "1", "CloneSource", "Esc", "Mode=Clone", "click 949,469",
+            "CloneSource", "click 1016,469", "click 949,469");
+
+        Assert.Contains("UVPaint: clone source unchanged.", said);
+        Assert.Contains("UVPaint: set a clone source first (use the CloneSource option).", said);
+        Assert.Contains("UVPaint: clone source set.", said);
+        // The white square at texel (112,112) takes the blue of the source's square (208,112).
+        using var painted = run.Picture(Painted);
+        TestPaint.Near(Color.FromArgb(60, 120, 200), painted.GetPixel(112, 112));
+        TestPaint.Near(Color.White, painted.GetPixel(112, 125));
+    }
+
+    [Fact]
+    public void ShiftCtrlDragSizesTheBrushAndAltDragTurnsTheSquare()
+    {
+        using var run = new ExampleRun();
+        var said = Paint(run, "drag shift ctrl 960,480 960,400 960,260", "Radius", "",
+            "Radius", "20", SquareTile, "Hardness", "1", "drag alt 960,480 1060,480 1060,380", "click 960,480");
+
+        Assert.Contains("Brush radius in texture pixels <130>", said);
+        var changed = Changed(run);
+        // Turned 45°: the tips reach 28 texels out along the row, the unturned corner is bare.
+        Assert.Contains(new Point(153, 128), changed);
+        Assert.DoesNotContain(new Point(145, 145), changed);
+    }
+}
