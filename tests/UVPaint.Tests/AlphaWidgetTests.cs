@@ -20,6 +20,7 @@ public sealed class AlphaWidgetTests : IDisposable
     public AlphaWidgetTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
+        new UVPaintPlugin();
         _doc = RhinoDoc.Create(Path.Combine(_home, "alpha.3dm"));
         AlphaWidget.MaskChosen += _chosen.Add;
     }
