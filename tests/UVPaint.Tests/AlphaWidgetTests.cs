@@ -12,34 +12,23 @@ namespace UVPaint.Tests;
 /// </summary>
 public sealed class AlphaWidgetTests : IDisposable
 {
-    readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    readonly string _home = Path.Combine(Path.GetTempPath(), "uvpaint-alphas-" + Guid.NewGuid().ToString("N"));
-    readonly RhinoDoc _doc;
+    readonly ExampleRun _run = new();
     readonly List<AlphaValues> _chosen = new();
 
-    public AlphaWidgetTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
-        new UVPaintPlugin();
-        _doc = RhinoDoc.Create(Path.Combine(_home, "alpha.3dm"));
-        AlphaWidget.MaskChosen += _chosen.Add;
-    }
+    public AlphaWidgetTests() => AlphaWidget.MaskChosen += _chosen.Add;
 
     public void Dispose()
     {
         AlphaWidget.MaskChosen -= _chosen.Add;
         AlphaWidget.Hide();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-        Directory.Delete(_home, true);
+        _run.Dispose();
     }
 
     static AlphaWidget Panel => AlphaWidget.Instance!;
 
     static string At(RectangleF r) => $"{(int)(r.X + r.Width / 2)},{(int)(r.Y + r.Height / 2)}";
 
-    /// <summary>Types the lines at the command line, one after another.</summary>
-    void Type(params string[] lines) =>
-        RhinoApp.RunCommandLine(_doc, new StringReader(string.Join("\n", lines)), TextWriter.Null);
+    void Type(params string[] lines) => _run.Type(lines);
 
     static int Tile(string name) => AlphaLibrary.Entries().FindIndex(e => e.Name == name) + 1;
 
@@ -78,7 +67,7 @@ public sealed class AlphaWidgetTests : IDisposable
         Assert.Equal(Path.Combine(folder, "soft-round 2.png"), _chosen.Last().File);
         Assert.True(File.Exists(_chosen.Last().File));
 
-        var stencil = Path.Combine(_home, "stencil.png");
+        var stencil = Path.Combine(_run.Folder, "stencil.png");
         File.Copy(Path.Combine(folder, "speckle.png"), stencil);
         Type("click " + At(Panel.ButtonRect(0)), stencil);
         Assert.Equal(Path.Combine(folder, "stencil.png"), _chosen.Last().File);

@@ -10,28 +10,17 @@ namespace UVPaint.Tests;
 /// hover cursor, with the settings in a folder of their own.</summary>
 public class ConduitTests : IDisposable
 {
-    readonly string _config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-    readonly string _was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    readonly ExampleRun _run = new();
 
-    public ConduitTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _was);
-        if (Directory.Exists(_config))
-            Directory.Delete(_config, true);
-    }
+    public void Dispose() => _run.Dispose();
 
     [Fact]
     public void UvWirePreferencesSurviveARestartAndGoBackToTheirDefault()
     {
-        var plugin = new UVPaintPlugin();
         Assert.True(PaintConduit.UvWireIsDefault);
         PaintConduit.UvWireColor = Color.FromArgb(255, 250, 120, 0);
         PaintConduit.UvWireOpacity = 0.35;
-        plugin.SaveSettings();
-
-        new UVPaintPlugin();
+        _run.Restart();
         Assert.Equal(Color.FromArgb(255, 250, 120, 0).ToArgb(), PaintConduit.UvWireColor.ToArgb());
         Assert.Equal(0.35, PaintConduit.UvWireOpacity, 9);
         Assert.False(PaintConduit.UvWireIsDefault);
@@ -44,7 +33,7 @@ public class ConduitTests : IDisposable
     [Fact]
     public void MaskFrameLiesAlongTheScreensRightAndUp()
     {
-        var doc = UVPaint.Example.Program.CreateScene(_config);
+        var doc = _run.Doc;
         var onPlane = new Point3d(2, 2, 0);
         foreach (var view in doc.Views)
         {
@@ -70,9 +59,8 @@ public class ConduitTests : IDisposable
     public void HoveringPlaneDrawsTheCursorRingAroundThePointer()
     {
         // 48 of 256 pixels over Plane's UVs (0.9 across 4 units): a ring of 0.83 units, 33 pixels in Top.
-        string still = Path.Combine(_config, "still.png"), hover = Path.Combine(_config, "hover.png");
-        UVPaint.Example.Program.Run(_config, new StringReader(
-            $"UVPaint\nResolution=256\nPlane\n\n\nRadius\n48\n'Capture {still}\nmove 960,520\n'Capture {hover}\nEsc\nExit\n"), TextWriter.Null);
+        string still = Path.Combine(_run.Folder, "still.png"), hover = Path.Combine(_run.Folder, "hover.png");
+        _run.Type("UVPaint", "Resolution=256", "Plane", "", "", "Radius", "48", $"'Capture {still}", "move 960,520", $"'Capture {hover}", "Esc");
 
         using var before = new Bitmap(still);
         using var after = new Bitmap(hover);

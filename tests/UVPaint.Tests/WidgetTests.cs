@@ -11,17 +11,9 @@ namespace UVPaint.Tests;
 /// <summary>The panels' sliders, snapping and label preferences, with the settings in a folder of their own.</summary>
 public class WidgetTests : IDisposable
 {
-    readonly string _config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-    readonly string _was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    readonly ExampleRun _run = new();
 
-    public WidgetTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _was);
-        if (Directory.Exists(_config))
-            Directory.Delete(_config, true);
-    }
+    public void Dispose() => _run.Dispose();
 
     sealed class Wait : Command
     {
@@ -38,8 +30,7 @@ public class WidgetTests : IDisposable
     [Fact]
     public void AClickOnABrushSliderSetsItsValueAndAnnouncesIt()
     {
-        new UVPaintPlugin();
-        var doc = RhinoDoc.Create("widgets.3dm");
+        var doc = _run.Doc;
         var raised = new List<BrushValues>();
         void Take(BrushValues v) => raised.Add(v);
         BrushWidget.Changed += Take;
@@ -84,17 +75,15 @@ public class WidgetTests : IDisposable
     {
         try
         {
-            var plugin = new UVPaintPlugin();
             WidgetDraw.UiScale = 1.5f;
             WidgetDraw.LabelScale = 2.25;
             WidgetDraw.LabelColor = Color.FromArgb(255, 10, 200, 30);
             WidgetDraw.SaveLabelPreferences();
-            plugin.SaveSettings();
+            _run.Restart();
 
             WidgetDraw.UiScale = 1;
             WidgetDraw.LabelScale = 1;
             WidgetDraw.LabelColor = WidgetDraw.DefaultLabelColor;
-            new UVPaintPlugin();
             WidgetDraw.LoadLabelPreferences();
 
             Assert.Equal(1.5f, WidgetDraw.UiScale);
