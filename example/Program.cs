@@ -24,8 +24,7 @@ public static class Program
     {
         var doc = CreateScene(folder);
         var plugin = new UVPaintPlugin();
-        // The plug-in's commands, created as Rhino creates them when it loads the plug-in
-        // (UVPaintCommand goes here once its file is in the build).
+        // The plug-in's commands, created as Rhino creates them when it loads the plug-in.
         var commands = new Rhino.Commands.Command[] { new UVPaint.Commands.UVPaintCommand() };
         RhinoApp.RunCommandLine(doc, input, output, commands);
         plugin.SaveSettings();

@@ -6,29 +6,12 @@ using Xunit;
 
 namespace UVPaint.Tests;
 
-/// <summary>What the paint preview draws by: the UV wire preferences, the screen-aligned frame and the
-/// hover cursor, with the settings in a folder of their own.</summary>
+/// <summary>What the paint preview draws by: the screen-aligned frame and the hover cursor.</summary>
 public class ConduitTests : IDisposable
 {
     readonly ExampleRun _run = new();
 
     public void Dispose() => _run.Dispose();
-
-    [Fact]
-    public void UvWirePreferencesSurviveARestartAndGoBackToTheirDefault()
-    {
-        Assert.True(PaintConduit.UvWireIsDefault);
-        PaintConduit.UvWireColor = Color.FromArgb(255, 250, 120, 0);
-        PaintConduit.UvWireOpacity = 0.35;
-        _run.Restart();
-        Assert.Equal(Color.FromArgb(255, 250, 120, 0).ToArgb(), PaintConduit.UvWireColor.ToArgb());
-        Assert.Equal(0.35, PaintConduit.UvWireOpacity, 9);
-        Assert.False(PaintConduit.UvWireIsDefault);
-
-        PaintConduit.UvWireColor = PaintConduit.DefaultUvWireColor;
-        PaintConduit.UvWireOpacity = 200 / 255.0;
-        Assert.True(PaintConduit.UvWireIsDefault);
-    }
 
     [Fact]
     public void MaskFrameLiesAlongTheScreensRightAndUp()

@@ -2,6 +2,10 @@ using System.Drawing;
 using System.Reflection;
 using Rhino;
 using UVPaint.Commands;
+using Xunit;
+
+// The host's command line, views and mouse are one per process, as in Rhino.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace UVPaint.Tests;
 

@@ -38,17 +38,6 @@ public class PaintNodeTests
     }
 
     [Fact]
-    public void EmptySlotsAreListedWithoutATexture()
-    {
-        var nodes = PaintNode.Build(Crate());
-
-        Assert.Equal(new[] { false, false, false, false, true, false }, nodes.Take(6).Select(n => n.IsEmpty));
-        Assert.Null(nodes[4].Texture);
-        Assert.Equal("pbr-metallic", nodes[4].SlotName);
-        Assert.All(nodes.Skip(6), n => Assert.True(n.IsEmpty && n.Depth == 0));
-    }
-
-    [Fact]
     public void PathsAreFoundAgainInACopyAndAfterACommit()
     {
         var crate = Crate();

@@ -174,6 +174,17 @@ public class PanelJobTests
     }
 
     [Fact]
+    public void ADragThatStartsOnAPanelPaintsNothing()
+    {
+        using var run = new ExampleRun();
+        // From the Color panel's empty corner, below the picture button, across Plane.
+        var said = run.Type(Paint("drag 230,450 890,480 960,480 1030,480", ""));
+
+        Assert.Contains("UVPaint: nothing was painted, so the material is unchanged.", said);
+        Assert.False(File.Exists(Path.Combine(run.Folder, "canvas-checker_UVPaint.png")));
+    }
+
+    [Fact]
     public void AHiddenBrushPanelAMovedColorPanelAndACollapsedAlphaPanelStaySoInTheNextRun()
     {
         using var run = new ExampleRun();

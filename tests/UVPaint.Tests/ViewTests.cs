@@ -72,8 +72,8 @@ public class ViewTests
         string small = Path.Combine(run.Folder, "small.png"), large = Path.Combine(run.Folder, "large.png");
         try
         {
-            var said = run.Type(Then($"'Capture {small}", "Preferences", "PanelSize", "150", $"'Capture {large}", "PanelSize", "300", "Esc", "",
-                "drag 200,55 400,600", "Esc"));
+            var said = run.Type(Then($"'Capture {small}", "Preferences", "PanelSize", "150", $"'Capture {large}", "PanelSize", "300", "Esc",
+                "LabelColor", "10,200,30", "UVWireColor", "250,120,0", "", "drag 200,55 400,600", "Esc"));
             Assert.Contains("The number must be at most 200.", said);
             Assert.Equal(1.5f, WidgetDraw.UiScale);
             // The Color panel's swatch grows from 65 to 96 pixels across, down and to the right.
@@ -85,13 +85,21 @@ public class ViewTests
             // Dragged by its title, the panel keeps its place until the layout is reset.
             Assert.True(run.Plugin.Settings.TryGetString("ColorWidget.Anchor", out _));
 
-            said = run.Type(Then("Preferences", "ResetLayout", "", "Esc"));
+            // The next start offers the colours chosen; DefaultUVWire puts the wires' back and is then no longer offered.
+            run.Restart();
+            WidgetDraw.LabelColor = WidgetDraw.DefaultLabelColor;
+            said = run.Type(Then("Preferences", "LabelColor", "", "UVWireColor", "", "DefaultUVWire", "ResetLayout", "", "Esc"));
+            Assert.Contains("Color R,G,B <10,200,30>", said);
+            Assert.Contains("Color R,G,B <250,120,0>", said);
+            Assert.Contains("UVPaint: the UV layout's wires are back to their default.", said);
+            Assert.DoesNotContain("DefaultUVWire", said.Split('\n').Last(l => l.StartsWith("Preferences (")));
             Assert.Contains("UVPaint: panels docked down the left of the viewport again.", said);
             Assert.False(run.Plugin.Settings.TryGetString("ColorWidget.Anchor", out _));
         }
         finally
         {
             WidgetDraw.UiScale = 1;
+            WidgetDraw.LabelColor = WidgetDraw.DefaultLabelColor;
         }
     }
 
