@@ -74,24 +74,30 @@ namespace Rhino.Render
             return copy;
         }
 
-        /// <summary>Puts the content (taken from wherever it was) in the slot in place of what was there; null empties the slot.</summary>
+        /// <summary>Puts the content (taken from wherever it was) in the slot in place of what was there; null is refused, as Rhino refuses it.</summary>
         public bool SetChild(RenderContent renderContent, string childSlotName)
         {
-            renderContent?._parent?._children.Remove(renderContent);
+            if (renderContent == null)
+                return false;
+            renderContent._parent?._children.Remove(renderContent);
             var old = FindChild(childSlotName);
             int at = old == null ? _children.Count : _children.IndexOf(old);
-            if (old != null)
-            {
-                _children.RemoveAt(at);
-                old._parent = null;
-            }
-            if (renderContent != null)
-            {
-                renderContent._parent = this;
-                renderContent.ChildSlotName = childSlotName;
-                renderContent.DocumentAssoc = DocumentAssoc;
-                _children.Insert(at, renderContent);
-            }
+            DeleteChild(childSlotName, ChangeContexts.Program);
+            renderContent._parent = this;
+            renderContent.ChildSlotName = childSlotName;
+            renderContent.DocumentAssoc = DocumentAssoc;
+            _children.Insert(at, renderContent);
+            return true;
+        }
+
+        /// <summary>Empties the slot; false when it held nothing.</summary>
+        public bool DeleteChild(string childSlotName, RenderContent.ChangeContexts cc)
+        {
+            var old = FindChild(childSlotName);
+            if (old == null)
+                return false;
+            _children.Remove(old);
+            old._parent = null;
             return true;
         }
 

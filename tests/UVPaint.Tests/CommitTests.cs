@@ -86,6 +86,20 @@ public class CommitTests : IDisposable
     }
 
     [Fact]
+    public void RhinoUndoEmptiesASlotThatWasEmptyAndRedoFillsItAgain()
+    {
+        using var run = new ExampleRun();
+        var crate = Named(run, "Box").RenderMaterial;
+        run.Type("UVPaint", "Resolution=256", "Box", "", "Texture=Metallic", "", "Paint Anyway", "drag 1300,480 1420,480", "");
+        Assert.NotNull(Slot(crate, RenderMaterial.StandardChildSlots.PbrMetallic));
+
+        run.Type("Undo");
+        Assert.Null(Slot(crate, RenderMaterial.StandardChildSlots.PbrMetallic));
+        run.Type("Redo");
+        Assert.Equal(Path.Combine(run.Folder, "Metallic_UVPaint.png"), Slot(crate, RenderMaterial.StandardChildSlots.PbrMetallic)!.Filename);
+    }
+
+    [Fact]
     public void PaintingOneOfTwoSharersPaintsACopyOnceAndReusesIt()
     {
         using var run = new ExampleRun();

@@ -74,7 +74,8 @@ internal sealed class PaintUndo
             parent.BeginChange(RenderContent.ChangeContexts.Program);
             try
             {
-                parent.SetChild(_previous == null ? null : _previous.MakeCopy(), _slotName);
+                if (_previous == null) parent.DeleteChild(_slotName, RenderContent.ChangeContexts.Program);
+                else parent.SetChild(_previous.MakeCopy(), _slotName);
             }
             finally
             {
