@@ -49,6 +49,13 @@ namespace Rhino.Display
             Array.Find(Modes, m => string.Equals(m.Name, englishName, StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>The display's linear workflow: frames here get no post-process, so the output gamma is off.</summary>
+    public partial class DisplayPipelineAttributes
+    {
+        public bool PostProcessGamma { get; set; }
+        public float PreProcessGamma { get; set; } = 2.2f;
+    }
+
     /// <summary>
     /// Draws into a view's frame. The 2-D calls draw with System.Drawing; other partial files add
     /// 3-D calls through <see cref="Graphics"/>, <see cref="ToScreen"/> and <see cref="Line3d"/>.
@@ -63,6 +70,8 @@ namespace Rhino.Display
             Graphics = graphics;
             Viewport = viewport;
         }
+
+        public DisplayPipelineAttributes DisplayPipelineAttributes { get; } = new DisplayPipelineAttributes();
 
         /// <summary>The pixel a world point projects to; false when it lies behind a perspective camera.</summary>
         internal bool ToScreen(Point3d point, out PointF pixel)

@@ -15,6 +15,9 @@ namespace UVPaint.UI
 
         static Color _labelColor = DefaultLabelColor;
 
+        // The gamma the display's output applies after the panels are drawn; 1 = none.
+        static float _outputGamma = 1f;
+
         /// <summary>The panels' size, 1 = standard.</summary>
         public static float UiScale { get; set; } = 1f;
 
@@ -59,14 +62,22 @@ namespace UVPaint.UI
         }
 
         /// <summary>
-        /// Notes how the display treats colours. The pipeline here draws the colours it is given
-        /// as they are (it offers no linear workflow to undo), so there is nothing to note and
-        /// <see cref="Encoded"/> passes flat colours through.
+        /// Notes how the display treats colours: with the linear workflow's output gamma on (as in
+        /// Rendered), what the panels draw is gamma-corrected afterwards, so <see cref="Encoded"/>
+        /// must undo that for flat colours.
         /// </summary>
-        public static void NoteDisplay(DisplayPipeline display) { }
+        public static void NoteDisplay(DisplayPipeline display)
+        {
+            var attributes = display.DisplayPipelineAttributes;
+            _outputGamma = attributes != null && attributes.PostProcessGamma ? attributes.PreProcessGamma : 1f;
+        }
 
-        /// <summary>A flat colour as the display must be given it to show it as meant.</summary>
-        public static Color Encoded(Color colour) => colour;
+        /// <summary>A flat colour as the display must be given it to show it as meant: each channel
+        /// raised to the gamma the output takes off again; alpha kept.</summary>
+        public static Color Encoded(Color colour) =>
+            _outputGamma == 1f ? colour : Color.FromArgb(colour.A, Encode(colour.R), Encode(colour.G), Encode(colour.B));
+
+        static int Encode(int channel) => (int)Math.Round(255.0 * Math.Pow(channel / 255.0, _outputGamma));
 
         /// <summary>The filled part of a slider's track.</summary>
         public static Color SliderFill(Color fill) => Encoded(fill);
