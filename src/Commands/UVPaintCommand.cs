@@ -308,7 +308,7 @@ namespace UVPaint.Commands
         private static void ApplyMask(PaintSession session)
         {
             try { _mask = string.IsNullOrEmpty(_maskPath) ? null : AlphaMask.FromFile(_maskPath, _maskInvert, _maskBlur); }
-            catch (Exception ex) { _mask = null; RhinoApp.WriteLine($"UVPaint: could not read that mask ({ex.Message})."); }
+            catch (Exception ex) { _mask = null; _maskPath = null; RhinoApp.WriteLine($"UVPaint: could not read that mask ({ex.Message})."); }
 
             if (session is null) return;
 

@@ -54,8 +54,8 @@ namespace UVPaint.Display
 
         /// <summary>
         /// The screen-aligned frame at a surface point: X the tangent direction seen as screen right, Y
-        /// its perpendicular on the surface seen as up (straight up where the view faces the surface).
-        /// Unset when the surface is seen edge-on.
+        /// its perpendicular on the surface seen as down, as the canvas rows run (straight down where
+        /// the view faces the surface). Unset when the surface is seen edge-on.
         /// </summary>
         public static Plane MaskFrame(RhinoViewport viewport, Point3d point, Vector3d normal)
         {
@@ -71,10 +71,10 @@ namespace UVPaint.Display
             double det = ax * by - ay * bx;
             if (Math.Abs(det) < 1e-3) return Plane.Unset;
 
-            // The tangent combinations whose images are one pixel right, and one pixel up.
+            // The tangent combinations whose images are one pixel right, and one pixel down.
             var right = tangent.XAxis * (by / det) - tangent.YAxis * (ay / det);
-            var up = tangent.XAxis * (bx / det) - tangent.YAxis * (ax / det);
-            var frame = new Plane(point, right, up);
+            var down = tangent.YAxis * (ax / det) - tangent.XAxis * (bx / det);
+            var frame = new Plane(point, right, down);
             return frame.IsValid ? frame : Plane.Unset;
         }
 

@@ -14,7 +14,7 @@ public class ConduitTests : IDisposable
     public void Dispose() => _run.Dispose();
 
     [Fact]
-    public void MaskFrameLiesAlongTheScreensRightAndUp()
+    public void MaskFrameLiesAlongTheScreensRightAndDown()
     {
         var doc = _run.Doc;
         var onPlane = new Point3d(2, 2, 0);
@@ -24,17 +24,17 @@ public class ConduitTests : IDisposable
             var frame = PaintConduit.MaskFrame(viewport, onPlane, Vector3d.ZAxis);
             var at = viewport.WorldToClient(onPlane);
             var right = viewport.WorldToClient(onPlane + frame.XAxis * 0.01);
-            var up = viewport.WorldToClient(onPlane + frame.YAxis * 0.01);
+            var down = viewport.WorldToClient(onPlane + frame.YAxis * 0.01);
             Assert.True(right.X - at.X > 0.05 && Math.Abs(right.Y - at.Y) < 0.01 * (right.X - at.X), view.ActiveViewport.Name);
             // Y is X's perpendicular on the surface, which a slanted view shows leaning.
-            Assert.True(at.Y - up.Y > 2 * Math.Abs(up.X - at.X), view.ActiveViewport.Name);
+            Assert.True(down.Y - at.Y > 2 * Math.Abs(down.X - at.X), view.ActiveViewport.Name);
             Assert.True(Math.Abs(frame.ZAxis * Vector3d.ZAxis) > 0.999999);
         }
 
-        // Top looks straight down: right is world X, up is world Y; a face seen edge-on has no frame.
+        // Top looks straight down: right is world X, down is world -Y; a face seen edge-on has no frame.
         var top = doc.Views.ActiveView.ActiveViewport;
         var square = PaintConduit.MaskFrame(top, onPlane, Vector3d.ZAxis);
-        Assert.True(square.XAxis.X > 0.999999 && square.YAxis.Y > 0.999999);
+        Assert.True(square.XAxis.X > 0.999999 && square.YAxis.Y < -0.999999);
         Assert.False(PaintConduit.MaskFrame(top, onPlane, new Vector3d(1, 0, 0)).IsValid);
     }
 

@@ -77,16 +77,25 @@ public class PanelJobTests
         using var run = new ExampleRun();
         var half = Write(run, "half.png", 64, (x, y) => x < 32 ? Color.White : Color.Black);
 
-        // Three dabs of radius 24 down Plane's diagonal, at texture pixels 56,56, 128,128 and 200,200.
-        var said = run.Type(Paint("Radius", "24", "AlphaMask", TextAsPng(run), "AlphaMask", half, "click 910,430",
-            "ClearMask", "click 960,480", AddAlpha, half, "click 1010,530", ""));
+        // A file that is not a picture is refused, and not offered again at the next start.
+        Assert.Contains("UVPaint: could not read that mask (", run.Type(Paint("AlphaMask", TextAsPng(run), "Esc")));
+        run.Restart();
 
-        Assert.Contains("UVPaint: could not read that mask (", said);
+        // Three dabs of radius 24 down Plane's diagonal, at texture pixels 56,56, 128,128 and 200,200;
+        // then the mask turned a quarter clockwise with Ctrl+Alt, and a dab at 200,56.
+        var said = run.Type(Paint("Radius", "24", "AlphaMask", half, "click 910,430",
+            "ClearMask", "click 960,480", AddAlpha, half, "click 1010,530",
+            "drag ctrl alt 1010,430 1110,430 1010,530", "click 1010,430", ""));
+
+        Assert.DoesNotContain("could not read", said);
         Assert.Contains("UVPaint: alpha mask 'half.png' loaded (64x64).", said);
         Assert.Contains("UVPaint: alpha mask cleared.", said);
         Assert.Contains("UVPaint: alpha mask 'half.png' (64x64).", said);
         Painted(run, Color.Crimson, (44, 56), (116, 128), (140, 128), (188, 200));
         Unpainted(run, (68, 56), (212, 200));
+        // The turned mask's white half lies on top, as the Brush panel's preview shows it.
+        Painted(run, Color.Crimson, (200, 44));
+        Unpainted(run, (200, 68));
     }
 
     [Fact]
