@@ -43,8 +43,9 @@ public static class Program
         var canvas = Material(doc, "Canvas");
         Slot(canvas, RenderMaterial.StandardChildSlots.PbrBaseColor,
             ImageTexture(doc, folder, "canvas-checker.png", (x, y) => ((x / 32 + y / 32) % 2 == 0 ? Color.White : Color.FromArgb(60, 120, 200))));
-        Add(doc, Quads(new Mesh(), Square(0, 0, 4)), "Plane", canvas);
-        Add(doc, Quads(new Mesh(), Square(5, 0, 4)), "Twin", canvas);
+        // Side by side in the texture too, so that both can be painted on one canvas.
+        Add(doc, Quads(new Mesh(), Square(0, 0, 4), 0.05, 0.3, 0.4), "Plane", canvas);
+        Add(doc, Quads(new Mesh(), Square(5, 0, 4), 0.55, 0.3, 0.4), "Twin", canvas);
 
         var crate = Material(doc, "Crate");
         var wood = ImageTexture(doc, folder, "crate-color.png", (x, y) => x % 64 < 4 ? Color.FromArgb(90, 55, 25) : Color.FromArgb(170 + y % 32, 115, 60));
@@ -132,14 +133,15 @@ public static class Program
     }
 
     /// <summary>A box of six outward quads, each over the whole UV square, turned or flipped so that no two
-    /// faces meet at a corner with the same UV: six islands, as a box mapping leaves them.</summary>
+    /// faces meet at a corner with the same UV: six islands, as a box mapping leaves them. The top comes
+    /// last, so that where the islands overlap the texture it is the face seen from above that is painted.</summary>
     static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
     {
         Point3d P(int i) => new Point3d((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1);
-        int[] faces = { 0, 2, 3, 1, 4, 5, 7, 6, 0, 1, 5, 4, 3, 2, 6, 7, 2, 0, 4, 6, 1, 3, 7, 5 };
+        int[] faces = { 0, 2, 3, 1, 0, 1, 5, 4, 3, 2, 6, 7, 2, 0, 4, 6, 1, 3, 7, 5, 4, 5, 7, 6 };
         var mesh = Quads(new Mesh(), faces.Select(P).ToArray());
         var square = new[] { mesh.TextureCoordinates[0], mesh.TextureCoordinates[1], mesh.TextureCoordinates[2], mesh.TextureCoordinates[3] };
-        int[] turn = { 0, 1, 1, 1, 0, 0 }, flip = { 0, 0, 0, 0, 1, 1 };
+        int[] turn = { 0, 1, 1, 0, 0, 1 }, flip = { 0, 0, 0, 1, 1, 0 };
         for (var i = 0; i < 24; i++)
             mesh.TextureCoordinates[i] = square[((flip[i / 4] == 1 ? 4 - i % 4 : i % 4) + turn[i / 4]) % 4];
         return mesh;

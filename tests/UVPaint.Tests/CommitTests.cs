@@ -13,7 +13,8 @@ namespace UVPaint.Tests;
 /// <summary>How a paint session ends: undoing strokes, Enter committing into the material (or a copy of it), Esc, Rhino's Undo, and what is remembered.</summary>
 public class CommitTests : IDisposable
 {
-    const string Stroke = "drag 890,480 960,480 1030,480", Higher = "drag 890,420 1030,420";
+    // Across Plane at texel rows 141 and 90, apart for a brush of radius 16.
+    const string Stroke = "drag 890,500 960,500 1030,500", Higher = "drag 890,420 1030,420";
 
     static RhinoObject Named(ExampleRun run, string name)
         => run.Doc.Objects.GetObjectList(new ObjectEnumeratorSettings()).First(o => o.Attributes.Name == name);
@@ -28,7 +29,7 @@ public class CommitTests : IDisposable
     public void UndoneStrokesAreLeftOutOfTheCommit()
     {
         using var run = new ExampleRun();
-        var said = run.Type("UVPaint", "Resolution=256", "Plane", "", "", "Undo", Stroke, "Undo", Higher, "Redo", "Undo", "");
+        var said = run.Type("UVPaint", "Resolution=256", "Plane", "", "", "Radius", "16", "Undo", Stroke, "Undo", Higher, "Redo", "Undo", "");
         // Offered only when the prompt was built with something to undo or redo; typed, Undo is always taken.
         Assert.Contains("AlphaMask ): Undo\nUVPaint: nothing left to undo in this session.", said);
         Assert.Contains("AlphaMask  Redo ): Redo\nUVPaint: nothing to redo.", said);
@@ -39,8 +40,8 @@ public class CommitTests : IDisposable
         run.Type("UVPaint", "Plane", "", "", Stroke, Higher, "Undo", "");
         using var painted = run.Picture("canvas-checker_UVPaint.png");
         using var checker = run.Picture("canvas-checker.png");
-        TestPaint.Near(Color.Crimson, painted.GetPixel(128, 128));
-        Assert.Equal(checker.GetPixel(128, 41), painted.GetPixel(128, 41));
+        TestPaint.Near(Color.Crimson, painted.GetPixel(64, 141));
+        Assert.Equal(checker.GetPixel(64, 90), painted.GetPixel(64, 90));
     }
 
     [Fact]
@@ -56,8 +57,8 @@ public class CommitTests : IDisposable
         Assert.Equal(Path.Combine(run.Folder, "canvas-checker_UVPaint.bmp"), Slot(Named(run, "Plane").RenderMaterial)!.Filename);
         using var painted = run.Picture("canvas-checker_UVPaint.bmp");
         using var checker = run.Picture("canvas-checker.png");
-        TestPaint.Near(Color.Crimson, painted.GetPixel(128, 128));
-        Assert.NotEqual(checker.GetPixel(128, 41), painted.GetPixel(128, 41));
+        TestPaint.Near(Color.Crimson, painted.GetPixel(64, 141));
+        Assert.NotEqual(checker.GetPixel(64, 90), painted.GetPixel(64, 90));
     }
 
     [Fact]
@@ -69,6 +70,9 @@ public class CommitTests : IDisposable
         var file = Path.Combine(run.Folder, "crate-color_UVPaint.png");
         var said = run.Type("UVPaint", "Resolution=256", "Box", "", "Texture=BaseColor", "", "Paint Anyway", "drag 1300,480 1420,480", "");
         Assert.Contains("UVPaint: BaseColor committed to material 'Crate' and embedded in the model.", said);
+        // The UVs overlap and the top, the face seen, holds the texels: the stroke runs its whole width.
+        using (var painted = run.Picture("crate-color_UVPaint.png"))
+            foreach (var y in new[] { 60, 128, 200 }) Assert.True(painted.GetPixel(128, y).G < 40, $"wood at 128,{y}");
         var slot = Slot(crate)!;
         Assert.Equal(bitmapType, slot.TypeId);
         Assert.Equal(file, slot.Filename);
@@ -158,9 +162,9 @@ public class CommitTests : IDisposable
         using var painted = run.Picture("canvas-checker_UVPaint.bmp");
         using var checker = run.Picture("canvas-checker.png");
         // One square dab of radius 20 at the centre: as strong along the diagonal as across, gone 22 texels out.
-        Assert.NotEqual(checker.GetPixel(143, 143), painted.GetPixel(143, 143));
-        Assert.Equal(painted.GetPixel(143, 128), painted.GetPixel(143, 143));
-        Assert.Equal(checker.GetPixel(150, 128), painted.GetPixel(150, 128));
+        Assert.NotEqual(checker.GetPixel(79, 143), painted.GetPixel(79, 143));
+        Assert.Equal(painted.GetPixel(79, 128), painted.GetPixel(79, 143));
+        Assert.Equal(checker.GetPixel(86, 128), painted.GetPixel(86, 128));
 
         run.Plugin.Settings.SetString("Brush.Shape", "Square");
         var console = new StringWriter();

@@ -41,9 +41,9 @@ public class ConduitTests : IDisposable
     [Fact]
     public void HoveringPlaneDrawsTheCursorRingAroundThePointer()
     {
-        // 48 of 256 pixels over Plane's UVs (0.9 across 4 units): a ring of 0.83 units, 33 pixels in Top.
+        // 21 of 256 pixels over Plane's UVs (0.4 across 4 units): a ring of 0.82 units, 33 pixels in Top.
         string still = Path.Combine(_run.Folder, "still.png"), hover = Path.Combine(_run.Folder, "hover.png");
-        _run.Type("UVPaint", "Resolution=256", "Plane", "", "", "Radius", "48", $"'Capture {still}", "move 960,520", $"'Capture {hover}", "Esc");
+        _run.Type("UVPaint", "Resolution=256", "Plane", "", "", "Radius", "21", $"'Capture {still}", "move 960,520", $"'Capture {hover}", "Esc");
 
         using var before = new Bitmap(still);
         using var after = new Bitmap(hover);

@@ -22,7 +22,8 @@ public class FirstStrokeTests
         using var painted = run.Picture("canvas-checker_UVPaint.png");
         using var checker = run.Picture("canvas-checker.png");
         Assert.Equal(256, painted.Width);
-        TestPaint.Near(Color.Crimson, painted.GetPixel(128, 128));
-        Assert.Equal(checker.GetPixel(128, 20).ToArgb(), painted.GetPixel(128, 20).ToArgb());
+        TestPaint.Near(Color.Crimson, painted.GetPixel(64, 128));
+        // Twin's part of the texture is left as it was.
+        Assert.Equal(checker.GetPixel(192, 128).ToArgb(), painted.GetPixel(192, 128).ToArgb());
     }
 }

@@ -66,9 +66,9 @@ public class PanelJobTests
 
         Assert.Contains($"UVPaint: '{bad}' could not be read as an image.", said);
         Assert.Contains("UVPaint: painting with 'stripes.png' (16x16), tiled and anchored to the texture.", said);
-        // The dab (radius 48 at the texture's middle) holds the picture fitted to it, left half lime, right half blue.
-        Painted(run, Color.Lime, (100, 128), (120, 110));
-        Painted(run, Color.Blue, (136, 128), (156, 146));
+        // The dab (radius 48 at Plane's middle) holds the picture fitted to it, left half lime, right half blue.
+        Painted(run, Color.Lime, (36, 128), (56, 110));
+        Painted(run, Color.Blue, (72, 128), (92, 146));
     }
 
     [Fact]
@@ -81,9 +81,9 @@ public class PanelJobTests
         Assert.Contains("UVPaint: could not read that mask (", run.Type(Paint("AlphaMask", TextAsPng(run), "Esc")));
         run.Restart();
 
-        // Three dabs of radius 24 down Plane's diagonal, at texture pixels 56,56, 128,128 and 200,200;
-        // then the mask turned a quarter clockwise with Ctrl+Alt, and a dab at 200,56.
-        var said = run.Type(Paint("Radius", "24", "AlphaMask", half, "click 910,430",
+        // Three dabs of radius 10 down Plane's diagonal, at texture pixels 32,96, 64,128 and 96,160;
+        // then the mask turned a quarter clockwise with Ctrl+Alt, and a dab at 96,96.
+        var said = run.Type(Paint("Radius", "10", "AlphaMask", half, "click 910,430",
             "ClearMask", "click 960,480", AddAlpha, half, "click 1010,530",
             "drag ctrl alt 1010,430 1110,430 1010,530", "click 1010,430", ""));
 
@@ -91,11 +91,11 @@ public class PanelJobTests
         Assert.Contains("UVPaint: alpha mask 'half.png' loaded (64x64).", said);
         Assert.Contains("UVPaint: alpha mask cleared.", said);
         Assert.Contains("UVPaint: alpha mask 'half.png' (64x64).", said);
-        Painted(run, Color.Crimson, (44, 56), (116, 128), (140, 128), (188, 200));
-        Unpainted(run, (68, 56), (212, 200));
+        Painted(run, Color.Crimson, (27, 96), (59, 128), (69, 128), (91, 160));
+        Unpainted(run, (37, 96), (101, 160));
         // The turned mask's white half lies on top, as the Brush panel's preview shows it.
-        Painted(run, Color.Crimson, (200, 44));
-        Unpainted(run, (200, 68));
+        Painted(run, Color.Crimson, (96, 91));
+        Unpainted(run, (96, 101));
     }
 
     [Fact]
@@ -107,8 +107,8 @@ public class PanelJobTests
             Square, "drag 552,470 900,470", ""));
 
         // The square dab reaches its corners, further out than the round one of 20 drawn over it.
-        Painted(run, Color.Crimson, (93, 93), (163, 163), (128, 128));
-        Unpainted(run, (128, 172));
+        Painted(run, Color.Crimson, (29, 93), (99, 163), (64, 128));
+        Unpainted(run, (64, 172));
         var settings = run.Plugin.Settings;
         Assert.True(settings.TryGetInteger("Brush.Round.Radius", out var round) && round == 20, $"Round {round}");
         Assert.True(settings.TryGetInteger("Brush.Square.Radius", out var square) && square == 256, $"Square {square}");
@@ -122,21 +122,21 @@ public class PanelJobTests
         try
         {
             Environment.SetEnvironmentVariable("UVPAINT_PEN_PRESSURE", null);
-            // Radius 40 across Plane at texture row 70: no tablet, so full size.
-            var said = run.Type(Paint("Radius", "40", PressureSwitch, "drag 900,440 960,440 1020,440", ""));
+            // Radius 40 across Plane at texture row 96: no tablet, so full size.
+            var said = run.Type(Paint("Radius", "40", PressureSwitch, "drag 900,430 960,430 1020,430", ""));
             Assert.Contains("UVPaint: the tablet driver reports no pen with pressure", said);
 
-            // The switch is remembered; now a pen at a quarter pressure, across row 186.
+            // The switch is remembered; now a pen at a quarter pressure, across row 166.
             Environment.SetEnvironmentVariable("UVPAINT_PEN_PRESSURE", "0.25");
-            said = run.Type("UVPaint", "Plane", "", "", "drag 900,520 960,520 1020,520", "");
+            said = run.Type("UVPaint", "Plane", "", "", "drag 900,540 960,540 1020,540", "");
             Assert.DoesNotContain("tablet", said);
         }
         finally
         {
             Environment.SetEnvironmentVariable("UVPAINT_PEN_PRESSURE", pen);
         }
-        Painted(run, Color.Crimson, (128, 40), (128, 100), (128, 182), (128, 190));
-        Unpainted(run, (128, 172), (128, 200));
+        Painted(run, Color.Crimson, (64, 80), (64, 130), (64, 160), (64, 172));
+        Unpainted(run, (64, 150), (64, 180));
     }
 
     [Fact]
@@ -147,10 +147,10 @@ public class PanelJobTests
 
         using var painted = run.Picture("canvas-checker_UVPaint.png");
         using var checker = run.Picture("canvas-checker.png");
-        foreach (var x in new[] { 64, 100, 128, 160, 192 })
+        foreach (var x in new[] { 32, 48, 64, 80, 96 })
         {
-            var under = checker.GetPixel(x, 70);
-            Assert.True(Same(Color.FromArgb(under.R / 2, under.G / 2, (under.B + 255) / 2), painted.GetPixel(x, 70)), $"{painted.GetPixel(x, 70)} at {x}");
+            var under = checker.GetPixel(x, 102);
+            Assert.True(Same(Color.FromArgb(under.R / 2, under.G / 2, (under.B + 255) / 2), painted.GetPixel(x, 102)), $"{painted.GetPixel(x, 102)} at {x}");
         }
     }
 
@@ -177,7 +177,7 @@ public class PanelJobTests
         var said = run.Type(Paint("click " + Swatch(1), "click 960,480", ""));
         Assert.Contains("UVPaint: painting with 'stripes.png' (16x16)", said);
         Assert.Contains("UVPaint: painting the flat color.", said);
-        Painted(run, Color.Red, (128, 128));
+        Painted(run, Color.Red, (64, 128));
         Assert.True(run.Plugin.Settings.TryGetString("ColorWidget.Swatches", out swatches));
         Assert.Equal(kept, swatches);
     }

@@ -71,7 +71,7 @@ public class PickTests
         run.Type("UVPaint", "Resolution=256", "Esc");
         foreach (var name in new[] { "Plane", "Twin", "Sheet" })
             run.Doc.Objects.Select(Named(run, name).Id);
-        var said = run.Type("UVPaint", "", "drag 1000,480 1040,480 1080,480 1120,480", "");
+        var said = run.Type("UVPaint", "", "drag 960,480 1000,480 1040,480 1080,480 1120,480 1160,480", "");
 
         Assert.Contains("3 objects picked; they are painted together.", said);
         Assert.Contains("'Sheet' wears 'Red' rather than 'Canvas', so it is left out", said);
@@ -82,9 +82,9 @@ public class PickTests
         Assert.Same(canvas, Named(run, "Plane").RenderMaterial);
         Assert.Equal(Path.Combine(run.Folder, "canvas-checker_UVPaint.png"), BaseColor(canvas)!.Filename);
 
-        // Twin's end of the stroke lies near the texture's left edge. (Plane's end, near the right edge, is lost:
-        // both squares cover the same texels, and a texel stands for one point on the model, here Twin's.)
+        // One drag from Plane across to Twin paints both: Plane's texels on the left of the texture, Twin's on the right.
         using var painted = run.Picture("canvas-checker_UVPaint.png");
-        Crimson(painted.GetPixel(20, 128));
+        Crimson(painted.GetPixel(80, 128));
+        Crimson(painted.GetPixel(176, 128));
     }
 }

@@ -85,7 +85,7 @@ public class SlotTests
         Assert.Equal("Canvas (UVPaint)", plane.RenderMaterial.Name);
         Assert.Equal(Path.Combine(run.Folder, "canvas-checker_UVPaint.png"), Texture(plane, Slot.PbrBaseColor)!.Filename);
         using var painted = run.Picture("canvas-checker_UVPaint.png");
-        TestPaint.Near(Color.Crimson, painted.GetPixel(128, 128));
+        TestPaint.Near(Color.Crimson, painted.GetPixel(64, 128));
         Assert.Null(Texture(plane, Slot.PbrMetallic));
         Assert.False(File.Exists(Path.Combine(run.Folder, "Metallic_UVPaint.png")));
     }

@@ -6,7 +6,7 @@ namespace UVPaint.Tests;
 /// <summary>
 /// Strokes on Plane through the command: dab shapes, brush values at the prompt, erasing across
 /// sessions, the Window brush, straight lines, Blur, Clone and the drag adjustments.
-/// Plane's Top pixel (880 + p, 560 - q) is texel (12.8 + 1.44 p, 243.2 - 1.44 q) at 256; the checker's squares are 32 texels, white at (128,128).
+/// Plane's Top pixel (880 + p, 400 + q) is texel (12.8 + 0.64 p, 76.8 + 0.64 q) at 256; the checker's squares are 32 texels, white at (64,128).
 /// </summary>
 public class StrokeTests
 {
@@ -36,18 +36,18 @@ public class StrokeTests
     {
         using var run = new ExampleRun();
         var said = Paint(run, "Radius", "5000", "10", "Opacity", "", "Hardness", "1", "click 960,480",
-            SquareTile, "click 1000,440");
+            SquareTile, "click 1020,440");
 
         Assert.Contains("The number must be at most 2048.", said);
         using var painted = run.Picture(Painted);
-        TestPaint.Near(Color.FromArgb(234, 114, 138), painted.GetPixel(128, 128));
+        TestPaint.Near(Color.FromArgb(234, 114, 138), painted.GetPixel(64, 128));
         var changed = Changed(run);
-        var round = changed.Where(p => p.Y > 100).ToList();
+        var round = changed.Where(p => p.Y > 115).ToList();
         Assert.Equal(20, round.Max(p => p.X) - round.Min(p => p.X) + 1);
-        Assert.DoesNotContain(new Point(135, 135), changed);
-        // The square dab at texel (185.6, 70.4) covers its corners.
-        Assert.Contains(new Point(193, 78), changed);
-        Assert.Contains(new Point(178, 63), changed);
+        Assert.DoesNotContain(new Point(71, 135), changed);
+        // The square dab at texel (102.4, 102.4) covers its corners.
+        Assert.Contains(new Point(110, 110), changed);
+        Assert.Contains(new Point(95, 95), changed);
     }
 
     [Fact]
@@ -58,7 +58,7 @@ public class StrokeTests
         Assert.NotEmpty(Changed(run));
         using (var kept = run.Picture("canvas-checker_UVPaint_Base.png"))
         using (var checker = run.Picture(Checker))
-            Assert.True(Same(checker.GetPixel(128, 128), kept.GetPixel(128, 128)));
+            Assert.True(Same(checker.GetPixel(64, 128), kept.GetPixel(64, 128)));
 
         run.Restart();
         var said = run.Type("UVPaint", "Plane", "", "", "Flow", "1", "Hardness", "1", "drag ctrl 930,480 960,480 990,480", "");
@@ -75,9 +75,9 @@ public class StrokeTests
 
         Assert.Contains("UVPaint: nothing of the texture showed through that window.", said);
         var changed = Changed(run);
-        Assert.Equal(116 * 116, changed.Count);
-        Assert.Equal(70, changed.Min(p => p.X));
-        Assert.Equal(185, changed.Max(p => p.Y));
+        Assert.Equal(52 * 52, changed.Count);
+        Assert.Equal(38, changed.Min(p => p.X));
+        Assert.Equal(153, changed.Max(p => p.Y));
         using var painted = run.Picture(Painted);
         foreach (var p in changed) Assert.True(Same(Color.Crimson, painted.GetPixel(p.X, p.Y)), $"not solid at {p}");
     }
@@ -89,39 +89,39 @@ public class StrokeTests
         Paint(run, "Radius", "8", "Flow", "1", "click 900,500", "drag shift 1020,460 1020,460");
 
         using var painted = run.Picture(Painted);
-        // Texels (41.6, 156.8) to (214.4, 99.2): the line's middle and a point a quarter along.
-        TestPaint.Near(Color.Crimson, painted.GetPixel(128, 129));
-        TestPaint.Near(Color.Crimson, painted.GetPixel(85, 142));
+        // Texels (25.6, 140.8) to (102.4, 115.2): the line's middle and a point a quarter along.
+        TestPaint.Near(Color.Crimson, painted.GetPixel(64, 128));
+        TestPaint.Near(Color.Crimson, painted.GetPixel(45, 134));
     }
 
     [Fact]
     public void TheBlurBrushSoftensTheCheckersEdgesUnderTheStrokeOnly()
     {
         using var run = new ExampleRun();
-        Paint(run, BlurCheck, "drag 900,469 960,469 1020,469");
+        Paint(run, BlurCheck, "Radius", "10", "drag 900,469 960,469 1020,469");
 
         using var painted = run.Picture(Painted);
         using var checker = run.Picture(Checker);
-        // Texel row 112, across the edge between white (96..127) and blue (128..159).
-        var edge = painted.GetPixel(127, 112);
+        // Texel row 121, across the edge between white (32..63) and blue (64..95); the same edge lower down is left sharp.
+        var edge = painted.GetPixel(63, 121);
         Assert.True(edge.R < 250 && edge.R > 65, $"edge not softened: {edge}");
-        Assert.True(Same(checker.GetPixel(127, 20), painted.GetPixel(127, 20)));
+        Assert.True(Same(checker.GetPixel(63, 160), painted.GetPixel(63, 160)));
     }
 
     [Fact]
     public void CloneCopiesFromTheSourcePickedWithTheCloneSourceOption()
     {
         using var run = new ExampleRun();
-        var said = Paint(run, "Radius", "10", "Hardness", "1", "Flow", "1", "CloneSource", "Esc", "Mode=Clone", "click 949,469",
-            "CloneSource", "click 1016,469", "click 949,469");
+        var said = Paint(run, "Radius", "10", "Hardness", "1", "Flow", "1", "CloneSource", "Esc", "Mode=Clone", "click 935,455",
+            "CloneSource", "click 985,455", "click 935,455");
 
         Assert.Contains("UVPaint: clone source unchanged.", said);
         Assert.Contains("UVPaint: set a clone source first (use the CloneSource option).", said);
         Assert.Contains("UVPaint: clone source set.", said);
-        // The white square at texel (112,112) takes the blue of the source's square (208,112).
+        // The white square at texel (48,112) takes the blue of the source's square (80,112).
         using var painted = run.Picture(Painted);
-        TestPaint.Near(Color.FromArgb(60, 120, 200), painted.GetPixel(112, 112));
-        TestPaint.Near(Color.White, painted.GetPixel(112, 125));
+        TestPaint.Near(Color.FromArgb(60, 120, 200), painted.GetPixel(48, 112));
+        TestPaint.Near(Color.White, painted.GetPixel(48, 125));
     }
 
     [Fact]
@@ -134,7 +134,7 @@ public class StrokeTests
         Assert.Contains("Brush radius in texture pixels <130>", said);
         var changed = Changed(run);
         // Turned 45°: the tips reach 28 texels out along the row, the unturned corner is bare.
-        Assert.Contains(new Point(153, 128), changed);
-        Assert.DoesNotContain(new Point(145, 145), changed);
+        Assert.Contains(new Point(89, 128), changed);
+        Assert.DoesNotContain(new Point(81, 145), changed);
     }
 }

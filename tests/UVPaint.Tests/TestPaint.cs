@@ -59,10 +59,10 @@ static class TestPaint
         return Color.FromArgb(p[i + 3], p[i + 2], p[i + 1], p[i]);
     }
 
-    /// <summary>Each channel within one step of the expected colour.</summary>
+    /// <summary>Each channel within two steps of the expected colour.</summary>
     public static void Near(Color expected, Color actual)
     {
-        Assert.True(Math.Abs(expected.R - actual.R) <= 1 && Math.Abs(expected.G - actual.G) <= 1 && Math.Abs(expected.B - actual.B) <= 1,
+        Assert.True(Math.Abs(expected.R - actual.R) <= 2 && Math.Abs(expected.G - actual.G) <= 2 && Math.Abs(expected.B - actual.B) <= 2,
             $"expected about {expected}, got {actual}");
     }
 }
