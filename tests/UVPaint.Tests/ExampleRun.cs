@@ -38,6 +38,8 @@ public sealed class ExampleRun : IDisposable
         foreach (var field in typeof(UVPaintCommand).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => !f.IsLiteral))
             field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
         typeof(UVPaintCommand).TypeInitializer.Invoke(null, null);
+        // The panels' preferences too, which the command reads from the settings when it starts.
+        typeof(UVPaint.UI.WidgetDraw).TypeInitializer.Invoke(null, null);
     }
 
     /// <summary>Types the lines, one after another, and returns what the command line printed.</summary>

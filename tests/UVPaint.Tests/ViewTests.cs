@@ -87,7 +87,6 @@ public class ViewTests
 
             // The next start offers the colours chosen; DefaultUVWire puts the wires' back and is then no longer offered.
             run.Restart();
-            WidgetDraw.LabelColor = WidgetDraw.DefaultLabelColor;
             said = run.Type(Then("Preferences", "LabelColor", "", "UVWireColor", "", "DefaultUVWire", "ResetLayout", "", "Esc"));
             Assert.Contains("Color R,G,B <10,200,30>", said);
             Assert.Contains("Color R,G,B <250,120,0>", said);
