@@ -1160,8 +1160,8 @@ namespace UVPaint.Commands
 
                 if (index == paintModeOption)
                 {
-                    session.Brush.Mode = get.Option().CurrentListOptionIndex == 1
-                        ? BrushMode.Clone : BrushMode.Paint;
+                    _clone = get.Option().CurrentListOptionIndex == 1;
+                    session.Brush.Mode = _clone ? BrushMode.Clone : BrushMode.Paint;
                 }
 
                 // Material shows the painted texture through the material's own shading;
@@ -1253,6 +1253,7 @@ namespace UVPaint.Commands
 
                 if (session.SetCloneAnchor(get.Point()))
                 {
+                    _clone = true;
                     session.Brush.Mode = BrushMode.Clone;
                     RhinoApp.WriteLine("UVPaint: clone source set. Painting now copies from there.");
                 }

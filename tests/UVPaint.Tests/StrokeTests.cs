@@ -112,12 +112,14 @@ public class StrokeTests
     public void CloneCopiesFromTheSourcePickedWithTheCloneSourceOption()
     {
         using var run = new ExampleRun();
-        var said = Paint(run, "Radius", "10", "Hardness", "1", "Flow", "1", "CloneSource", "Esc", "Mode=Clone", "click 935,455",
-            "CloneSource", "click 985,455", "click 935,455");
+        // A brush value typed after choosing Clone, at the Mode option or by picking a source, keeps the clone.
+        var said = Paint(run, "Radius", "10", "Hardness", "1", "Flow", "1", "CloneSource", "Esc", "Mode=Clone", "click 935,455", "Radius", "11",
+            "Mode=Paint", "CloneSource", "click 985,455", "Radius", "10", "click 935,455");
 
         Assert.Contains("UVPaint: clone source unchanged.", said);
         Assert.Contains("UVPaint: set a clone source first (use the CloneSource option).", said);
         Assert.Contains("UVPaint: clone source set.", said);
+        Assert.Matches(@"pixels <10>: 11\n[^\n]* Mode=Clone ", said);
         // The white square at texel (48,112) takes the blue of the source's square (80,112).
         using var painted = run.Picture(Painted);
         TestPaint.Near(Color.FromArgb(60, 120, 200), painted.GetPixel(48, 112));
