@@ -738,6 +738,7 @@ namespace UVPaint.Commands
             for (var i = 0; i < filled.Count; i++)
                 RhinoApp.WriteLine($"   {tags[i],-26} {filled[i].Label}");
 
+            var before = new List<string>(wanted);
             using var toggles = new GetOption();
             while (true)
             {
@@ -756,7 +757,7 @@ namespace UVPaint.Commands
                 toggles.AcceptNothing(true);
 
                 var get = toggles.Get();
-                if (get == GetResult.Cancel) return false;
+                if (get == GetResult.Cancel) { wanted.Clear(); wanted.UnionWith(before); return false; }
                 if (get == GetResult.Nothing) return true;
 
                 if (get == GetResult.Option)
@@ -900,9 +901,9 @@ namespace UVPaint.Commands
                 return Result.Success;
             }
 
-            if (target.Count == 1 && listIndex == allListIndex)
+            if (target.Count == 1)
             {
-                // A unit of one is just that texture; "All" changes nothing to paint.
+                // A unit of one is just that texture, whether "All" or "Targets" named it.
                 chosen = target[0];
                 _lastTargetPath = chosen.DisplayPath;
                 RhinoApp.WriteLine($"UVPaint: painting {chosen.Label}");

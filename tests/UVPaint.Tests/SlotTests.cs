@@ -61,7 +61,7 @@ public class SlotTests
     static int Off(Color c) => Math.Abs(c.R - 220) + Math.Abs(c.G - 20) + Math.Abs(c.B - 60);
 
     [Fact]
-    public void NoneFallsBackToAllAndPaintAnywayLeavesTheMapping()
+    public void NoneOrCanceledTargetsPaintAllOneTickedTargetIsPaintedAndPaintAnywayLeavesTheMapping()
     {
         using var run = new ExampleRun();
         File.Delete(Path.Combine(run.Folder, "crate-bump.png"));
@@ -71,6 +71,12 @@ public class SlotTests
         Assert.Contains("UVPaint: could not read back the existing Bump texture; starting from a blank canvas.", said);
         Assert.Contains("Drag to paint BaseColor", said);
         Assert.Null(Find(run, "Box").GetTextureMapping(1, out _));
+
+        // Toggles left with Esc are forgotten; one texture ticked in place of the one listed is the one painted.
+        said = run.Type("UVPaint", "Box", "", "Targets", "Bump=No", "Esc", "", "Paint Anyway", "Esc",
+            "UVPaint", "Box", "", "Texture=BaseColor", "Targets", "BaseColor=No", "Bump=Yes", "", "Paint Anyway", "Esc");
+        Assert.Contains("UVPaint: painting 4 slots together, showing BaseColor:", said);
+        Assert.Contains("Drag to paint Bump", said);
     }
 
     [Fact]
