@@ -1,11 +1,14 @@
 using System.Drawing;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 using Xunit;
 
 namespace UVPaint.Tests;
 
 /// <summary>
 /// Strokes on Plane through the command: dab shapes, brush values at the prompt, erasing across
-/// sessions, the Window brush, straight lines, Blur, Clone and the drag adjustments.
+/// sessions, the Window brush, straight lines, Blur, Clone and the drag adjustments; and in the
+/// Perspective view, a click on a mesh of two squares that paints only the one seen.
 /// Plane's Top pixel (880 + p, 400 + q) is texel (12.8 + 0.64 p, 76.8 + 0.64 q) at 256; the checker's squares are 32 texels, white at (64,128).
 /// </summary>
 public class StrokeTests
@@ -138,5 +141,58 @@ public class StrokeTests
         // Turned 45°: the tips reach 28 texels out along the row, the unturned corner is bare.
         Assert.Contains(new Point(89, 128), changed);
         Assert.DoesNotContain(new Point(81, 145), changed);
+    }
+
+    /// <summary>
+    /// Adds a mesh of two squares over x, y .. x + side, y + side: at zLeft over texels u 0.05..0.45,
+    /// at zRight over u 0.55..0.95; then clicks at the world point in Perspective with a small hard
+    /// brush, and returns how many texels of each half of the 256 texture turned from white.
+    /// </summary>
+    static (int Left, int Right) ClickOnSquares(ExampleRun run, double x, double y, double side, double zLeft, double zRight, Point3d at)
+    {
+        var mesh = new Mesh();
+        foreach (var (z, u) in new[] { (zLeft, 0.05), (zRight, 0.55) })
+        {
+            int a = mesh.Vertices.Count;
+            mesh.Vertices.Add(x, y, z); mesh.Vertices.Add(x + side, y, z); mesh.Vertices.Add(x + side, y + side, z); mesh.Vertices.Add(x, y + side, z);
+            mesh.TextureCoordinates.Add(u, 0.3); mesh.TextureCoordinates.Add(u + 0.4, 0.3); mesh.TextureCoordinates.Add(u + 0.4, 0.7); mesh.TextureCoordinates.Add(u, 0.7);
+            mesh.Faces.AddFace(a, a + 1, a + 2, a + 3);
+        }
+        mesh.Normals.ComputeNormals();
+        run.Doc.Objects.Add(mesh, new ObjectAttributes { Name = "Squares" });
+        var pixel = run.Doc.Views.First(v => v.ActiveViewport.Name == "Perspective").ActiveViewport.WorldToClient(at);
+        run.Type("UVPaint", "Resolution=256", "Squares", "", "", "Radius", "6", "Hardness", "1", "Flow", "1", $"click Perspective {(int)pixel.X},{(int)pixel.Y}", "");
+
+        using var painted = run.Picture("BaseColor_UVPaint.png");
+        int left = 0, right = 0;
+        for (int v = 0; v < 256; v++)
+            for (int u = 0; u < 256; u++)
+                if (painted.GetPixel(u, v).G < 200) { if (u < 128) left++; else right++; }
+        return (left, right);
+    }
+
+    [Fact]
+    public void InPerspectiveAThinPlatesUndersideIsHiddenUnderItsLargeTopFace()
+    {
+        // The 20-unit plate recedes from 26 to 49 units away, 0.1 thick; the click is off the quads' diagonals.
+        using var run = new ExampleRun();
+        var (top, underside) = ClickOnSquares(run, -3, -11, 20, 0.1, 0, new Point3d(10.33, -4.33, 0.1));
+        Assert.True(top > 0 && underside == 0, $"{top} texels on top, {underside} underneath");
+    }
+
+    [Fact]
+    public void InPerspectiveWhatLiesBehindTheCameraIsNotPaintedAndHidesNothing()
+    {
+        // The camera stands between a floor and a ceiling, looking down at the floor.
+        using var run = new ExampleRun();
+        var perspective = run.Doc.Views.First(v => v.ActiveViewport.Name == "Perspective").ActiveViewport;
+        var camera = new ViewportInfo(perspective);
+        camera.SetCameraLocation(new Point3d(22, 2, 3));
+        camera.SetCameraDirection(new Vector3d(0, 0, -1));
+        camera.SetCameraUp(new Vector3d(0, 1, 0));
+        perspective.SetViewProjection(camera, false);
+
+        var (floor, ceiling) = ClickOnSquares(run, 20, 0, 4, 0, 4, new Point3d(22, 2, 0));
+        Assert.True(floor > 0 && ceiling == 0, $"{floor} texels on the floor, {ceiling} on the ceiling");
     }
 }

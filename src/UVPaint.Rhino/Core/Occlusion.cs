@@ -86,6 +86,8 @@ namespace UVPaint.Core
             var sx = new double[vertexCount];
             var sy = new double[vertexCount];
             var depth = new double[vertexCount];
+            // One over the screen transform's w, constant in a parallel view, falling with depth in a perspective one.
+            var perW = new double[vertexCount];
             for (var i = 0; i < vertexCount; i++)
             {
                 Point3d p = mesh.Vertices[i];
@@ -93,6 +95,7 @@ namespace UVPaint.Core
                 sx[i] = client.X;
                 sy[i] = client.Y;
                 depth[i] = (p - eye) * look;
+                perW[i] = 1.0 / (screen.M30 * p.X + screen.M31 * p.Y + screen.M32 * p.Z + screen.M33);
             }
 
             // Bounding the raster to the projected extent rather than the viewport: a typical object
@@ -122,8 +125,8 @@ namespace UVPaint.Core
             for (var f = 0; f < mesh.Faces.Count; f++)
             {
                 var face = mesh.Faces[f];
-                Raster(sx, sy, depth, face.A, face.B, face.C, left, top, width, height, buffer);
-                if (face.IsQuad) Raster(sx, sy, depth, face.A, face.C, face.D, left, top, width, height, buffer);
+                Raster(sx, sy, depth, perW, face.A, face.B, face.C, left, top, width, height, buffer);
+                if (face.IsQuad) Raster(sx, sy, depth, perW, face.A, face.C, face.D, left, top, width, height, buffer);
             }
 
             // The depth tolerance scales with the mesh's own size: too small and the painted surface
@@ -187,15 +190,17 @@ namespace UVPaint.Core
         }
 
         /// <summary>
-        /// Edge-function rasterization at pixel centers with a per-pixel depth test (nearest wins).
+        /// Edge-function rasterization at pixel centers with a per-pixel depth test (nearest wins),
+        /// the depth interpolated perspective-correctly through each corner's one over w.
         /// </summary>
-        private static void Raster(double[] sx, double[] sy, double[] depth, int a, int b, int c,
+        private static void Raster(double[] sx, double[] sy, double[] depth, double[] perW, int a, int b, int c,
             int left, int top, int width, int height, float[] buffer)
         {
-            var ax = sx[a]; var ay = sy[a]; var az = depth[a];
-            var bx = sx[b]; var by = sy[b]; var bz = depth[b];
-            var cx = sx[c]; var cy = sy[c]; var cz = depth[c];
+            var ax = sx[a]; var ay = sy[a]; var az = depth[a]; var aw = perW[a];
+            var bx = sx[b]; var by = sy[b]; var bz = depth[b]; var bw = perW[b];
+            var cx = sx[c]; var cy = sy[c]; var cz = depth[c]; var cw = perW[c];
 
+            if (aw <= 0 || bw <= 0 || cw <= 0) return;   // a corner behind the camera lands mirrored on screen: left out
             var denom = (bx - ax) * (cy - ay) - (cx - ax) * (by - ay);
             if (Math.Abs(denom) < 1e-12) return;   // edge-on or degenerate: covers no pixel centers
 
@@ -221,7 +226,8 @@ namespace UVPaint.Core
                     var w2 = ((bx - ax) * (py - ay) - (px - ax) * (by - ay)) * invDenom;
                     if (w2 < 0 || w1 + w2 > 1) continue;
 
-                    var d = (1 - w1 - w2) * az + w1 * bz + w2 * cz;
+                    var ka = (1 - w1 - w2) * aw; var kb = w1 * bw; var kc = w2 * cw;
+                    var d = (ka * az + kb * bz + kc * cz) / (ka + kb + kc);
                     var index = rowIndex + x;
                     if (d < buffer[index]) buffer[index] = (float)d;
                 }

@@ -67,6 +67,7 @@ public sealed class UvHitTester
         double nearestDist = double.MaxValue, facingDist = double.MaxValue;
         for (int i = 0; i < hits.Length; i++)
         {
+            if ((hits[i] - ray.From) * dir < 0) continue;   // before the near plane: behind the camera, unseen
             double dist = hits[i].DistanceTo(cam);
             if (dist < nearestDist) { nearestDist = dist; nearest = i; }
 
