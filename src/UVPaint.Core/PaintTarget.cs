@@ -195,7 +195,7 @@ namespace UVPaint.Core
 
             // Joining onto a blank would silently repaint the object it joins onto.
             RenderMaterial ours;
-            try { ours = Object.RenderMaterial; } catch { ours = null; }
+            try { ours = Material; } catch { ours = null; }
             if (ours == null)
             {
                 RhinoApp.WriteLine("UVPaint: this object has no render material to match the others against, so one object is painted.");
@@ -252,7 +252,7 @@ namespace UVPaint.Core
                 return;
 
             // All of them share the material means all of them draw the same canvas.
-            PaintingAllSharers = SharersOf(doc, Object).Count + 1 <= _objects.Count;
+            PaintingAllSharers = SharersOf(doc, Object, ours).Count + 1 <= _objects.Count;
             ForgetPreparedMesh();
             RhinoApp.WriteLine($"UVPaint: painting {_objects.Count} objects that share " +
                 $"'{ours.Name}' - they share its texture, so they share this canvas.");
@@ -437,17 +437,16 @@ namespace UVPaint.Core
         }
 
         /// <summary>
-        /// Every object in the document whose material is the same one as this one's - the objects a texture on that material could land on too.
+        /// Every object in the document whose material is the same one as this one's, or as the one given - the objects a texture on that material could land on too.
         /// </summary>
-        public static IReadOnlyList<RhinoObject> SharersOf(RhinoDoc doc, RhinoObject obj)
+        public static IReadOnlyList<RhinoObject> SharersOf(RhinoDoc doc, RhinoObject obj, RenderMaterial material = null)
         {
             var shared = new List<RhinoObject>();
 
             if (doc == null || obj == null)
                 return shared;
 
-            RenderMaterial material;
-            try { material = obj.RenderMaterial; } catch { return shared; }
+            try { material ??= obj.RenderMaterial; } catch { return shared; }
             if (material == null) return shared;
 
             ObjectEnumeratorSettings settings = new ObjectEnumeratorSettings

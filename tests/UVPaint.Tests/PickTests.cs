@@ -87,4 +87,23 @@ public class PickTests
         Crimson(painted.GetPixel(80, 128));
         Crimson(painted.GetPixel(176, 128));
     }
+
+    [Fact]
+    public void PaintingAFaceMaterialJoinsTheObjectsWearingItAndLeavesOneNotPickedAlone()
+    {
+        using var run = new ExampleRun();
+        // Twin wears the Sheet's own material, Plane and Box the Blue of its second face.
+        var blue = run.Doc.RenderMaterials.First(m => m.Name == "Blue");
+        Named(run, "Twin").Attributes.RenderMaterial = run.Doc.RenderMaterials.First(m => m.Name == "Red");
+        Named(run, "Plane").Attributes.RenderMaterial = blue;
+        Named(run, "Box").Attributes.RenderMaterial = blue;
+        var said = run.Type("UVPaint", "Resolution=256", "Sheet Twin Plane", "", "Material=Blue", "", "", "Paint Anyway",
+            "drag 1060,720 1100,720 1140,720 1180,720", "");
+
+        Assert.Contains("'Twin' wears 'Red' rather than 'Blue', so it is left out", said);
+        Assert.Contains("painting 2 objects that share 'Blue'", said);
+        Assert.Contains("'Blue' is used by 2 objects, so painting into a copy", said);
+        Assert.Same(blue, Named(run, "Box").RenderMaterial);
+        Assert.Null(BaseColor(blue));
+    }
 }
