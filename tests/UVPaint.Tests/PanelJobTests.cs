@@ -12,8 +12,9 @@ public class PanelJobTests
     // Color panel: the RGB readout, the opacity strip's middle, the swatch row (swatch i, then + and the picture button).
     const string Readout = "click 167,360", HalfOpacity = "click 357,208";
     static string Swatch(int i) => $"{45 + 46 * i},448";
-    // Brush panel: the Round and Square tiles, the Radius row's pressure switch. Alpha panel: Add.
+    // Brush panel: the Round and Square tiles, the Blur and Clone checks, the Radius row's pressure switch. Alpha panel: Add.
     const string Round = "click 525,90", Square = "click 576,90", PressureSwitch = "click 740,440", AddAlpha = "click 835,338";
+    const string BlurCheck = "click 507,128", CloneCheck = "click 591,128";
 
     /// <summary>UVPaint on Plane's base colour at 256 pixels, a hard full-flow brush, and the lines given.</summary>
     static string[] Paint(params string[] lines) =>
@@ -112,6 +113,25 @@ public class PanelJobTests
         var settings = run.Plugin.Settings;
         Assert.True(settings.TryGetInteger("Brush.Round.Radius", out var round) && round == 20, $"Round {round}");
         Assert.True(settings.TryGetInteger("Brush.Square.Radius", out var square) && square == 256, $"Square {square}");
+    }
+
+    [Fact]
+    public void TheBrushPanelsPreviewsGoGreyForCloneAndTakeTheMaskUnderBlur()
+    {
+        using var run = new ExampleRun();
+        var half = Write(run, "half.png", 64, (x, y) => x < 32 ? Color.White : Color.Black);
+        string clone = Path.Combine(run.Folder, "clone.png"), blur = Path.Combine(run.Folder, "blur.png");
+        run.Type("UVPaint", "Resolution=256", "Plane", "", "", CloneCheck, $"'Capture {clone}", CloneCheck, BlurCheck, "AlphaMask", half, $"'Capture {blur}", "Esc");
+
+        // The trail of dabs under the preview, at (575,385), turns the clone's grey rather than staying Crimson.
+        using (var frame = new Bitmap(clone))
+        {
+            var trail = frame.GetPixel(575, 385);
+            Assert.True(trail.R == trail.G && trail.G == trail.B, $"trail {trail}");
+        }
+        // The blurring dab's preview, about (575,255), keeps its left half and loses its right.
+        using (var frame = new Bitmap(blur))
+            Assert.True(frame.GetPixel(605, 255).R > frame.GetPixel(545, 255).R + 20, $"{frame.GetPixel(545, 255)} left, {frame.GetPixel(605, 255)} right");
     }
 
     [Fact]

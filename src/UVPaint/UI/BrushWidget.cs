@@ -919,7 +919,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
 
     DisplayBitmap? TrailDab(int radius)
     {
-        var key = $"{radius}|{_hardness:F3}|{_opacity:F3}|{_color.ToArgb()}|{_shape}|{_blur}" + (_blur ? "" : PatternKey);
+        var key = $"{radius}|{_hardness:F3}|{_opacity:F3}|{_color.ToArgb()}|{_shape}|{_blur}" + (_clone ? $"|c{_sourceAge}" : "") + PatternKey;
         if (_trail is not null && (_holding || _trailKey == key))
             return _trail;
 
@@ -956,9 +956,8 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
         _source = pixels;
         _sourceSide = side;
         // Lets every preview that bakes the source in notice in its key, rather than each keeping
-        // its own copy of it to compare.
-        if (pixels is not null)
-            _sourceAge++;
+        // its own copy of it to compare; a source taken away too, so they fall back to grey.
+        _sourceAge++;
     }
 
     /// <summary>
@@ -991,7 +990,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     {
         // The dab at its real size on screen, but never larger than the preview square holds.
         int radius = Math.Min(PreviewSize / 2 - WidgetDraw.S(2), Math.Max(1, (int)Math.Round(_radius * WidgetDraw.UiScale)));
-        var key = $"{PreviewSize}|{radius}|{_radius}|{_hardness:F3}|{_opacity:F3}|{_color.ToArgb()}|{_shape}|{_blur}" + (_clone ? $"|c{_sourceAge}" : "") + (_blur ? "" : PatternKey);
+        var key = $"{PreviewSize}|{radius}|{_radius}|{_hardness:F3}|{_opacity:F3}|{_color.ToArgb()}|{_shape}|{_blur}" + (_clone ? $"|c{_sourceAge}" : "") + PatternKey;
 
         if (_preview is not null && (_holding || _previewKey == key))
             return _preview;
