@@ -57,19 +57,22 @@ public class PanelJobTests
     }
 
     [Fact]
-    public void APictureFromTheColorPanelIsLaidByTheDabAndAnUnreadableOneIsRefused()
+    public void APictureFromTheColorPanelIsLaidByTheDabAnUnreadableOneIsRefusedAndAColourTypedPutsItDown()
     {
         using var run = new ExampleRun();
         var stripes = Write(run, "stripes.png", 16, (x, y) => x < 8 ? Color.Lime : Color.Blue);
         var bad = TextAsPng(run);
 
-        var said = run.Type(Paint("click " + Swatch(1), bad, "click " + Swatch(1), stripes, "click 960,480", ""));
+        var said = run.Type(Paint("click " + Swatch(1), bad, "click " + Swatch(1), stripes, "click 960,480", Readout, "255,0,0", "Radius", "10", "click 1010,530", ""));
 
         Assert.Contains($"UVPaint: '{bad}' could not be read as an image.", said);
         Assert.Contains("UVPaint: painting with 'stripes.png' (16x16), tiled and anchored to the texture.", said);
         // The dab (radius 48 at Plane's middle) holds the picture fitted to it, left half lime, right half blue.
         Painted(run, Color.Lime, (36, 128), (56, 110));
         Painted(run, Color.Blue, (72, 128), (92, 146));
+        // The colour from the readout's dialog is painted flat, in a dab of radius 10 at texel (96,160).
+        Assert.Contains("UVPaint: painting the flat color.", said);
+        Painted(run, Color.Red, (96, 160), (104, 160));
     }
 
     [Fact]

@@ -1120,7 +1120,6 @@ namespace UVPaint.UI
                             target.Missing = false;
                             if (string.Equals(target.Path, _pattern, StringComparison.OrdinalIgnoreCase))
                             {
-                                _pattern = null;
                                 UsePattern(target);
                             }
                         }
@@ -1357,6 +1356,7 @@ namespace UVPaint.UI
                 var colour = new Color4f(Current);
                 if (Dialogs.ShowColorDialog(ref colour, false))
                 {
+                    UsePattern(null);
                     SetColor(colour.AsSystemColor(), announce: true);
                     RhinoDoc.ActiveDoc?.Views.Redraw();
                 }
