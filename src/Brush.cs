@@ -737,7 +737,7 @@ public sealed class Brush
     if (coverage == null || cw < 1 || ch < 1) return;
 
     canvas.RecordForUndo(x0, y0, x0 + cw - 1, y0 + ch - 1);
-    if (Blur && !Erasing)
+    if (Blur && !Erasing && Mode == BrushMode.Paint)
       BlurCoverage(canvas, coverage, x0, y0, cw, ch, scalarChannel);
     else
       PaintCoverage(canvas, coverage, x0, y0, cw, ch, scalarChannel, clone, patternWindow);
@@ -1186,6 +1186,7 @@ public sealed class Brush
     int cells = side * side;
     if (cells > 4000000) return;
 
+    _cloneGathered = 0;
     if (_cloneSum == null || _cloneSum.Length < cells * 4)
     {
       _cloneSum = new int[cells * 4];
@@ -1530,7 +1531,7 @@ public sealed class Brush
     int blurReach, double inner, double ramp, double flow, bool ceiling, byte[] strokeAlpha,
     double ceilingValue, bool turned, double turnCos, double turnSin, bool scalarChannel)
   {
-    if (Surface == null || !DabFrame.IsValid || !(WorldRadius > 0)) return false;
+    if (Surface == null || !DabFrame.IsValid || !(WorldRadius > 0) || Wrap) return false;
 
     int width = canvas.Width, height = canvas.Height;
     byte[] canvasPixels = canvas.Pixels;

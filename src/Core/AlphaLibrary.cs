@@ -214,6 +214,7 @@ namespace UVPaint.Core
             var key = size + "|" + stamp + "|" + file;
             if (Thumbnails.TryGetValue(key, out var cached))
                 return cached;
+            Forget(file);
             try
             {
                 using (var source = new Bitmap(file))

@@ -1484,7 +1484,7 @@ namespace UVPaint.Core
       if (clone && !CloneAnchorUv.HasValue)
       {
         RhinoApp.WriteLine("UVPaint: set a clone source first (use the CloneSource option).");
-        _strokeActive = false;
+        EndStroke();
         return;
       }
 

@@ -1077,6 +1077,7 @@ namespace UVPaint.Core
             if (node == null || !(node.Parent is RenderTexture))
                 return null;
 
+            Bitmap backdrop = null;
             try
             {
                 // On a copy, so the material the document renders with is never changed.
@@ -1093,7 +1094,7 @@ namespace UVPaint.Core
                 int size = BackdropSize(parent, match.SlotName, resolution);
 
                 // Backdrop — the parent with this layer replaced by black.
-                Bitmap backdrop = RenderWithFlatChild(parent, match.SlotName, Color.Black, size);
+                backdrop = RenderWithFlatChild(parent, match.SlotName, Color.Black, size);
                 if (backdrop == null)
                     return null;
 
@@ -1104,6 +1105,7 @@ namespace UVPaint.Core
                     if (throughMap == null)
                     {
                         weight = 1.0;
+                        backdrop.Dispose();
                         return null;
                     }
                     weight = Math.Max(0.0, Math.Min(1.0,
@@ -1120,6 +1122,7 @@ namespace UVPaint.Core
             catch (Exception ex)
             {
                 RhinoApp.WriteLine("UVPaint: could not read what is under this texture (" + ex.Message + ").");
+                backdrop?.Dispose();
                 weight = 1.0;
                 return null;
             }

@@ -155,7 +155,8 @@ namespace UVPaint.Core
         /// <summary>
         /// Writes the processed coverage as a PNG (coverage in every channel) for the UI to display, so
         /// the dialog previews exactly what the bake will produce. Returns the original path untouched
-        /// when there is nothing to process. Cached by name, so a distinct setting is written once.
+        /// when there is nothing to process. Cached by name, so a distinct setting is written once, and again
+        /// when the image has changed since.
         /// </summary>
         private static string RenderedFile(string path, byte[] values, int w, int h, bool invert, double blur)
         {
@@ -169,7 +170,7 @@ namespace UVPaint.Core
                 var name = Path.GetFileNameWithoutExtension(path);
                 var key = $"{name}_{(invert ? "i" : "n")}{blur * 1000:0}_{path.GetHashCode():x8}.png";
                 var target = Path.Combine(folder, key);
-                if (File.Exists(target)) return target;
+                if (File.Exists(target) && File.GetLastWriteTimeUtc(target) >= File.GetLastWriteTimeUtc(path)) return target;
 
                 using (var bitmap = new Bitmap(w, h, PixelFormat.Format32bppArgb))
                 {
