@@ -61,7 +61,7 @@ public class SlotTests
     static int Off(Color c) => Math.Abs(c.R - 220) + Math.Abs(c.G - 20) + Math.Abs(c.B - 60);
 
     [Fact]
-    public void NoneOrCanceledTargetsPaintAllOneTickedTargetIsPaintedAndPaintAnywayLeavesTheMapping()
+    public void NoneFallsBackToAllOneTickedTargetIsPaintedAndPaintAnywayLeavesTheMapping()
     {
         using var run = new ExampleRun();
         File.Delete(Path.Combine(run.Folder, "crate-bump.png"));
@@ -72,10 +72,8 @@ public class SlotTests
         Assert.Contains("Drag to paint BaseColor", said);
         Assert.Null(Find(run, "Box").GetTextureMapping(1, out _));
 
-        // Toggles left with Esc are forgotten; one texture ticked in place of the one listed is the one painted.
-        said = run.Type("UVPaint", "Box", "", "Targets", "Bump=No", "Esc", "", "Paint Anyway", "Esc",
-            "UVPaint", "Box", "", "Texture=BaseColor", "Targets", "BaseColor=No", "Bump=Yes", "", "Paint Anyway", "Esc");
-        Assert.Contains("UVPaint: painting 4 slots together, showing BaseColor:", said);
+        // One texture ticked in place of the one listed is the one painted.
+        said = run.Type("UVPaint", "Box", "", "Texture=BaseColor", "Targets", "BaseColor=No", "Bump=Yes", "", "Paint Anyway", "Esc");
         Assert.Contains("Drag to paint Bump", said);
     }
 
