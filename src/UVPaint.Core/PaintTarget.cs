@@ -194,8 +194,7 @@ namespace UVPaint.Core
             }
 
             // Joining onto a blank would silently repaint the object it joins onto.
-            RenderMaterial ours;
-            try { ours = Material; } catch { ours = null; }
+            RenderMaterial ours = Material;
             if (ours == null)
             {
                 RhinoApp.WriteLine("UVPaint: this object has no render material to match the others against, so one object is painted.");
