@@ -1471,8 +1471,7 @@ namespace UVPaint.Core
       // A brush window never stamps: the fill happens when the button comes up.
       if (Brush.Shape == BrushShape.Window) { TrackWindow(viewport, screenX, screenY); return; }
 
-      var hit = _hitTester.TryHit(viewport, screenX, screenY, out var u);
-      if (!hit)
+      if (!_hitTester.TryHit(viewport, screenX, screenY, out var hit))
       {
         _haveLast = false;
         _haveBefore = false;
@@ -1488,26 +1487,26 @@ namespace UVPaint.Core
         return;
       }
 
-      if (!ReadPressure()) { UpdateCursor(u.Point, u.Normal, WorldBrushRadius(u.WorldPerUv), u.UDirection, u.VDirection); return; }
+      if (!ReadPressure()) { UpdateCursor(hit.Point, hit.Normal, WorldBrushRadius(hit.WorldPerUv), hit.UDirection, hit.VDirection); return; }
 
-      double world = WorldBrushRadius(u.WorldPerUv);
+      double world = WorldBrushRadius(hit.WorldPerUv);
       lock (_canvas.SyncRoot)
       {
         if (!_haveLast)
         {
-          AimMask(viewport, u);
+          AimMask(viewport, hit);
 
-          if (clone) LockCloneOffset(viewport, u);
-          if (ResolveClone(viewport, u)) { StampEverywhere(u.U, u.V, u.Point, world, u.UDirection, u.VDirection, u.UStep, u.VStep, cloneOffsetU: _cloneOffsetU, cloneOffsetV: _cloneOffsetV); _painted = true; }
+          if (clone) LockCloneOffset(viewport, hit);
+          if (ResolveClone(viewport, hit)) { StampEverywhere(hit.U, hit.V, hit.Point, world, hit.UDirection, hit.VDirection, hit.UStep, hit.VStep, cloneOffsetU: _cloneOffsetU, cloneOffsetV: _cloneOffsetV); _painted = true; }
 
-          _lastPoint = u.Point;
+          _lastPoint = hit.Point;
           _haveLast = true;
         }
-        else if (WalkDabs(viewport, u.Point, world)) _painted = true;
+        else if (WalkDabs(viewport, hit.Point, world)) _painted = true;
       }
 
-      RememberCursorHit(viewport, u, world);
-      UpdateCursor(u.Point, u.Normal, world, u.UDirection, u.VDirection);
+      RememberCursorHit(viewport, hit, world);
+      UpdateCursor(hit.Point, hit.Normal, world, hit.UDirection, hit.VDirection);
       Flush(force: false);
     }
 
@@ -1915,11 +1914,11 @@ namespace UVPaint.Core
       _cursorScreenX = screenX;
       _cursorScreenY = screenY;
 
-      if (_hitTester.TryHit(viewport, screenX, screenY, out var u))
+      if (_hitTester.TryHit(viewport, screenX, screenY, out var hit))
       {
-        AimMask(viewport, u);
-        RememberCursorHit(viewport, u, WorldBrushRadius(u.WorldPerUv));
-        UpdateCursor(u.Point, u.Normal, WorldBrushRadius(u.WorldPerUv), u.UDirection, u.VDirection);
+        AimMask(viewport, hit);
+        RememberCursorHit(viewport, hit, WorldBrushRadius(hit.WorldPerUv));
+        UpdateCursor(hit.Point, hit.Normal, WorldBrushRadius(hit.WorldPerUv), hit.UDirection, hit.VDirection);
       }
       else
       {
