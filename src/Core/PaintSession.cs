@@ -969,9 +969,9 @@ namespace UVPaint.Core
     /// </summary>
     private void WarnIfUnderResolved(Bitmap source)
     {
-      double bitmap = source.Width * Math.Abs(_mapping.RepeatU);
-      double high = source.Height * Math.Abs(_mapping.RepeatV);
-      double span = Math.Max(bitmap, high);
+      double acrossU = source.Width * Math.Abs(_mapping.RepeatU);
+      double acrossV = source.Height * Math.Abs(_mapping.RepeatV);
+      double span = Math.Max(acrossU, acrossV);
 
       if (span <= _canvas.Width * 1.05) return;  // about the canvas width: nothing smeared
 
@@ -1077,10 +1077,10 @@ namespace UVPaint.Core
       if (viewport == null || Brush.Mode != BrushMode.Clone || CloneAnchorUv == null) return false;
       try
       {
-        var a = CloneAnchorUv.Value;
-        var screen = viewport.WorldToClient(new Point3d(a.u, a.v, 0.0));
+        var anchor = CloneAnchorUv.Value;
+        var screen = viewport.WorldToClient(new Point3d(anchor.u, anchor.v, 0.0));
         double dx = screen.X - screenX, dy = screen.Y - screenY;
-        double grip = UvGrabRadius(viewport, a);
+        double grip = UvGrabRadius(viewport, anchor);
         return dx * dx + dy * dy <= grip * grip;
       }
       catch { return false; }
@@ -1090,16 +1090,16 @@ namespace UVPaint.Core
     /// The grip's reach on the sheet: the brush radius on screen, never less than
     /// 26 pixels.
     /// </summary>
-    private double UvGrabRadius(RhinoViewport viewport, (double u, double v) texel)
+    private double UvGrabRadius(RhinoViewport viewport, (double u, double v) at)
     {
       if (_canvas == null || _canvas.Width <= 0) return 26.0;
-      double texelWidth = (double)Brush.RadiusPixels / _canvas.Width;
-      if (!(texelWidth > 0.0)) return 26.0;
-      var centre = viewport.WorldToClient(new Point3d(texel.u, texel.v, 0));
-      var stepped = viewport.WorldToClient(new Point3d(texel.u + texelWidth, texel.v, 0));
+      double uvRadius = (double)Brush.RadiusPixels / _canvas.Width;
+      if (!(uvRadius > 0.0)) return 26.0;
+      var centre = viewport.WorldToClient(new Point3d(at.u, at.v, 0));
+      var stepped = viewport.WorldToClient(new Point3d(at.u + uvRadius, at.v, 0));
       double dx = stepped.X - centre.X, dy = stepped.Y - centre.Y;
-      double pin = Math.Sqrt(dx * dx + dy * dy);
-      return pin > 26.0 ? pin : 26.0;
+      double screenRadius = Math.Sqrt(dx * dx + dy * dy);
+      return screenRadius > 26.0 ? screenRadius : 26.0;
     }
 
     /// <summary>
@@ -1390,9 +1390,9 @@ namespace UVPaint.Core
         for (int i = 0; i < 32; i++)
         {
           double angle = 2 * Math.PI * i / 32.0;
-          double u = centreX + r * Math.Cos(angle), w = centreY + r * Math.Sin(angle);
-          if (u < box.Left || u > box.Right || w < box.Top || w > box.Bottom) continue;
-          if (_hitTester.TryHit(_windowViewport, u, w, out hit)) return true;
+          double x = centreX + r * Math.Cos(angle), y = centreY + r * Math.Sin(angle);
+          if (x < box.Left || x > box.Right || y < box.Top || y > box.Bottom) continue;
+          if (_hitTester.TryHit(_windowViewport, x, y, out hit)) return true;
         }
       }
       return false;
@@ -1651,9 +1651,9 @@ namespace UVPaint.Core
     internal void PanTo(double screenX, double screenY)
     {
       if (!_panning) return;
-      double halfStep = CanvasPerScreenPixel();
-      double dx = (screenX - _panAnchor.X) * halfStep;
-      double dy = (screenY - _panAnchor.Y) * halfStep;
+      double canvasPerScreen = CanvasPerScreenPixel();
+      double dx = (screenX - _panAnchor.X) * canvasPerScreen;
+      double dy = (screenY - _panAnchor.Y) * canvasPerScreen;
       if (Brush.Pattern != null)
       {
         double size = Brush.PatternScale > 0.0 ? Brush.PatternScale : 1.0;
@@ -1701,9 +1701,9 @@ namespace UVPaint.Core
       if (!_haveCursorHit) return 1.0;
       if (BrushWorldPerUv(_cursorHit.WorldPerUv) <= 0.0 || _cursorViewport == null) return 1.0;
       if (!_cursorViewport.GetWorldToScreenScale(_cursorHit.Point, out double pixelsPerWorld) || !(pixelsPerWorld > 0.0)) return 1.0;
-      double worldPerScreenPixel = BrushWorldPerUv(_cursorHit.WorldPerUv) / _canvas.Width * pixelsPerWorld;
-      if (!(worldPerScreenPixel > 1e-9)) return 1.0;
-      return 1.0 / worldPerScreenPixel;
+      double screenPerCanvasPixel = BrushWorldPerUv(_cursorHit.WorldPerUv) / _canvas.Width * pixelsPerWorld;
+      if (!(screenPerCanvasPixel > 1e-9)) return 1.0;
+      return 1.0 / screenPerCanvasPixel;
     }
 
     /// <summary>
