@@ -1861,9 +1861,9 @@ namespace UVPaint.Core
           if (normal.Unitize() && bend > 1e-6 && bend < Math.PI / 3.0)
           {
             var turn = Transform.Rotation(bend, normal, Point3d.Origin);
-            var widened = to - previous;
-            widened.Transform(turn);
-            leaving = widened;
+            var chord = to - previous;
+            chord.Transform(turn);
+            leaving = chord;
           }
         }
       }
