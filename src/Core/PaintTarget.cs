@@ -86,9 +86,9 @@ namespace UVPaint.Core
             uint sourceCrc = 0;
             try
             {
-                var m = obj.GetTextureMapping(1, out var xb);
-                if (m != null && m.TryGetMappingMesh(out var trusted) && trusted != null)
-                    sourceCrc = TextureCrc(trusted);
+                var m = obj.GetTextureMapping(1, out var xf);
+                if (m != null && m.TryGetMappingMesh(out var mappingMesh) && mappingMesh != null)
+                    sourceCrc = TextureCrc(mappingMesh);
             }
             catch { }
 
@@ -108,10 +108,10 @@ namespace UVPaint.Core
                 var m = obj.GetTextureMapping(1, out var xf);
                 if (m != null)
                 {
-                    Mesh recalled2 = RecallPreparedMesh(obj, m.Id, 1, mesh.Vertices.Count);
-                    if (recalled2 != null)
+                    Mesh prepared = RecallPreparedMesh(obj, m.Id, 1, mesh.Vertices.Count);
+                    if (prepared != null)
                     {
-                        mesh = recalled2;
+                        mesh = prepared;
                         recalled = true;
                     }
                 }
@@ -136,8 +136,8 @@ namespace UVPaint.Core
                 return false;
             }
 
-            var live = source.ConvertToPhysicallyBased(RenderTexture.TextureGeneration.Skip);
-            if (live == null)
+            var physicallyBased = source.ConvertToPhysicallyBased(RenderTexture.TextureGeneration.Skip);
+            if (physicallyBased == null)
             {
                 error = $"Material '{source.Name}' is not Physically Based. UVPaint paints PBR channels.";
                 return false;
