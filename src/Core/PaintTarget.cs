@@ -1457,9 +1457,7 @@ namespace UVPaint.Core
                 }
                 else
                 {
-                    texture.PixelSize(out int u, out int v, out _);
-                    width = u;
-                    height = v;
+                    texture.PixelSize(out width, out height, out _);
                 }
                 if (width <= 0 || height <= 0)
                     return requested;
