@@ -7,7 +7,6 @@ using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Rhino.Geometry;
-using IPlane = Rhino.Geometry.Plane;
 
 /// <summary>
 /// Paints one dab into a <see cref="PaintCanvas"/>: a plain colour, a pattern, a clone of another
@@ -337,7 +336,7 @@ public sealed class Brush
   internal Point3d DabCentre  { get; set; }
   internal Vector3d DabUStep  { get; set; }
   internal Vector3d DabVStep  { get; set; }
-  internal IPlane DabFrame { get; set; } = IPlane.Unset;
+  internal Plane DabFrame { get; set; } = Plane.Unset;
 
   /// <summary>Radius of one dab in world units.</summary>
   internal double WorldRadius { get; set; }
@@ -346,7 +345,7 @@ public sealed class Brush
   /// The frame on the model the clone source is taken around — set by the stroke. Unset unless
   /// the paint goes on the model.
   /// </summary>
-  internal IPlane CloneSourceFrame { get; set; } = IPlane.Unset;
+  internal Plane CloneSourceFrame { get; set; } = Plane.Unset;
 
   /// <summary>How opaque the stroke is at the centre of the dab.</summary>
   public double Opacity { get; set; } = 1.0;
@@ -712,8 +711,8 @@ public sealed class Brush
     public int CentreX;
     public int CentreY;
     public double Angle;
-    public IPlane MiddleFrame;
-    public IPlane SourceFrame;
+    public Plane MiddleFrame;
+    public Plane SourceFrame;
     public double WorldPerPixel;
   }
 
@@ -1142,7 +1141,7 @@ public sealed class Brush
   int _cloneGathered, _cloneGatheredHalf, _cloneGatheredW, _cloneGatheredH;
   byte[] _cloneGatheredFrom;
   double _cloneGatheredPerPixel;
-  IPlane _cloneGatheredFrame = IPlane.Unset;
+  Plane _cloneGatheredFrame = Plane.Unset;
 
   readonly List<int> _cloneGather = new();
 
@@ -1168,7 +1167,7 @@ public sealed class Brush
   /// the frame's own axes, averaging texels that land in the same cell, then fills small holes
   /// from their neighbours. The last gather is reused while the frame has not moved.
   /// </summary>
-  void GatherCloneSource(byte[] from, int w, int h, IPlane frame, double worldPerPixel, int half)
+  void GatherCloneSource(byte[] from, int w, int h, Plane frame, double worldPerPixel, int half)
   {
     _cloneSide = 0;
     if (Surface == null || !frame.IsValid || !(worldPerPixel > 0) || half < 1) return;
@@ -1301,7 +1300,7 @@ public sealed class Brush
   }
 
   /// <summary>Whether a frame has moved less than half a texel and not turned since the last gather.</summary>
-  static bool Still(IPlane now, IPlane before, double worldPerPixel)
+  static bool Still(Plane now, Plane before, double worldPerPixel)
   {
     if (!before.IsValid) return false;
     if (now.Origin.DistanceTo(before.Origin) > worldPerPixel * .5) return false;
@@ -1314,14 +1313,14 @@ public sealed class Brush
   {
     _cloneGathered = 0;
     _cloneGatheredFrom = null;
-    _cloneGatheredFrame = IPlane.Unset;
+    _cloneGatheredFrame = Plane.Unset;
   }
 
   /// <summary>
   /// Where a texel lies relative to <paramref name="middle"/>, in pixels along its axes, levelled
   /// to the true distance from the middle.
   /// </summary>
-  void WindowOffset(int x, int y, IPlane middle, double perPixel, out double ox, out double oy)
+  void WindowOffset(int x, int y, Plane middle, double perPixel, out double ox, out double oy)
   {
     Surface.PositionAt(x, y, out double px, out double py, out double pz);
     double dx = px - middle.Origin.X, dy = py - middle.Origin.Y, dz = pz - middle.Origin.Z;
@@ -1412,7 +1411,7 @@ public sealed class Brush
   /// <summary>
   /// The clone gather around a chosen frame, holes filled, copied out so it outlives the next gather.
   /// </summary>
-  public byte[] CloneGridAt(byte[] from, int w, int h, IPlane frame,
+  public byte[] CloneGridAt(byte[] from, int w, int h, Plane frame,
     double worldPerPixel, int half, out bool[] have, out int side)
   {
     have = null; side = 0;
