@@ -295,8 +295,8 @@ public sealed class Brush
   [MethodImpl(MethodImplOptions.AggressiveInlining)]
   static byte PaintOver(byte blurred, byte was)
   {
-    int centred = was + ((blurred - 128) << 1);
-    return (byte)(centred < 0 ? 0 : centred > 255 ? 255 : centred);
+    int restored = was + ((blurred - 128) << 1);
+    return (byte)(restored < 0 ? 0 : restored > 255 ? 255 : restored);
   }
 
   #endregion
@@ -418,7 +418,7 @@ public sealed class Brush
     double furthest = Square ? radius * Math.Sqrt(2) : radius;
 
     bool gathered = Surface != null && WorldRadius > 0;
-    double keepoutDistance = gathered ? WorldRadius * 2 * (WorldRadius * 2) : 0;
+    double keepoutSquared = gathered ? WorldRadius * 2 * (WorldRadius * 2) : 0;
     bool onModel = gathered && DabFrame.IsValid && !Wrap;
     if (onModel) reach = ModelReach(reach, width, height, turned && Square);
 
@@ -526,7 +526,7 @@ public sealed class Brush
           if (gathered)
           {
             if (y != rowOf) { rowOf = y; rowBase = Surface.RowBase(y); }
-            if (Surface.FartherThan(rowBase, x, centre.X, centre.Y, centre.Z, keepoutDistance)) continue;
+            if (Surface.FartherThan(rowBase, x, centre.X, centre.Y, centre.Z, keepoutSquared)) continue;
           }
           if (OutOfSight(x, y)) continue;
 
@@ -857,49 +857,49 @@ public sealed class Brush
       return;
 
     bool gathered = Surface != null && WorldRadius > 0;
-    double keepoutDistance = gathered ? WorldRadius * 2 * (WorldRadius * 2) : 0;
+    double keepoutSquared = gathered ? WorldRadius * 2 * (WorldRadius * 2) : 0;
     int x0 = Math.Max(0, cx - reach - blurReach), x1 = Math.Min(width - 1, cx + reach + blurReach);
     int y0 = Math.Max(0, cy - reach - blurReach), y1 = Math.Min(height - 1, cy + reach + blurReach);
     int sw = x1 - x0 + 1, sh = y1 - y0 + 1;
     if (sw < 2 || sh < 2) return;
 
-    var needed = new byte[sw * sh];
-    var gather = new byte[sw * sh];
-    byte[] fromSource_mask = null;
+    var values = new byte[sw * sh];
+    var scratch = new byte[sw * sh];
+    byte[] changed = null;
     if (fromSource)
     {
-      fromSource_mask = new byte[sw * sh];
+      changed = new byte[sw * sh];
       for (int row = 0; row < sh; row++)
         for (int col = 0; col < sw; col++)
         {
           int o = ((y0 + row) * width + x0 + col) * 4;
           if (canvasPixels[o] != source[o] || canvasPixels[o+1] != source[o+1] ||
-            canvasPixels[o+2] != source[o+2]) fromSource_mask[row * sw + col] = 255;
+            canvasPixels[o+2] != source[o+2]) changed[row * sw + col] = 255;
         }
     }
 
     var valid    = new byte[sw * sh];
-    var scratch  = gathered ? new byte[sw * sh] : null;
+    var weight   = gathered ? new byte[sw * sh] : null;
     double outerReach = reach > 0 ? (double)(reach + blurReach) / reach : 1;
-    double keepoutFrontier = keepoutDistance * outerReach * outerReach;
+    double keepoutFrontier = keepoutSquared * outerReach * outerReach;
     for (int row = 0; row < sh; row++)
       for (int col = 0; col < sw; col++)
         valid[row * sw + col] =
           (gathered && Surface.FartherThan(x0 + col, y0 + row, DabCentre, keepoutFrontier)) ||
           OutOfSight(x0 + col, y0 + row) ? (byte)0 : (byte)255;
     if (fromSource)
-      FeatherFootprint(fromSource_mask, valid, sw, sh, blurReach, gather, scratch ?? new byte[sw * sh]);
+      FeatherFootprint(changed, valid, sw, sh, blurReach, scratch, weight ?? new byte[sw * sh]);
 
     for (int channel = 0; channel < 3; channel++)
     {
       for (int row = 0; row < sh; row++)
         for (int col = 0; col < sw; col++)
-          needed[row * sw + col] = fromSource
+          values[row * sw + col] = fromSource
             ? PaintOnly(canvasPixels[((y0 + row) * width + x0 + col) * 4 + channel],
                         source      [((y0 + row) * width + x0 + col) * 4 + channel])
             : canvasPixels[((y0 + row) * width + x0 + col) * 4 + channel];
-      if (gathered) BoxValid(needed, valid, sw, sh, blurReach, gather, scratch);
-      else { BoxLines(needed, gather, sw, sh, blurReach, true); BoxLines(gather, needed, sw, sh, blurReach, false); }
+      if (gathered) BoxValid(values, valid, sw, sh, blurReach, scratch, weight);
+      else { BoxLines(values, scratch, sw, sh, blurReach, true); BoxLines(scratch, values, sw, sh, blurReach, false); }
 
       for (int dy = -reach; dy <= reach; dy++)
       {
@@ -909,7 +909,7 @@ public sealed class Brush
         {
           int x = cx + dx;
           if (x < x0 || x > x1) continue;
-          if (gathered && Surface.FartherThan(x, y, DabCentre, keepoutDistance)) continue;
+          if (gathered && Surface.FartherThan(x, y, DabCentre, keepoutSquared)) continue;
           if (OutOfSight(x, y)) continue;
 
           double ex = dx, ey = dy;
@@ -919,7 +919,7 @@ public sealed class Brush
 
           double coverage = Falloff(dist, inner, ramp);
           if (Mask != null) coverage *= Mask.Sample((ex - MaskPanX) / r, (ey - MaskPanY) / r);
-          if (fromSource) coverage *= fromSource_mask[(y - y0) * sw + (x - x0)] / 255.0;
+          if (fromSource) coverage *= changed[(y - y0) * sw + (x - x0)] / 255.0;
           if (coverage <= 0) continue;
           double amount = flow * coverage;
 
@@ -936,7 +936,7 @@ public sealed class Brush
           if (amount > 1) amount = 1;
 
           int o = index * 4 + channel;
-          byte value = fromSource ? PaintOver(needed[(y - y0) * sw + (x - x0)], source[o]) : needed[(y - y0) * sw + (x - x0)];
+          byte value = fromSource ? PaintOver(values[(y - y0) * sw + (x - x0)], source[o]) : values[(y - y0) * sw + (x - x0)];
           canvasPixels[o] = (byte)(canvasPixels[o] * (1 - amount) + value * amount + .5);
         }
       }
@@ -1387,9 +1387,9 @@ public sealed class Brush
       (dx, dy) = (dx * cos - dy * sin, dx * sin + dy * cos);
     }
 
-    int cx = _cloneHalf + (int)Math.Round(dx), cy = _cloneHalf + (int)Math.Round(dy);
-    if (cx < 0 || cx >= _cloneSide || cy < 0 || cy >= _cloneSide) return false;
-    int j = cy * _cloneSide + cx;
+    int gx = _cloneHalf + (int)Math.Round(dx), gy = _cloneHalf + (int)Math.Round(dy);
+    if (gx < 0 || gx >= _cloneSide || gy < 0 || gy >= _cloneSide) return false;
+    int j = gy * _cloneSide + gx;
     if (!_cloneHave[j]) return false;
 
     b = _cloneGrid[j * 3]; g = _cloneGrid[j * 3 + 1]; r = _cloneGrid[j * 3 + 2];
@@ -1514,10 +1514,10 @@ public sealed class Brush
   bool SeamOffset(int x, int y, out double dx, out double dy, out double away)
   {
     Surface.PositionAt(x, y, out double px, out double py, out double pz);
-    double x2 = px - _frameOx, y2 = py - _frameOy, z2 = pz - _frameOz;
-    away = Math.Sqrt(x2 * x2 + y2 * y2 + z2 * z2) * _seamPerPixelInverse;
-    dx = (x2 * _frameXx + y2 * _frameXy + z2 * _frameXz) * _seamPerPixelInverse;
-    dy = (x2 * _frameYx + y2 * _frameYy + z2 * _frameYz) * _seamPerPixelInverse;
+    double offsetX = px - _frameOx, offsetY = py - _frameOy, offsetZ = pz - _frameOz;
+    away = Math.Sqrt(offsetX * offsetX + offsetY * offsetY + offsetZ * offsetZ) * _seamPerPixelInverse;
+    dx = (offsetX * _frameXx + offsetY * _frameXy + offsetZ * _frameXz) * _seamPerPixelInverse;
+    dy = (offsetX * _frameYx + offsetY * _frameYy + offsetZ * _frameYz) * _seamPerPixelInverse;
     return true;
   }
 
@@ -1575,29 +1575,29 @@ public sealed class Brush
       at[i] = j; texel[j] = sy * width + sx; needed[j] = 255;
     }
 
-    byte[] fromSource_mask = null;
+    byte[] changed = null;
     if (fromSource)
     {
-      fromSource_mask = new byte[side * side];
-      for (int h = 0; h < texel.Length; h++)
+      changed = new byte[side * side];
+      for (int j = 0; j < texel.Length; j++)
       {
-        int t = texel[h];
+        int t = texel[j];
         if (t < 0) continue;
         int o = t * 4;
         if (canvasPixels[o] != source[o] || canvasPixels[o + 1] != source[o + 1] ||
           canvasPixels[o + 2] != source[o + 2])
-          fromSource_mask[h] = 255;
+          changed[j] = 255;
       }
-      FeatherFootprint(fromSource_mask, needed, side, side, blurReach, scratch, weight);
+      FeatherFootprint(changed, needed, side, side, blurReach, scratch, weight);
     }
 
     for (int channel = 0; channel < 3; channel++)
     {
-      for (int h = 0; h < texel.Length; h++)
-        gather[h] = texel[h] < 0 ? (byte)0
+      for (int j = 0; j < texel.Length; j++)
+        gather[j] = texel[j] < 0 ? (byte)0
           : fromSource
-            ? PaintOnly(canvasPixels[texel[h] * 4 + channel], source[texel[h] * 4 + channel])
-            : canvasPixels[texel[h] * 4 + channel];
+            ? PaintOnly(canvasPixels[texel[j] * 4 + channel], source[texel[j] * 4 + channel])
+            : canvasPixels[texel[j] * 4 + channel];
       BoxValid(gather, needed, side, side, blurReach, scratch, weight);
 
       for (int i = 0; i < _blurGather.Count; i++)
@@ -1611,11 +1611,11 @@ public sealed class Brush
 
         double coverage = Falloff(dist, inner, ramp);
         if (Mask != null) coverage *= Mask.Sample((ex - MaskPanX) / r, (ey - MaskPanY) / r);
-        if (fromSource) coverage *= fromSource_mask[j] / 255.0;
+        if (fromSource) coverage *= changed[j] / 255.0;
         if (coverage <= 0) continue;
 
         double amount = flow * coverage;
-        int k = _blurGather[i], index = (k >> 16) * width + (k & 0xFFFF);
+        int packed = _blurGather[i], index = (packed >> 16) * width + (packed & 0xFFFF);
         if (ceiling)
         {
           double current = strokeAlpha[index] / 255.0;
@@ -1637,8 +1637,8 @@ public sealed class Brush
     for (int i = 0; i < _blurGather.Count; i++)
     {
       if (at[i] < 0) continue;
-      int h = _blurGather[i];
-      int o = ((h >> 16) * width + (h & 0xFFFF)) * 4;
+      int packed = _blurGather[i];
+      int o = ((packed >> 16) * width + (packed & 0xFFFF)) * 4;
       byte l = Luminance(canvasPixels[o + 2], canvasPixels[o + 1], canvasPixels[o]);
       canvasPixels[o] = canvasPixels[o + 1] = canvasPixels[o + 2] = l;
     }
