@@ -1114,7 +1114,7 @@ public sealed class Brush
     Surface.PositionAt(x, y, out double px, out double py, out double pz);
 
     // A texel on no face has no position to hide.
-    if (px >= 3e18f) return false;
+    if (px >= UvSurface.Nowhere) return false;
     return Visible.Hidden(px, py, pz);
   }
 
