@@ -352,7 +352,7 @@ internal static class WindowFill
     /// the nearest the eye keeps the lattice point and the texel it gives.
     /// </summary>
     private static void RasterScreen(Mesh mesh, int a, int b, int c,
-        double[] sx, double[] sy, double[] depth, Rectangle box, int step, int bw, int bh,
+        double[] sx, double[] sy, double[] depth, Rectangle box, int step, int gridW, int gridH,
         float[] zbuffer, int[] texels, float[] us, float[] vs, int canvasWidth, int canvasHeight)
     {
         double ax = sx[a], ay = sy[a], bx = sx[b], by = sy[b], cx = sx[c], cy = sy[c];
@@ -374,8 +374,8 @@ internal static class WindowFill
         int y1 = (bottom - box.Top) / step;
         if (x0 < 0) x0 = 0;
         if (y0 < 0) y0 = 0;
-        if (x1 > bw - 1) x1 = bw - 1;
-        if (y1 > bh - 1) y1 = bh - 1;
+        if (x1 > gridW - 1) x1 = gridW - 1;
+        if (y1 > gridH - 1) y1 = gridH - 1;
 
         for (int gy = y0; gy <= y1; gy++)
         {
@@ -395,7 +395,7 @@ internal static class WindowFill
                 }
                 double w2 = 1 - w0 - w1;
                 double d = w2 * dep0 + w0 * dep1 + w1 * dep2;
-                int i = gy * bw + gx;
+                int i = gy * gridW + gx;
                 if (d >= zbuffer[i])
                 {
                     continue;
