@@ -114,14 +114,14 @@ namespace UVPaint.Core
             var scratch = new byte[values.Length];
             for (var pass = 0; pass < 3; pass++)
             {
-                BoxRows(values, scratch, w, h, radius, true);
-                BoxRows(scratch, values, w, h, radius, false);
+                BoxLines(values, scratch, w, h, radius, true);
+                BoxLines(scratch, values, w, h, radius, false);
             }
             return values;
         }
 
         /// <summary>One box pass over rows, or columns when not horizontal, with edge replication.</summary>
-        private static void BoxRows(byte[] src, byte[] dst, int w, int h, int radius, bool horizontal)
+        private static void BoxLines(byte[] src, byte[] dst, int w, int h, int radius, bool horizontal)
         {
             var length = horizontal ? w : h;           // span along which the window slides
             var count = horizontal ? h : w;            // independent lines
