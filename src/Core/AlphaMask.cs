@@ -89,12 +89,11 @@ namespace UVPaint.Core
 
                 values = Process(values, width, height, invert, BlurRadius(blur, Math.Min(width, height)));
 
-                var mask = new AlphaMask(values, width, height)
+                return new AlphaMask(values, width, height)
                 {
                     Name = Path.GetFileName(path),
                     PreviewFile = RenderedFile(path, values, width, height, invert, blur),
                 };
-                return mask;
             }
         }
 
