@@ -83,7 +83,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     static int Pad => WidgetDraw.S(14);
     static int ShapeRowHeight => WidgetDraw.S(48);
     // A switch line is as tall as the taller of its check and its label.
-    static float SwitchLine => Math.Max(CheckSize, WidgetDraw.PlateHeight(16));
+    static float SwitchLine => Math.Max(CheckSize, WidgetDraw.PlateHeight(LabelText));
     static int HeaderRow => ShapeRowHeight + (int)Math.Ceiling(SwitchLine + WidgetDraw.S(6f));
     static int CloneRow => (int)Math.Ceiling(SwitchLine + WidgetDraw.S(4f));
     static int BasePreview => WidgetDraw.S(200);
@@ -94,7 +94,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     static int TrackHeight => WidgetDraw.S(32);
     static float LabelGap => WidgetDraw.S(4f);
     static float RowGap => WidgetDraw.S(10f);
-    static int RowHeight => (int)Math.Ceiling(WidgetDraw.PlateHeight(16) + LabelGap + TrackHeight + RowGap);
+    static int RowHeight => (int)Math.Ceiling(WidgetDraw.PlateHeight(LabelText) + LabelGap + TrackHeight + RowGap);
     /// <summary>As wide as the colour panel, so the column lines up.</summary>
     static int PanelWidth => ColorWidget.PanelWidth;
     static float ShapeSize => WidgetDraw.S(36f);
@@ -395,10 +395,10 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     {
         var track = TrackRect(p, slot);
         var lineTop = LabelPlateTop(track);
-        return new RectangleF(track.Right - RadioSize, lineTop + (WidgetDraw.PlateHeight(16) - RadioSize) * 0.5f, RadioSize, RadioSize);
+        return new RectangleF(track.Right - RadioSize, lineTop + (WidgetDraw.PlateHeight(LabelText) - RadioSize) * 0.5f, RadioSize, RadioSize);
     }
 
-    static float LabelPlateTop(RectangleF track) => track.Y - LabelGap - WidgetDraw.PlateHeight(16);
+    static float LabelPlateTop(RectangleF track) => track.Y - LabelGap - WidgetDraw.PlateHeight(LabelText);
 
     // A round switch: a rim, and a face that turns to the chosen colour when on.
     void DrawRadio(DrawEventArgs e, RectangleF rect, bool on)
@@ -456,8 +456,8 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
 
     // The check's size, and the gaps before a check's word and after it.
     static float CheckSize => WidgetDraw.S(22f);
-    static float Beside => WidgetDraw.S(4f) + WidgetDraw.PlatePadX(16);
-    static float After => WidgetDraw.PlatePadX(16) + WidgetDraw.S(14f);
+    static float Beside => WidgetDraw.S(4f) + WidgetDraw.PlatePadX(LabelText);
+    static float After => WidgetDraw.PlatePadX(LabelText) + WidgetDraw.S(14f);
 
     // A label reads off the check's own middle.
     static PointF LabelBeside(RectangleF box) =>
@@ -471,8 +471,8 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     // cannot drift apart the way two copies of the arithmetic would.
     RectangleF BlurRect(RectangleF p)
     {
-        var width = CheckSize + Beside + WidgetDraw.MeasureText("Blur", 16)
-                  + After + CheckSize + Beside + WidgetDraw.MeasureText("Clone", 16);
+        var width = CheckSize + Beside + WidgetDraw.MeasureText("Blur", LabelText)
+                  + After + CheckSize + Beside + WidgetDraw.MeasureText("Clone", LabelText);
         return CheckOnLine(p.X + (p.Width - width) * 0.5f, p.Y + ShapeRowHeight + WidgetDraw.S(2f));
     }
 
@@ -480,7 +480,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     {
         var blur = BlurRect(p);
         return new RectangleF(
-            blur.Right + Beside + WidgetDraw.MeasureText("Blur", 16) + After,
+            blur.Right + Beside + WidgetDraw.MeasureText("Blur", LabelText) + After,
             blur.Y, CheckSize, CheckSize);
     }
 
@@ -668,13 +668,13 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
             DrawCheck(e, blurRect, _blur);
             {
                 var lw = LabelBeside(blurRect);
-                WidgetDraw.Text(e, "Blur", lw.X, lw.Y, 16, DarkGrey);
+                WidgetDraw.Text(e, "Blur", lw.X, lw.Y, LabelText, DarkGrey);
             }
             var cloneRect = CloneRect(p);
             DrawCheck(e, cloneRect, _clone);
             {
                 var lw = LabelBeside(cloneRect);
-                WidgetDraw.Text(e, "Clone", lw.X, lw.Y, 16, DarkGrey);
+                WidgetDraw.Text(e, "Clone", lw.X, lw.Y, LabelText, DarkGrey);
             }
 
             if (Windowing)
@@ -1150,7 +1150,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     static RectangleF WithLabel(RectangleF box, string label)
     {
         var worded = LabelBeside(box);
-        var line = WidgetDraw.PlateRect(label, worded.X, worded.Y, 16);
+        var line = WidgetDraw.PlateRect(label, worded.X, worded.Y, LabelText);
         return RectangleF.FromLTRB(box.X, Math.Min(box.Y, line.Y), line.Right, Math.Max(box.Bottom, line.Bottom));
     }
 
