@@ -85,11 +85,11 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     // A switch line is as tall as the taller of its check and its label.
     static float SwitchLine => Math.Max(CheckSize, WidgetDraw.PlateHeight(LabelText));
     static int HeaderRow => ShapeRowHeight + (int)Math.Ceiling(SwitchLine + WidgetDraw.S(6f));
-    static int CloneRow => (int)Math.Ceiling(SwitchLine + WidgetDraw.S(4f));
+    static int ExtraRowHeight => (int)Math.Ceiling(SwitchLine + WidgetDraw.S(4f));
     static int BasePreview => WidgetDraw.S(200);
     // The preview is shorter with the optional switches showing, so the panel does not just grow
     // with them and run down the screen.
-    int PreviewSize => Math.Max(WidgetDraw.S(90), BasePreview - ExtraRows * CloneRow);
+    int PreviewSize => Math.Max(WidgetDraw.S(90), BasePreview - ExtraRows * ExtraRowHeight);
     static int TrailHeight => WidgetDraw.S(60);
     static int TrackHeight => WidgetDraw.S(32);
     static float LabelGap => WidgetDraw.S(4f);
@@ -487,15 +487,15 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     // The optional rows live in a band of their own under the checks, one line apiece, each
     // lettered from the left.
     RectangleF ExtraLine(RectangleF p, int row) =>
-        new(p.X + Pad, p.Y + HeaderRow + row * CloneRow, p.Width - Pad * 2, SwitchLine);
+        new(p.X + Pad, p.Y + HeaderRow + row * ExtraRowHeight, p.Width - Pad * 2, SwitchLine);
 
     RectangleF ExtraRowRect(RectangleF p, int row) =>
-        CheckOnLine(p.X + Pad, p.Y + HeaderRow + row * CloneRow);
+        CheckOnLine(p.X + Pad, p.Y + HeaderRow + row * ExtraRowHeight);
 
     int BlurRow => Windowing ? 1 : 0;
     int CloneLine => BlurRow + (_blur ? 1 : 0);
     int ExtraRows => (Windowing ? 1 : 0) + (_blur ? 1 : 0) + (CloneAiming ? 1 : 0);
-    int HeaderHeight => HeaderRow + ExtraRows * CloneRow;
+    int HeaderHeight => HeaderRow + ExtraRows * ExtraRowHeight;
     int PanelHeight => HeaderRow + Pad + BasePreview + TrailHeight + Pad + Rows * RowHeight + Pad;
 
     /// <summary>The lock boxes on offer: Color drops out while cloning.</summary>
@@ -667,14 +667,14 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
             var blurRect = BlurRect(p);
             DrawCheck(e, blurRect, _blur);
             {
-                var lw = LabelBeside(blurRect);
-                WidgetDraw.Text(e, "Blur", lw.X, lw.Y, LabelText, DarkGrey);
+                var labelAt = LabelBeside(blurRect);
+                WidgetDraw.Text(e, "Blur", labelAt.X, labelAt.Y, LabelText, DarkGrey);
             }
             var cloneRect = CloneRect(p);
             DrawCheck(e, cloneRect, _clone);
             {
-                var lw = LabelBeside(cloneRect);
-                WidgetDraw.Text(e, "Clone", lw.X, lw.Y, LabelText, DarkGrey);
+                var labelAt = LabelBeside(cloneRect);
+                WidgetDraw.Text(e, "Clone", labelAt.X, labelAt.Y, LabelText, DarkGrey);
             }
 
             if (Windowing)
@@ -697,15 +697,15 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
             {
                 var r = BlurSourceRect(p);
                 DrawCheck(e, r, _blurSource);
-                var lw = LabelBeside(r);
-                WidgetDraw.Text(e, "Blur the texture too", lw.X, lw.Y, LabelText, DarkGrey);
+                var labelAt = LabelBeside(r);
+                WidgetDraw.Text(e, "Blur the texture too", labelAt.X, labelAt.Y, LabelText, DarkGrey);
             }
             if (CloneAiming)
             {
                 var r = AlignedRect(p);
                 DrawCheck(e, r, _cloneAligned);
-                var lw = LabelBeside(r);
-                WidgetDraw.Text(e, "Source follows the brush", lw.X, lw.Y, LabelText, DarkGrey);
+                var labelAt = LabelBeside(r);
+                WidgetDraw.Text(e, "Source follows the brush", labelAt.X, labelAt.Y, LabelText, DarkGrey);
             }
 
             if (_shape == BrushShape.Window)
@@ -826,17 +826,17 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
     /// The aspect a marquee has to keep when a lock is on - the locked pattern's or mask's own
     /// shape, whichever the lock names, so the fill is what that image was drawn as.
     /// </summary>
-    bool TryLockShape(out double shape)
+    bool TryLockShape(out double aspect)
     {
-        shape = 0;
+        aspect = 0;
         if (_brush is null)
             return false;
 
         if (_lockAspect == AspectLock.Colour && _brush.Pattern is not null && _brush.Pattern.Height > 0)
-            shape = (double)_brush.Pattern.Width / _brush.Pattern.Height;
+            aspect = (double)_brush.Pattern.Width / _brush.Pattern.Height;
         else if (_lockAspect == AspectLock.Alpha && _brush.Mask is not null && _brush.Mask.Height > 0)
-            shape = (double)_brush.Mask.Width / _brush.Mask.Height;
-        return shape > 0;
+            aspect = (double)_brush.Mask.Width / _brush.Mask.Height;
+        return aspect > 0;
     }
 
     /// <summary>
@@ -1043,9 +1043,9 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
         // A mask rides along either way, shaping the falloff.
         var patterned = _blur || clone ? null : _brush;
         var mask = _brush?.Mask;
-        var paintAngle = _brush?.MaskAngle ?? 0.0;
-        var rotateCos = Math.Cos(-paintAngle);
-        var rotateSin = Math.Sin(-paintAngle);
+        var maskAngle = _brush?.MaskAngle ?? 0.0;
+        var rotateCos = Math.Cos(-maskAngle);
+        var rotateSin = Math.Sin(-maskAngle);
 
         var data = bmp.LockBits(new Rectangle(0, 0, size, size), System.Drawing.Imaging.ImageLockMode.WriteOnly,
             System.Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -1058,7 +1058,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
 
                 // The stencil and the square's edges are turned by the mask angle.
                 var mx = dx; var my = dy;
-                if (paintAngle != 0)
+                if (maskAngle != 0)
                 {
                     mx = dx * rotateCos - dy * rotateSin;
                     my = dx * rotateSin + dy * rotateCos;
@@ -1087,7 +1087,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
                 }
                 else if (patterned is not null
                     && patterned.TryPatternInDab(dx, dy, reach, out var pb, out var pg, out var pr,
-                        false, paintAngle, patterned.PatternAngle))
+                        false, maskAngle, patterned.PatternAngle))
                     pixel = Color.FromArgb(255, pr, pg, pb);
 
                 int p = x * 4;
