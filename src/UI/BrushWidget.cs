@@ -1261,8 +1261,7 @@ internal sealed class BrushWidget : UserInterfaceControl, IDockable
 
         // The title strip first: it sits above the panel's own rect, and its chevron folds the
         // panel instead of starting a drag.
-        var title = WidgetDock.TitleRect(_frame);
-        if (title.Contains(cursor))
+        if (WidgetDock.TitleRect(_frame).Contains(cursor))
         {
             if (WidgetDock.ChevronRect(_frame).Contains(cursor))
             {
