@@ -81,7 +81,7 @@ namespace UVPaint.UI
         // The panel's width: the wheel and both strips, or the brush's lock line if that is wider.
         internal static int PanelWidth =>
             Math.Max(Pad + WheelSize + Pad + StripWidth + Pad + StripWidth + Pad,
-                (int)Math.Ceiling((double)BrushWidget.LockLineNeed) + Pad * 2);
+                (int)Math.Ceiling(BrushWidget.LockLineNeed) + Pad * 2);
 
         public string Title => "Color";
 
