@@ -464,13 +464,13 @@ namespace UVPaint.UI
             {
                 WidgetDraw.NoteDisplay(e.Display);
                 _frame = Layout(e.Viewport);
-                var narrow = _collapsed || _tooSmall;
-                _panel = WidgetDock.Body(_frame, narrow);
+                var collapsed = _collapsed || _tooSmall;
+                _panel = WidgetDock.Body(_frame, collapsed);
                 Location = new PointF(_frame.X, _frame.Y);
                 Size = new SizeF(_frame.Width, _frame.Height);
 
-                WidgetDock.DrawTitle(e, _frame, Title, narrow, _tooSmall, _hovered);
-                if (narrow) { _tip.Draw(e, _viewWidth, _viewHeight); return; }
+                WidgetDock.DrawTitle(e, _frame, Title, collapsed, _tooSmall, _hovered);
+                if (collapsed) { _tip.Draw(e, _viewWidth, _viewHeight); return; }
 
                 var p = _panel;
 
@@ -592,8 +592,8 @@ namespace UVPaint.UI
         private void DrawValueStrip(DrawEventArgs e, RectangleF rect)
         {
             // Baked once and redrawn from the bitmap rather than strip by strip.
-            var pattern = ValueStrip((int)rect.Width, (int)rect.Height);
-            if (pattern != null) e.Display.DrawBitmap(pattern, (int)rect.X, (int)rect.Y);
+            var strip = ValueStrip((int)rect.Width, (int)rect.Height);
+            if (strip != null) e.Display.DrawBitmap(strip, (int)rect.X, (int)rect.Y);
 
             // Marker at the current value.
             WidgetDraw.HandleV(e, rect, (float)(1 - _value), DarkGrey);
@@ -602,8 +602,8 @@ namespace UVPaint.UI
         private void DrawOpacityStrip(DrawEventArgs e, RectangleF rect)
         {
             // Same once-baked bitmap as DrawValueStrip, over a checkerboard.
-            var pattern = OpacityStrip((int)rect.Width, (int)rect.Height);
-            if (pattern != null) e.Display.DrawBitmap(pattern, (int)rect.X, (int)rect.Y);
+            var strip = OpacityStrip((int)rect.Width, (int)rect.Height);
+            if (strip != null) e.Display.DrawBitmap(strip, (int)rect.X, (int)rect.Y);
 
             // Marker at the current opacity - same shape as the value strip's.
             WidgetDraw.HandleV(e, rect, (float)(1 - _opacity), DarkGrey);
