@@ -115,9 +115,9 @@ namespace UVPaint.Commands
                 if (store.TryGetDouble(ShapeKey(shape, blur, "Hardness"), out var hardness)) _hardness = hardness;
                 if (store.TryGetDouble(ShapeKey(shape, blur, "Flow"), out var flow)) _flow = flow;
                 if (store.TryGetDouble(ShapeKey(shape, blur, "Spacing"), out var spacing)) _spacing = spacing;
-                if (store.TryGetBool(ShapeKey(shape, blur, "PressureRadius"), out var pr)) _pressureRadius = pr;
-                if (store.TryGetBool(ShapeKey(shape, blur, "PressureFlow"), out var pf)) _pressureFlow = pf;
-                if (store.TryGetBool(ShapeKey(shape, blur, "PressureOpacity"), out var popa)) _pressureOpacity = popa;
+                if (store.TryGetBool(ShapeKey(shape, blur, "PressureRadius"), out var pressureRadius)) _pressureRadius = pressureRadius;
+                if (store.TryGetBool(ShapeKey(shape, blur, "PressureFlow"), out var pressureFlow)) _pressureFlow = pressureFlow;
+                if (store.TryGetBool(ShapeKey(shape, blur, "PressureOpacity"), out var pressureOpacity)) _pressureOpacity = pressureOpacity;
             }
             catch (System.Exception ex)
             {
@@ -425,8 +425,8 @@ namespace UVPaint.Commands
             }
 
             // Strokes do not start over the panels.
-            PaintMouseHandler.CursorOverUi = (ux, uy) =>
-                ColorWidget.ContainsCursor(ux, uy) || BrushWidget.ContainsCursor(ux, uy) || AlphaWidget.ContainsCursor(ux, uy);
+            PaintMouseHandler.CursorOverUi = (x, y) =>
+                ColorWidget.ContainsCursor(x, y) || BrushWidget.ContainsCursor(x, y) || AlphaWidget.ContainsCursor(x, y);
 
             // Follows the brush panel's sliders and switches.
             void BrushChanged(BrushValues v)
@@ -553,7 +553,7 @@ namespace UVPaint.Commands
             AlphaWidget.MaskChosen += OnAlphaChanged;
 
             ColorWidget.OpacityPicked += OnOpacityButtonPicked;
-            void OnOpacityButtonPicked(double flow) { _opacity = flow; session.Brush.Opacity = flow; if(BrushWidget.Instance is not null) BrushWidget.Show(CurrentBrushValues()); }
+            void OnOpacityButtonPicked(double opacity) { _opacity = opacity; session.Brush.Opacity = opacity; if(BrushWidget.Instance is not null) BrushWidget.Show(CurrentBrushValues()); }
 
 			WidgetDraw.LoadLabelPreferences();
             if (_colorWidgetShown) ColorWidget.Show(_color, _opacity);
@@ -756,11 +756,11 @@ namespace UVPaint.Commands
                 var none = toggles.AddOption("None");
                 toggles.AcceptNothing(true);
 
-                var get = toggles.Get();
-                if (get == GetResult.Cancel) { wanted.Clear(); wanted.UnionWith(before); return false; }
-                if (get == GetResult.Nothing) return true;
+                var res = toggles.Get();
+                if (res == GetResult.Cancel) { wanted.Clear(); wanted.UnionWith(before); return false; }
+                if (res == GetResult.Nothing) return true;
 
-                if (get == GetResult.Option)
+                if (res == GetResult.Option)
                 {
                     var i = toggles.OptionIndex();
                     if (i == all) { wanted.Clear();
@@ -790,7 +790,7 @@ namespace UVPaint.Commands
             // slot that has a texture and holds no other textured slot, while "Targets" picks any
             // set of those.
             var filled = new List<PaintNode>();
-            var drawn = new List<PaintNode>();
+            var parents = new List<PaintNode>();
             foreach (var n in nodes)
             {
                 if (n.IsEmpty) continue;
@@ -801,7 +801,7 @@ namespace UVPaint.Commands
                         && m.DisplayPath.StartsWith(n.DisplayPath + " > ", StringComparison.Ordinal))
                     { hasPaintable = true; break; }
 
-                if (hasPaintable) drawn.Add(n);
+                if (hasPaintable) parents.Add(n);
                 else filled.Add(n);
             }
 
@@ -823,7 +823,7 @@ namespace UVPaint.Commands
             foreach (var n in nodes)
                 RhinoApp.WriteLine("   " + new string(' ', n.Depth * 3) + n.TreeLabel);
 
-            foreach (var n in drawn)
+            foreach (var n in parents)
                 RhinoApp.WriteLine(
                     $"UVPaint: {n.Label} holds the textures below it, so All paints those instead of replacing it.");
 
