@@ -991,8 +991,7 @@ namespace UVPaint.Commands
             get.SetCustomGeometryFilter((rhObject, geometry, componentIndex) =>
             {
                 if (rhObject is null) return true;
-                var space = rhObject.Attributes?.Space;
-                return space != ActiveSpace.UVEditorSpace;
+                return rhObject.Attributes?.Space != ActiveSpace.UVEditorSpace;
             });
             get.EnablePreSelect(true, true);
             get.DeselectAllBeforePostSelect = false;
@@ -1203,11 +1202,9 @@ namespace UVPaint.Commands
                     RhinoApp.WriteLine("UVPaint: alpha mask cleared.");
                 }
 
-                var changed =
-                    index == radiusOption &&
-                    AskInteger("Brush radius in texture pixels", ref _radius, 1, 2048);
-
-                if (changed) ApplyBrushSettings(session);
+                if (index == radiusOption &&
+                    AskInteger("Brush radius in texture pixels", ref _radius, 1, 2048))
+                    ApplyBrushSettings(session);
                 else if (index == opacityOption &&
                          AskNumber("Opacity a stroke settles at", ref _opacity, 0, 1))
                     ApplyBrushSettings(session);
