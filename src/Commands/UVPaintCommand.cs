@@ -252,7 +252,7 @@ namespace UVPaint.Commands
                 else if (option == uvWireDefault)
                 {
                     PaintConduit.UvWireColor = PaintConduit.DefaultUvWireColor;
-                    PaintConduit.UvWireOpacity = 0.7843137254901961;
+                    PaintConduit.UvWireOpacity = PaintConduit.DefaultWireOpacity;
                     RhinoApp.WriteLine("UVPaint: the UV layout's wires are back to their default.");
                 }
                 else if (option == layout)

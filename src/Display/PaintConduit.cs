@@ -21,7 +21,7 @@ namespace UVPaint.Display
     internal sealed class PaintConduit : DisplayConduit, IDisposable
     {
         const string WireColorKey = "UvWire.Color", WireOpacityKey = "UvWire.Opacity";
-        const double DefaultWireOpacity = 200.0 / 255.0;
+        public const double DefaultWireOpacity = 200.0 / 255.0;
 
         static readonly Color Shadow = Color.FromArgb(150, 0, 0, 0);
         static readonly Color CloneInk = Color.FromArgb(255, 90, 220, 140);
