@@ -217,21 +217,21 @@ namespace UVPaint.Commands
             const int n = 512;
             var count = new byte[n * n];
 
-            void Triangle(Point2f a, Point2f u, Point2f v)
+            void Triangle(Point2f a, Point2f b, Point2f c)
             {
-                double area = (u.Y - v.Y) * (a.X - v.X) + (v.X - u.X) * (a.Y - v.Y);
+                double area = (b.Y - c.Y) * (a.X - c.X) + (c.X - b.X) * (a.Y - c.Y);
                 if (Math.Abs(area) < 1e-14) return;
-                int xMin = (int)Math.Floor(Math.Min(a.X, Math.Min(u.X, v.X)) * n),
-                    xMax = (int)Math.Ceiling(Math.Max(a.X, Math.Max(u.X, v.X)) * n),
-                    yMin = (int)Math.Floor(Math.Min(a.Y, Math.Min(u.Y, v.Y)) * n),
-                    yMax = (int)Math.Ceiling(Math.Max(a.Y, Math.Max(u.Y, v.Y)) * n);
+                int xMin = (int)Math.Floor(Math.Min(a.X, Math.Min(b.X, c.X)) * n),
+                    xMax = (int)Math.Ceiling(Math.Max(a.X, Math.Max(b.X, c.X)) * n),
+                    yMin = (int)Math.Floor(Math.Min(a.Y, Math.Min(b.Y, c.Y)) * n),
+                    yMax = (int)Math.Ceiling(Math.Max(a.Y, Math.Max(b.Y, c.Y)) * n);
                 if (xMax - xMin > 4 * n || yMax - yMin > 4 * n) return; // far too large; no counts from it
                 for (int y = yMin; y <= yMax; y++)
                     for (int x = xMin; x <= xMax; x++)
                     {
                         double px = (x + 0.5) / n, py = (y + 0.5) / n;
-                        double w1 = ((u.Y - v.Y) * (px - v.X) + (v.X - u.X) * (py - v.Y)) / area;
-                        double w2 = ((v.Y - a.Y) * (px - v.X) + (a.X - v.X) * (py - v.Y)) / area;
+                        double w1 = ((b.Y - c.Y) * (px - c.X) + (c.X - b.X) * (py - c.Y)) / area;
+                        double w2 = ((c.Y - a.Y) * (px - c.X) + (a.X - c.X) * (py - c.Y)) / area;
                         if (w1 < 0 || w2 < 0 || w1 + w2 > 1) continue;
                         int i = ((y % n + n) % n) * n + (x % n + n) % n;
                         if (count[i] < 255) count[i]++;
