@@ -88,8 +88,7 @@ namespace UVPaint.Commands
             // Overlap is checked first; a touching layout is only asked about when the
             // islands do not overlap.
             double overlap = OverlapShare(mesh);
-            bool defectiveUvs = overlap >= OverlapTolerance;
-            string problem = defectiveUvs
+            string problem = overlap >= OverlapTolerance
                 ? OverlapMessage(overlap)
                 : UvPacker.TouchingShare(mesh, TouchMargin) >= TouchingTolerance
                     ? TouchingMessage
