@@ -17,10 +17,10 @@ namespace UVPaint.Commands
     /// </summary>
     static class PrepareObject
     {
-        /// <summary>The material UVPaint gave this run, if any; BEGIN removes it.</summary>
+        /// <summary>The material UVPaint gave this run, if any; RemoveCreated removes it.</summary>
         static Guid _createdMaterial = Guid.Empty;
         static Guid _createdFor = Guid.Empty;
-        /// <summary>What the object looked like before, so BEGIN can put it back.</summary>
+        /// <summary>What the object looked like before, so RemoveCreated can put it back.</summary>
         static Rhino.DocObjects.ObjectAttributes _previousAttributes;
 
         /// <summary>Share of the used UV area painted twice from which packing is offered.</summary>
@@ -103,7 +103,7 @@ namespace UVPaint.Commands
             return packedObj;
         }
 
-        /// <summary>Removes the material UVPaint created, on BEGIN; it was only scaffolding.</summary>
+        /// <summary>Removes the material UVPaint created, when the run kept no paint; it was only scaffolding.</summary>
         public static void RemoveCreated(RhinoDoc doc)
         {
             if (_createdMaterial == Guid.Empty) return;
