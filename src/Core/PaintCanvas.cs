@@ -502,7 +502,7 @@ public sealed class PaintCanvas : IDisposable
         if (source is Bitmap direct &&
             direct.PixelFormat == PixelFormat.Format32bppArgb)
         {
-            var fast = new byte[width * height * 4];
+            var directPixels = new byte[width * height * 4];
             var rect = new Rectangle(0, 0, width, height);
             var lockedData = direct.LockBits(
                 rect,
@@ -516,7 +516,7 @@ public sealed class PaintCanvas : IDisposable
                     Marshal.Copy(
                         new IntPtr(lockedData.Scan0.ToInt64() +
                                    (y * lockedData.Stride)),
-                        fast,
+                        directPixels,
                         y * width * 4,
                         width * 4);
                 }
@@ -526,7 +526,7 @@ public sealed class PaintCanvas : IDisposable
                 direct.UnlockBits(lockedData);
             }
 
-            return fast;
+            return directPixels;
         }
 
         using var staged = new Bitmap(
@@ -541,7 +541,7 @@ public sealed class PaintCanvas : IDisposable
             graphics.DrawImage(source, new Rectangle(0, 0, width, height));
         }
 
-        var fastPixels = new byte[width * height * 4];
+        var stagedPixels = new byte[width * height * 4];
         var stagedRect = new Rectangle(0, 0, width, height);
         var stagedData = staged.LockBits(
             stagedRect,
@@ -555,7 +555,7 @@ public sealed class PaintCanvas : IDisposable
                 Marshal.Copy(
                     new IntPtr(stagedData.Scan0.ToInt64() +
                                (y * stagedData.Stride)),
-                    fastPixels,
+                    stagedPixels,
                     y * width * 4,
                     width * 4);
             }
@@ -565,7 +565,7 @@ public sealed class PaintCanvas : IDisposable
             staged.UnlockBits(stagedData);
         }
 
-        return fastPixels;
+        return stagedPixels;
     }
 
     private static void SampleBilinear(
@@ -760,10 +760,10 @@ public sealed class PaintCanvas : IDisposable
         if (_staging == null ||
             _staging.Width < rect.Width || _staging.Height < rect.Height)
         {
-            var grow = Math.Min(Width, ((rect.Width + 255) / 256) * 256);
-            var growH = Math.Min(Height, ((rect.Height + 255) / 256) * 256);
+            var stagingWidth = Math.Min(Width, ((rect.Width + 255) / 256) * 256);
+            var stagingHeight = Math.Min(Height, ((rect.Height + 255) / 256) * 256);
             _staging?.Dispose();
-            _staging = new Bitmap(grow, growH, PixelFormat.Format32bppArgb);
+            _staging = new Bitmap(stagingWidth, stagingHeight, PixelFormat.Format32bppArgb);
         }
 
         var full = new Rectangle(0, 0, _staging.Width, _staging.Height);
