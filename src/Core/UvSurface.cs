@@ -160,14 +160,14 @@ internal sealed class UvSurface
                 if (rectX2 > canvasWidth) rectX2 = canvasWidth;
                 if (rectY2 > canvasHeight) rectY2 = canvasHeight;
 
-                for (int bh = rectY; bh < rectY2; bh++)
+                for (int canvasY = rectY; canvasY < rectY2; canvasY++)
                 {
-                    bool rowSkipped = bh >= skipY0 && bh <= skipY1;
-                    int rowBase = bh << 16;
-                    for (int bw = rectX; bw < rectX2; bw++)
+                    bool rowSkipped = canvasY >= skipY0 && canvasY <= skipY1;
+                    int rowBase = canvasY << 16;
+                    for (int canvasX = rectX; canvasX < rectX2; canvasX++)
                     {
-                        if (rowSkipped && bw >= skipX0 && bw <= skipX1) continue;
-                        into.Add(rowBase | bw);
+                        if (rowSkipped && canvasX >= skipX0 && canvasX <= skipX1) continue;
+                        into.Add(rowBase | canvasX);
                     }
                 }
             }
@@ -202,9 +202,9 @@ internal sealed class UvSurface
         {
             // Nowhere marks a texel with no face behind it: there is no real position to index.
             if (_x[i] >= Nowhere) continue;
-            int key = Bucket((int)Math.Floor(_x[i] / _cell), (int)Math.Floor(_y[i] / _cell),
-                             (int)Math.Floor(_z[i] / _cell));
-            counts[key + 1]++;
+            int bucket = Bucket((int)Math.Floor(_x[i] / _cell), (int)Math.Floor(_y[i] / _cell),
+                                (int)Math.Floor(_z[i] / _cell));
+            counts[bucket + 1]++;
             items++;
         }
         for (int b = 0; b < _buckets; b++) counts[b + 1] += counts[b];
@@ -214,9 +214,9 @@ internal sealed class UvSurface
         for (int i = 0; i < count; i++)
         {
             if (_x[i] >= Nowhere) continue;
-            int key = Bucket((int)Math.Floor(_x[i] / _cell), (int)Math.Floor(_y[i] / _cell),
-                             (int)Math.Floor(_z[i] / _cell));
-            store[counts[key] + fill[key]++] = i;
+            int bucket = Bucket((int)Math.Floor(_x[i] / _cell), (int)Math.Floor(_y[i] / _cell),
+                                (int)Math.Floor(_z[i] / _cell));
+            store[counts[bucket] + fill[bucket]++] = i;
         }
 
         _cellStart = counts;
