@@ -298,14 +298,14 @@ internal static class UvPacker
         }
 
         int pad = Math.Max(1, (int)Math.Ceiling(margin * n));
-        int islandPixels = 0, touched = 0;
+        int edgePixels = 0, touched = 0;
         for (int y = 0; y < n; y++)
         for (int x = 0; x < n; x++)
         {
             int id = label[y * n + x];
             if (id == 0) continue;
             if (At(x - 1, y) == id && At(x + 1, y) == id && At(x, y - 1) == id && At(x, y + 1) == id) continue;
-            islandPixels++;
+            edgePixels++;
             bool near = false;
             for (int j = -pad; j <= pad && !near; j++)
             for (int i = -pad; i <= pad; i++)
@@ -315,6 +315,6 @@ internal static class UvPacker
             }
             if (near) touched++;
         }
-        return islandPixels > 0 ? (double)touched / islandPixels : 0;
+        return edgePixels > 0 ? (double)touched / edgePixels : 0;
     }
 }
