@@ -141,12 +141,12 @@ public sealed class UvHitTester
     void ResolveThroughMapping(Point3d point, Vector3d normal, ref double u, ref double v)
     {
         if (_mapping == null) return;
-        Point3d every = default;
+        Point3d uvw = default;
         try
         {
-            if (_mapping.Evaluate(point, normal, out every) == 0) return;
-            u = every.X;
-            v = every.Y;
+            if (_mapping.Evaluate(point, normal, out uvw) == 0) return;
+            u = uvw.X;
+            v = uvw.Y;
         }
         catch { /* the triangle's own answer is the one to use */ }
     }
@@ -242,13 +242,13 @@ public sealed class UvHitTester
 
         var face = _mesh.Faces[faceIndex];
         int ia, ib, ic;
-        double a2, b2, c2;
+        double weightA, weightB, weightC;
         ia = face.A;
         ib = face.B;
         ic = face.C;
-        if (!TryBarycentric(point, face.A, face.B, face.C, out a2, out b2, out c2))
+        if (!TryBarycentric(point, face.A, face.B, face.C, out weightA, out weightB, out weightC))
         {
-            if (face.IsQuad && TryBarycentric(point, face.A, face.C, face.D, out a2, out b2, out c2))
+            if (face.IsQuad && TryBarycentric(point, face.A, face.C, face.D, out weightA, out weightB, out weightC))
             {
                 ib = face.C;
                 ic = face.D;
@@ -257,7 +257,7 @@ public sealed class UvHitTester
             {
                 // The point lies outside both triangles: use triangle A-B-C's
                 // barycentrics unclamped.
-                TryBarycentric(point, face.A, face.B, face.C, out a2, out b2, out c2);
+                TryBarycentric(point, face.A, face.B, face.C, out weightA, out weightB, out weightC);
                 ib = face.B;
                 ic = face.C;
             }
@@ -266,8 +266,8 @@ public sealed class UvHitTester
         var a = _mesh.TextureCoordinates[ia];
         var b = _mesh.TextureCoordinates[ib];
         var c = _mesh.TextureCoordinates[ic];
-        u = a2 * a.X + b2 * b.X + c2 * c.X;
-        v = a2 * a.Y + b2 * b.Y + c2 * c.Y;
+        u = weightA * a.X + weightB * b.X + weightC * c.X;
+        v = weightA * a.Y + weightB * b.Y + weightC * c.Y;
 
         if (_mesh.Normals.Count == _mesh.Vertices.Count)
         {
@@ -275,9 +275,9 @@ public sealed class UvHitTester
             var nb = _mesh.Normals[ib];
             var nc = _mesh.Normals[ic];
             var n = new Vector3d(
-                a2 * na.X + b2 * nb.X + c2 * nc.X,
-                a2 * na.Y + b2 * nb.Y + c2 * nc.Y,
-                a2 * na.Z + b2 * nb.Z + c2 * nc.Z);
+                weightA * na.X + weightB * nb.X + weightC * nc.X,
+                weightA * na.Y + weightB * nb.Y + weightC * nc.Y,
+                weightA * na.Z + weightB * nb.Z + weightC * nc.Z);
             if (n.Unitize()) normal = n;
         }
         return true;
