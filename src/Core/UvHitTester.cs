@@ -173,8 +173,8 @@ public sealed class UvHitTester
         var uv1 = _mesh.TextureCoordinates[face.B];
         var uv2 = _mesh.TextureCoordinates[face.C];
 
-        var e1 = (Vector3d)(p1 - p0);
-        var e2 = (Vector3d)(p2 - p0);
+        var e1 = p1 - p0;
+        var e2 = p2 - p0;
         double du1 = uv1.X - uv0.X, dv1 = uv1.Y - uv0.Y;
         double du2 = uv2.X - uv0.X, dv2 = uv2.Y - uv0.Y;
 

@@ -267,7 +267,7 @@ internal sealed class UvSurface
             }
 
             UvSurface result = new(px, py, pz, onFace, width, height, canvasWidth, canvasHeight);
-            result.IndexByPosition(((GeometryBase)mesh).GetBoundingBox(true));
+            result.IndexByPosition(mesh.GetBoundingBox(true));
             return result;
         }
         catch (Exception ex)
