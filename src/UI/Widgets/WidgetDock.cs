@@ -86,21 +86,21 @@ namespace UVPaint.UI
                 // Docked panels are stacked down columns from the margins; a
                 // panel that would run off the bottom of the view starts a new
                 // column to the right of the widest panel in the current one.
-                float startWidth = viewWidth * LeftMargin;
-                float startHeight = viewHeight * TopMargin;
-                float x = startWidth;
-                float y = startHeight;
+                float startX = viewWidth * LeftMargin;
+                float startY = viewHeight * TopMargin;
+                float x = startX;
+                float y = startY;
                 float columnWidth = 0;
                 foreach (IDockable member in Members)
                 {
                     if (!member.Docked) continue;
                     SizeF memberBody = member.BodySize;
-                    bool memberTooSmall = startHeight + TitleHeight + memberBody.Height > viewHeight;
+                    bool memberTooSmall = startY + TitleHeight + memberBody.Height > viewHeight;
                     float memberHeight = TitleHeight + (member.UserCollapsed || memberTooSmall ? 0 : memberBody.Height);
-                    if (y > startHeight && y + memberHeight > viewHeight)
+                    if (y > startY && y + memberHeight > viewHeight)
                     {
                         x += columnWidth;
-                        y = startHeight;
+                        y = startY;
                         columnWidth = 0;
                     }
                     if (ReferenceEquals(member, panel))
