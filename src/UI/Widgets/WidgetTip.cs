@@ -37,12 +37,12 @@ namespace UVPaint.UI
             if (_text.Length == 0)
                 return;
             var lines = Wrap(_text, WidgetDraw.S(320f));
-            float pad = WidgetDraw.PlatePadX(Size), line = WidgetDraw.PlateHeight(Size);
+            float pad = WidgetDraw.PlatePadX(Size), lineHeight = WidgetDraw.PlateHeight(Size);
             float width = 0;
             foreach (var l in lines)
                 width = Math.Max(width, WidgetDraw.MeasureText(l, Size));
             width += 2 * pad;
-            float height = lines.Count * line + 2 * pad;
+            float height = lines.Count * lineHeight + 2 * pad;
             float x = Math.Min(_cursor.X + WidgetDraw.S(14f), viewWidth - width);
             float y = _cursor.Y + WidgetDraw.S(20f);
             if (y + height > viewHeight)
@@ -53,7 +53,7 @@ namespace UVPaint.UI
             e.Display.Draw2dRectangle(box, Color.FromArgb(0xC8, 0x2E, 0x2E, 0x36), 1, Color.FromArgb(0xF0, 0xFA, 0xFA, 0xFC));
             for (int i = 0; i < lines.Count; i++)
                 e.Display.Draw2dText(lines[i], Color.FromArgb(0xFF, 0x10, 0x10, 0x14),
-                    new Point2d(x + pad, y + pad + i * line + WidgetDraw.PlatePadY), false, (int)Math.Round(line - 2 * WidgetDraw.PlatePadY));
+                    new Point2d(x + pad, y + pad + i * lineHeight + WidgetDraw.PlatePadY), false, (int)Math.Round(lineHeight - 2 * WidgetDraw.PlatePadY));
         }
 
         /// <summary>The text broken between words into lines no wider than <paramref name="width"/>.</summary>
