@@ -554,7 +554,7 @@ internal sealed class AlphaWidget : UserInterfaceControl, IDockable
                 if (!AlphaLibrary.Remove(file))
                     return;
                 Refresh();
-                Choose((string?)null);
+                Choose(null);
             };
             var menu = new Eto.Forms.ContextMenu();
             menu.Items.Add(remove);
