@@ -1517,7 +1517,7 @@ namespace UVPaint.Core
     private bool RotatingPattern => !RotatingClone && !TurningAlpha && Brush.Pattern != null
       && Brush.Shape != BrushShape.Window;
     // Turns the clone source, the pattern image or the mask, anchored at where the drag began.
-    internal void BeginMaskRotate(double screenX, double screenY)
+    internal void BeginTurn(double screenX, double screenY)
     {
       _rotating = true;
       PatternSettling?.Invoke(true);
@@ -1546,7 +1546,7 @@ namespace UVPaint.Core
     }
 
     /// <summary>Whether the alt drag sets the pattern's scale.</summary>
-    internal bool Sizing => Brush.Shape != BrushShape.Window && Brush.Pattern != null;
+    internal bool SizingPattern => Brush.Shape != BrushShape.Window && Brush.Pattern != null;
 
     /// <summary>Whether the alt drag sets the brush's radius.</summary>
     internal bool SizingBrush => Brush.Shape != BrushShape.Window && Brush.Pattern == null;
@@ -1722,7 +1722,7 @@ namespace UVPaint.Core
     /// <summary>Turns the clone source, the pattern image or the mask by the change in
     /// the cursor's bearing from the anchor. Close to the anchor the bearing is not
     /// trusted and the measurement starts afresh.</summary>
-    internal void MaskRotateTo(double screenX, double screenY)
+    internal void TurnTo(double screenX, double screenY)
     {
       if (!_rotating) return;
       double deltaX = screenX - _rotateAnchor.X, deltaY = screenY - _rotateAnchor.Y;
@@ -1774,7 +1774,7 @@ namespace UVPaint.Core
     }
 
     /// <summary>Ends a turn, releasing the drag's own display bindings.</summary>
-    internal void EndMaskRotate()
+    internal void EndTurn()
     {
       if (!_rotating) return;
       _rotating = false;

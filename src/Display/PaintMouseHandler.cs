@@ -60,9 +60,9 @@ namespace UVPaint.Display
             {
                 _drag = Drag.Turn;
                 s.TurningAlpha = ctrl;
-                s.BeginMaskRotate(p.X, p.Y);
+                s.BeginTurn(p.X, p.Y);
             }
-            else if (shift && ctrl && s.Sizing) { _drag = Drag.Scale; s.BeginPatternScale(p.Y); }
+            else if (shift && ctrl && s.SizingPattern) { _drag = Drag.Scale; s.BeginPatternScale(p.Y); }
             else if (shift && ctrl && s.SizingBrush) { _drag = Drag.Size; s.BeginBrushSize(p.Y); }
             else if (_sheet ? s.OverCloneAnchorUv(_viewport, p.X, p.Y) : s.OverCloneAnchor(_viewport, p.X, p.Y))
             {
@@ -122,7 +122,7 @@ namespace UVPaint.Display
                     if (_sheet) s.CloneDragToUv(u, v);
                     else s.CloneDragTo(_viewport, p.X, p.Y);
                     break;
-                case Drag.Turn: s.MaskRotateTo(p.X, p.Y); break;
+                case Drag.Turn: s.TurnTo(p.X, p.Y); break;
                 case Drag.Pan: s.PanTo(p.X, p.Y); break;
                 case Drag.Size: s.BrushSizeTo(p.Y); break;
                 case Drag.Scale: s.PatternScaleTo(p.Y); break;
@@ -143,7 +143,7 @@ namespace UVPaint.Display
                 case Drag.SheetStroke: s.EndUvStroke(); break;
                 case Drag.SheetWindow: s.EndUvWindow(); break;
                 case Drag.Clone: s.EndCloneDrag(); break;
-                case Drag.Turn: s.EndMaskRotate(); break;
+                case Drag.Turn: s.EndTurn(); break;
                 case Drag.Pan: s.EndPan(); break;
                 case Drag.Size: s.EndBrushSize(); break;
                 case Drag.Scale: s.EndPatternScale(); break;
