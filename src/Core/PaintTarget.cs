@@ -83,12 +83,12 @@ namespace UVPaint.Core
             }
 
             // The mapping's own mesh is hashed too, so a changed mapping is not taken for the prepared one.
-            uint sourceCrc = 0;
+            uint sourceHash = 0;
             try
             {
                 var m = obj.GetTextureMapping(1, out var xf);
                 if (m != null && m.TryGetMappingMesh(out var mappingMesh) && mappingMesh != null)
-                    sourceCrc = TextureCrc(mappingMesh);
+                    sourceHash = TextureHash(mappingMesh);
             }
             catch { }
 
@@ -102,7 +102,7 @@ namespace UVPaint.Core
             // Many objects can share one attributed mesh; keep prepared data per
             // object so shared UV attributes cannot make one object paint another.
             bool recalled = false;
-            _pendingSourceCrc = TextureCrc(mesh) * 16777619u ^ sourceCrc;
+            _pendingSourceHash = TextureHash(mesh) * 16777619u ^ sourceHash;
             try
             {
                 var m = obj.GetTextureMapping(1, out var xf);
@@ -515,7 +515,7 @@ namespace UVPaint.Core
         /// <summary>The mapping applied to the target mesh, remembered so callers know whether it has been sorted out yet.</summary>
         public TextureMapping Mapping { get; internal set; }
 
-        private static uint TextureCrc(Mesh mesh)
+        private static uint TextureHash(Mesh mesh)
                     {
                         var coords = mesh.TextureCoordinates;
                         uint h = (uint)(coords.Count * unchecked((int)0x9E3779B1));
@@ -531,8 +531,8 @@ namespace UVPaint.Core
                     private static Guid _preparedMappingId = Guid.Empty;
                     private static uint _preparedSerial = 0;
                     private static Mesh _preparedMesh;
-                    private static uint _preparedSourceCrc = 0;
-                    private static uint _pendingSourceCrc = 0;
+                    private static uint _preparedSourceHash = 0;
+                    private static uint _pendingSourceHash = 0;
 
                     /// <summary>Return the prepared mesh if it was prepared for this object, mapping, channel and source, so all callers see the same coordinates.</summary>
                     private static Mesh RecallPreparedMesh(RhinoObject obj, Guid mappingId, int channel, int expectedVertices)
@@ -542,7 +542,7 @@ namespace UVPaint.Core
                         if (_preparedMappingId != mappingId) return null;
                         if (_preparedChannel != channel) return null;
                         if (_preparedMesh.Vertices.Count != expectedVertices) return null;
-                        if (_preparedSourceCrc != _pendingSourceCrc) return null;
+                        if (_preparedSourceHash != _pendingSourceHash) return null;
                         return _preparedMesh;
                     }
 
@@ -553,7 +553,7 @@ namespace UVPaint.Core
                         _preparedMappingId = mappingId;
                         _preparedChannel = channel;
                         _preparedMesh = mesh;
-                        _preparedSourceCrc = _pendingSourceCrc;
+                        _preparedSourceHash = _pendingSourceHash;
                     }
 
                     /// <summary>Release the prepared mesh, for instance when the paint is committed and the object might be edited.</summary>
@@ -563,8 +563,8 @@ namespace UVPaint.Core
                         _preparedChannel = -1;
                         _preparedMappingId = Guid.Empty;
                         _preparedSerial = 0;
-                        _preparedSourceCrc = 0;
-                        _pendingSourceCrc = 0;
+                        _preparedSourceHash = 0;
+                        _pendingSourceHash = 0;
                     }
 
                     /// <summary>
